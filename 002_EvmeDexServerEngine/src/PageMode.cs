@@ -1,0 +1,11 @@
+namespace EvmeDex.Server.Engine
+{
+	/// <summary>
+	/// Chooses between paged and single-page display.
+	/// </summary>
+	public enum PageMode
+	{
+		NormalPaged,
+		SinglePage,
+	}
+}
