@@ -294,8 +294,8 @@ namespace EvmeDex.Server.Engine
 			if ( ancestor == null )
 				throw new ArgumentNullException( "ancestor" );
 
-			// The default dialog is the root and is treated as having no ancestors.
-			if ( Type == InterviewNodeType.DefaultDialog )
+			// The root has no ancestors.
+			if ( Type == InterviewNodeType.Root )
 				return false;
 			BaseInterviewNode parent = Parent;
 			while ( parent != null )
@@ -378,7 +378,7 @@ namespace EvmeDex.Server.Engine
 						newNode = node as IterationNode;
 					node = node.Parent;
 				}
-				while ( node.Type != InterviewNodeType.DefaultDialog );
+				while ( node.Type != InterviewNodeType.Root );
 				return newNode;
 			}
 		}
@@ -391,7 +391,7 @@ namespace EvmeDex.Server.Engine
 				BaseInterviewNode node = this;
 				// True only when at least one iteration lies on the way up and every one of them
 				// is new. A single old iteration gives false.
-				while ( node.Type != InterviewNodeType.DefaultDialog )
+				while ( node.Type != InterviewNodeType.Root )
 				{
 					if ( node.Type == InterviewNodeType.Iteration )
 					{
@@ -437,9 +437,9 @@ namespace EvmeDex.Server.Engine
 		{
 			get
 			{
-				// Only direct children of the default dialog count as on the single page; the root
-				// itself has no parent and would throw here.
-				if ( _parent._type == InterviewNodeType.DefaultDialog )
+				// Only direct children of the root count as on the single page; the root itself has
+				// no parent and would throw here.
+				if ( _parent._type == InterviewNodeType.Root )
 					return true;
 				return false;
 			}
@@ -511,7 +511,7 @@ namespace EvmeDex.Server.Engine
 		{
 			List<BaseInterviewNode> list;
 			// Paths are built root first by recursion; the capacity of 8 only presizes the list.
-			if ( Type == InterviewNodeType.DefaultDialog )
+			if ( Type == InterviewNodeType.Root )
 				list = new List<BaseInterviewNode>( 8 );
 			else
 				list = Parent.BuildPath();

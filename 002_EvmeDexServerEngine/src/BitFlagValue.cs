@@ -34,7 +34,7 @@ namespace EvmeDex.Server.Engine {
 		}
 
 		public ValueType Type {
-			get { return ValueType.BitFlag; }
+			get { return ValueType.Other; }
 		}
 
 		public bool IsAnswered {

@@ -60,7 +60,7 @@ namespace EvmeDex.Server.Engine
 
 
         private DefaultDialogNode(Interview interview, Variable variable)
-            : base(interview, InterviewNodeType.DefaultDialog, interview.Root, new Dialog(variable.Name, null, null, null, null, FieldWidth.Normal, 0, ColumnWidth.Normal, 0, true, false, true, AutoInterviewAction.None, "", "", ' ', 0, MergeAlignment.Left, new DialogItemList(new List<IDialogItem>(new IDialogItem[] { variable })), null, RepeatType.None, false, false, true, null, null, 10, TrueFalseGroupType.yn, false, PromptPosition.Left, false, 12, true, false, false, false, _placementInfo, null, null), null)
+            : base(interview, InterviewNodeType.DefaultDialog, interview.Root, new Dialog(variable.Name, null, null, null, null, FieldWidth.Default, 0, ColumnWidth.Calculated, 0, true, false, true, AutoInterviewAction.Ignore, "", "", ' ', 0, MergeAlignment.Left, new DialogItemList(new List<IDialogItem>(new IDialogItem[] { variable })), null, RepeatType.None, false, false, true, null, null, 10, TrueFalseGroupType.None, false, PromptPosition.Left, false, 12, true, false, false, false, _placementInfo, null, null), null)
         {
             // The single item node sits at index 0; Variable and SerializeElements both rely on
             // that.

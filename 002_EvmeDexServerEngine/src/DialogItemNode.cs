@@ -156,7 +156,7 @@ namespace EvmeDex.Server.Engine
                 Dialog dlg = item as Dialog;
                 // A dialog item counts as a spreadsheet only for a one-line-spreadsheet dialog
                 // that is also displayed on its parent.
-                return (dlg.RepeatType == RepeatType.OneLineSpreadsheet && this.IsDialogOnParent);
+                return (dlg.RepeatType == RepeatType.Spreadsheet && this.IsDialogOnParent);
             }
         }
 
@@ -200,14 +200,14 @@ namespace EvmeDex.Server.Engine
                 // if we are a child of a spreadsheet row node, we need to check to see if we are the one-line
                 // doubling for the spreadsheet; if so, we are not ON, but are a button (ditto the above)
                 // otherwise, if we are a child DIALOG of a spreadsheet row node, we are NOT on our parent.
-                if (_parent.Parent.Type != InterviewNodeType.Engine &&
+                if (_parent.Parent.Type != InterviewNodeType.Root &&
                     (_parent.Parent as InterviewNode).IsSpreadsheetRowInSpreadsheet)
                 {
                     return false;
                 }
                 // if THIS item is a one-line spreadsheet belonging to our child, and we are the top level dialog,
                 // the dialog is NOT on its parent, so we need to display it as a button
-                if (_varListIndex == SpreadsheetIndex && _parent.Parent.Type == InterviewNodeType.Engine)
+                if (_varListIndex == SpreadsheetIndex && _parent.Parent.Type == InterviewNodeType.Root)
                 {
                     return false;
                 }
@@ -263,7 +263,7 @@ namespace EvmeDex.Server.Engine
                     {
                         return true;
                     }
-                    if (_parent.Dialog.GroupType == TrueFalseGroupType.Protected
+                    if (_parent.Dialog.GroupType == TrueFalseGroupType.SingleSelect
                         && _parent.IsItemInProtectedGroup(_varListIndex))
                     {
                         return true;
@@ -324,7 +324,7 @@ namespace EvmeDex.Server.Engine
                     if (var.Type == DialogItemType.Dialog)
                     {
                         Dialog dlg = var as Dialog;
-                        if (dlg.RepeatType == RepeatType.Normal)
+                        if (dlg.RepeatType == RepeatType.Series)
                         {
                             promptSrc = dlg.EvaluateRepeatTitle();
                         }
@@ -357,11 +357,11 @@ namespace EvmeDex.Server.Engine
                     _promptIsSingleLine = true;
                     // Links without a caption show the computed variable name or the URL as a
                     // single-line prompt.
-                    if (item.Type == DialogItemType.ScriptLink)
+                    if (item.Type == DialogItemType.ScriptLinkDialogElement)
                     {
                         promptSrc = (item as ScriptLinkDialogElement).ComputedVariableName;
                     }
-                    else if (item.Type == DialogItemType.WebLink)
+                    else if (item.Type == DialogItemType.WebLinkDialogElement)
                     {
                         promptSrc = (item as WebLinkDialogElement).Url;
                     }
@@ -525,11 +525,11 @@ namespace EvmeDex.Server.Engine
                 IDialogItem item = this.DialogItem;
                 switch (item.Type)
                 {
-                    case DialogItemType.Text:
-                    case DialogItemType.Number:
-                    case DialogItemType.Date:
-                    case DialogItemType.True:
-                    case DialogItemType.List:
+                    case DialogItemType.TextVariable:
+                    case DialogItemType.NumberVariable:
+                    case DialogItemType.DateVariable:
+                    case DialogItemType.TrueFalseVariable:
+                    case DialogItemType.MultipleChoiceVariable:
                         return this.VarIsMarked(item.Name);
                 }
                 return false;
@@ -550,7 +550,7 @@ namespace EvmeDex.Server.Engine
         }
 
         /// <summary>
-        /// Gets the item's mapping type or ValueType.Unanswered if it's not mapped
+        /// Gets the item's mapping type or ValueType.Unknown if it's not mapped
         /// or NOTA or is a dialog.
         /// </summary>
         public EvmeDex.Server.Engine.ValueType MapType
@@ -558,7 +558,7 @@ namespace EvmeDex.Server.Engine
             get
             {
                 if (this.NoneOfTheAbove || _varListIndex == SpreadsheetIndex)
-                    return ValueType.Unanswered;
+                    return ValueType.Unknown;
                 return _parent.GetItemMapType(_varListIndex);
             }
         }
@@ -739,12 +739,12 @@ namespace EvmeDex.Server.Engine
             {
                 switch (this.DialogItem.Type)
                 {
-                    case DialogItemType.Text:
-                    case DialogItemType.Number:
-                    case DialogItemType.Date:
-                    case DialogItemType.True:
+                    case DialogItemType.TextVariable:
+                    case DialogItemType.NumberVariable:
+                    case DialogItemType.DateVariable:
+                    case DialogItemType.TrueFalseVariable:
                     case DialogItemType.False:
-                    case DialogItemType.List:
+                    case DialogItemType.MultipleChoiceVariable:
                     case DialogItemType.Dialog:
                         return ((DialogItem as Variable).Resource);
                     default:
@@ -1026,7 +1026,7 @@ namespace EvmeDex.Server.Engine
             {
                 switch (var.Type)
                 {
-                    case DialogItemType.Text:
+                    case DialogItemType.TextVariable:
                         Answer ans = _parent._interview.Engine.GetAnswer(
                             var.Name, var.ValueType);
                         if (ans != null)
@@ -1039,7 +1039,7 @@ namespace EvmeDex.Server.Engine
                             }
                         }
                         break;
-                    case DialogItemType.Number:
+                    case DialogItemType.NumberVariable:
                         // A pending input error takes priority, so the user's rejected text is
                         // shown again and the call reports no valid answer.
                         formattedAnswer = _parent._interview.GetErrorValue(this);
@@ -1057,7 +1057,7 @@ namespace EvmeDex.Server.Engine
                             return true;
                         }
                         break;
-                    case DialogItemType.Date:
+                    case DialogItemType.DateVariable:
                         formattedAnswer = _parent._interview.GetErrorValue(this);
                         if (!string.IsNullOrEmpty(formattedAnswer))
                         {
@@ -1090,7 +1090,7 @@ namespace EvmeDex.Server.Engine
             errorMessage = "";
             switch (var.Type)
             {
-                case DialogItemType.Text:
+                case DialogItemType.TextVariable:
                     // Null or empty text is stored as unanswered, not as an empty answer.
                     TextValue val = string.IsNullOrEmpty(value) ? TextValue.Unanswered : new TextValue(value);
                     bool reformatted = (var as TextVariable).ValidateText(ref val);
@@ -1101,7 +1101,7 @@ namespace EvmeDex.Server.Engine
                     if (reformatted)
                         this.OnAnswerReformatted(val.Value);
                     return SetAnswerResult.AnswerWasSet;
-                case DialogItemType.Number:
+                case DialogItemType.NumberVariable:
                     SetAnswerResult result;
                     double? dVal;
                     // Parsing uses the locale's number format before range checking.
@@ -1137,7 +1137,7 @@ namespace EvmeDex.Server.Engine
                         _parent._interview.AddDialogItemNodeError(this, value);
                     }
                     return result;
-                case DialogItemType.Date:
+                case DialogItemType.DateVariable:
                     SetAnswerResult result2;
                     DateTime? dtVal;
                     if (Locale.ParseDate(value, out dtVal))
@@ -1161,7 +1161,7 @@ namespace EvmeDex.Server.Engine
                         _parent._interview.AddDialogItemNodeError(this, value);
                     }
                     return result2;
-                case DialogItemType.List:
+                case DialogItemType.MultipleChoiceVariable:
                     // this is only now used by the legacy C API (PutListAnswer) - its implemented weird
                     // because of the legacy API, not because of the new API
                     _parent.SetVariableAnswerList(this.DialogItem as MultipleChoiceVariable, value);
@@ -1227,7 +1227,7 @@ namespace EvmeDex.Server.Engine
                     IDialogItem item = itemNode.DialogItem;
                     // Only true/false and dialog items count toward the group; other items in the
                     // bounds are skipped.
-                    if (item.Type == DialogItemType.True || item.Type == DialogItemType.Dialog)
+                    if (item.Type == DialogItemType.TrueFalseVariable || item.Type == DialogItemType.Dialog)
                     {
                         bool fTemp;
                         itemNode.GetAnswerBool(out fTemp);
@@ -1248,7 +1248,7 @@ namespace EvmeDex.Server.Engine
                     Answer engAns = _parent._interview.Engine.GetAnswer(var.Name, var.ValueType);
                     if (engAns != null)
                     {
-                        if (var.Type == DialogItemType.True || var.Type == DialogItemType.Dialog)
+                        if (var.Type == DialogItemType.TrueFalseVariable || var.Type == DialogItemType.Dialog)
                         {
                             TrueFalseValue val = engAns.GetValue<TrueFalseValue>(_parent.Indices);
                             if (val.IsAnswered)
@@ -1305,7 +1305,7 @@ namespace EvmeDex.Server.Engine
         public void SetAnswerBool(bool? value)
         {
             Variable var = this.DialogItem as Variable;
-            if (var == null || (var.Type != DialogItemType.True && var.Type != DialogItemType.Dialog))
+            if (var == null || (var.Type != DialogItemType.TrueFalseVariable && var.Type != DialogItemType.Dialog))
             {
                 throw new ArgumentException(
                     "Tried to set a true false answer for something that was not a true false variable or a dialog!", "variable");
@@ -1318,11 +1318,11 @@ namespace EvmeDex.Server.Engine
             {
                 // Choosing the NOTA, or any item in a Protected group, clears the other grouped
                 // items first, so at most one stays selected.
-                if (this.NoneOfTheAbove || _parent.Dialog.GroupType == TrueFalseGroupType.Protected)
+                if (this.NoneOfTheAbove || _parent.Dialog.GroupType == TrueFalseGroupType.SingleSelect)
                 {
                     _parent.ClearGroupedItems(firstIdx, lastIdx, this);
                 }
-                else if (_parent.Dialog.GroupType == TrueFalseGroupType.ProtectedNOTA && _parent.Dialog.NoneOfTheAbove)
+                else if (_parent.Dialog.GroupType == TrueFalseGroupType.MultipleSelect && _parent.Dialog.NoneOfTheAbove)
                 {
                     // In a protected-NOTA group, only the trailing NOTA node is flagged for
                     // redisplay; the other group answers are left alone.
@@ -1546,10 +1546,10 @@ namespace EvmeDex.Server.Engine
             if (focusNode == this)
             {
                 // don't really need to do anything here, nothing changed.
-                IDialogItem item = this.DialogItem;
-                if (!String.IsNullOrEmpty(optionName) && item.Type == DialogItemType.List && !_parent.IsSpreadsheetRowInSpreadsheet)
+                IDialogItem thisItem = this.DialogItem;
+                if (!String.IsNullOrEmpty(optionName) && thisItem.Type == DialogItemType.MultipleChoiceVariable && !_parent.IsSpreadsheetRowInSpreadsheet)
                 {
-                    MultipleChoiceVariable mcVar = item as MultipleChoiceVariable;
+                    MultipleChoiceVariable mcVar = thisItem as MultipleChoiceVariable;
                     RuntimeOptionList roptions = _parent._interview.GetRuntimeOptionsForVariable(mcVar, _parent.TemplateOfOrigin.Name);
                     // These cases cover an option that already matches the focused slot: slot 0
                     // for Other with an Other answer, slot Count for NOTA, slot 1 for the Other
@@ -1628,14 +1628,14 @@ namespace EvmeDex.Server.Engine
             RuntimeOptionList options = null;
             IDialogItem item = null;
             item = this.DialogItem;
-            if (item.Type == DialogItemType.List && !_parent.IsSpreadsheetRowInSpreadsheet)
+            if (item.Type == DialogItemType.MultipleChoiceVariable && !_parent.IsSpreadsheetRowInSpreadsheet)
             {
                 MultipleChoiceVariable mcVar = item as MultipleChoiceVariable;
                 MultipleChoiceStyle mcStyle = mcVar.Style;
-                focusableAsRadio = mcStyle == MultipleChoiceStyle.VerticalButtons ||
-                    mcStyle == MultipleChoiceStyle.HorizontalButtons;
+                focusableAsRadio = mcStyle == MultipleChoiceStyle.RadioButtons ||
+                    mcStyle == MultipleChoiceStyle.RadioButtonGrid;
                 focusableAsCheck = !focusableAsRadio &&
-                    (mcStyle == MultipleChoiceStyle.Checkboxes || mcStyle == MultipleChoiceStyle.CheckboxesAndInput);
+                    (mcStyle == MultipleChoiceStyle.Checkboxes || mcStyle == MultipleChoiceStyle.CheckboxGrid);
 
                 options = _parent._interview.GetRuntimeOptionsForVariable(mcVar, _parent.TemplateOfOrigin.Name);
                 if (focusableAsCheck)
@@ -1651,7 +1651,7 @@ namespace EvmeDex.Server.Engine
                     ++numFocusable;
                 }
             }
-            else if (item.Type == DialogItemType.True && !_parent.IsSpreadsheetRowInSpreadsheet)
+            else if (item.Type == DialogItemType.TrueFalseVariable && !_parent.IsSpreadsheetRowInSpreadsheet)
             {
                 if ((_parent.Type == InterviewNodeType.DefaultDialog) ||
                         ((_parent.Dialog != null) && _parent.Dialog.GroupType == TrueFalseGroupType.None))
@@ -1674,7 +1674,7 @@ namespace EvmeDex.Server.Engine
             {
                 if (focusableAsRadio)
                 {
-                    if (item.Type == DialogItemType.True)
+                    if (item.Type == DialogItemType.TrueFalseVariable)
                     {
                         _focusedItem = 0;
                     }
@@ -1918,15 +1918,15 @@ namespace EvmeDex.Server.Engine
             bool focusableAsCheck = false;
             bool hasOtherOption = false;
             RuntimeOptionList options = null;
-            if (item.Type == DialogItemType.List && !_parent.IsSpreadsheetRowInSpreadsheet)
+            if (item.Type == DialogItemType.MultipleChoiceVariable && !_parent.IsSpreadsheetRowInSpreadsheet)
             {
                 MultipleChoiceVariable mcVar = item as MultipleChoiceVariable;
                 hasOtherOption = mcVar.OtherAllowed;
                 MultipleChoiceStyle mcStyle = mcVar.Style;
-                focusableAsRadio = mcStyle == MultipleChoiceStyle.VerticalButtons ||
-                    mcStyle == MultipleChoiceStyle.HorizontalButtons;
+                focusableAsRadio = mcStyle == MultipleChoiceStyle.RadioButtons ||
+                    mcStyle == MultipleChoiceStyle.RadioButtonGrid;
                 focusableAsCheck = !focusableAsRadio &&
-                    (mcStyle == MultipleChoiceStyle.Checkboxes || mcStyle == MultipleChoiceStyle.CheckboxesAndInput);
+                    (mcStyle == MultipleChoiceStyle.Checkboxes || mcStyle == MultipleChoiceStyle.CheckboxGrid);
                 options = _parent._interview.GetRuntimeOptionsForVariable(item as MultipleChoiceVariable, _parent.TemplateOfOrigin.Name);
                 if (focusableAsCheck)
                 {
@@ -1940,7 +1940,7 @@ namespace EvmeDex.Server.Engine
                 {
                     ++itemCount;
                 }
-                else if ((mcStyle == MultipleChoiceStyle.Dropdown || mcStyle == MultipleChoiceStyle.TabButtons)
+                else if ((mcStyle == MultipleChoiceStyle.SingleSelList || mcStyle == MultipleChoiceStyle.TabButtons)
                         && options.Count == 0)
                 {
                     // Dropdown and tab styles with no options have nothing to focus, so only
@@ -1948,7 +1948,7 @@ namespace EvmeDex.Server.Engine
                     itemCount = 0;
                 }
             }
-            else if (item.Type == DialogItemType.True && !_parent.IsSpreadsheetRowInSpreadsheet)
+            else if (item.Type == DialogItemType.TrueFalseVariable && !_parent.IsSpreadsheetRowInSpreadsheet)
             {
                 if ((_parent.Type == InterviewNodeType.DefaultDialog) ||
                         ((_parent.Dialog != null) && _parent.Dialog.GroupType == TrueFalseGroupType.None))
@@ -1966,7 +1966,7 @@ namespace EvmeDex.Server.Engine
             int formerRow2 = _focusedItem;
             if (focusableAsRadio)
             {
-                if (item.Type == DialogItemType.True)
+                if (item.Type == DialogItemType.TrueFalseVariable)
                 {
                     // A true/false radio takes focus on entry, or on any operation other than
                     // Advance. Advance on an already focused true/false moves on.

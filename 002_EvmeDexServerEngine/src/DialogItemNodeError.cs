@@ -25,9 +25,9 @@ namespace EvmeDex.Server.Engine {
 
         public string GetErrorMessage() {
             IDialogItem dialogItem = _itemNode.DialogItem;
-            if (dialogItem.Type == DialogItemType.Date) {
+            if (dialogItem.Type == DialogItemType.DateVariable) {
                 return Locale.GetStr("val_invdate");
-            } else if (dialogItem.Type == DialogItemType.Number) {
+            } else if (dialogItem.Type == DialogItemType.NumberVariable) {
                 double d;
                 if (!double.TryParse(_value, out d)) {
                     return Locale.GetStr("val_invnum");

@@ -69,7 +69,7 @@ namespace EvmeDex.Server.Engine
             int groupNo = -1, groupFirst = -1, groupLast = -1;
             // The group boundaries are tracked whenever none-of-the-above proxies are needed, or
             // when Minimal grouping has groups.
-            bool tftGroupsExist = toftVarCount > 0 || this.Dialog.GroupType == TrueFalseGroupType.Minimal && this.Dialog.TrueFalseGroupCount > 0;
+            bool tftGroupsExist = toftVarCount > 0 || this.Dialog.GroupType == TrueFalseGroupType.SingleSelect && this.Dialog.TrueFalseGroupCount > 0;
 			for (int i = 0; i < coreVarCount; i++) {
 				// On passing a group's last index, the group's NOTA proxy is inserted before the
 				// next item, then tracking resets. Otherwise the group that starts at i is looked
@@ -138,7 +138,7 @@ namespace EvmeDex.Server.Engine
 						continue;
 					}
 					// Child dialog buttons contribute the status of their child node
-					else if (dialogItem.Type == DialogItemType.ChildDialogButton) {
+					else if (dialogItem.Type == DialogItemType.Dialog) {
 						// Child-dialog buttons contribute their child's status only when the item
 						// still needs processing and the child node exists for this template.
 						if (itemNode.NeedsProcessing()) {
@@ -152,7 +152,7 @@ namespace EvmeDex.Server.Engine
 						Variable variable = (Variable)dialogItem;
 						bool groupItemUnanswered = false;
 
-						if (variable.Type == DialogItemType.TrueFalse) {
+						if (variable.Type == DialogItemType.TrueFalseVariable) {
 							// In grouped true/false dialogs or spreadsheet rows, any stored answer
 							// counts as answered, and a false answer is passed as the third
 							// argument. An item with no stored answer counts as unanswered even
@@ -204,14 +204,14 @@ namespace EvmeDex.Server.Engine
 			// The bulk change brackets all implicit loads so they are applied as one batch.
 			_interview.BeginBulkAnswerChange();
 			foreach (IDialogItem item in this.Dialog.VariableList){
-				if (item.Type == DialogItemType.TrueFalse
-					|| item.Type == DialogItemType.ChildDialogButton && _dialog.GroupType != TrueFalseGroupType.None && ItemNodes[item.Name].IsChildDialogButton) {
+				if (item.Type == DialogItemType.TrueFalseVariable
+					|| item.Type == DialogItemType.Dialog && _dialog.GroupType != TrueFalseGroupType.None && ItemNodes[item.Name].IsChildDialogButton) {
 					// Unanswered true/false items, and grouped child buttons, get an implicit
 					// false. Existing answers are never overwritten.
 					if (!VariableHasAnswer(item as Variable))
                         _interview.Engine.LoadAnswerValue<TrueFalseValue>(item.Name, new TrueFalseValue(false), (item as Variable).SaveAnswer, _indices);
 				}
-				else if (item.Type == DialogItemType.ChildDialogButton) {
+				else if (item.Type == DialogItemType.Dialog) {
 					// Dialogs shown on the parent receive the same processing recursively.
 					if (ItemNodes[item.Name].IsDialogOnParent) {
 						Children[item.Name, TemplateOfOrigin].DoImplicitAnswerProcessing();

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Windows;
 using System.Windows.Browser;
-using System.Windows.Controls;
 using System.Reflection;
 using System.Collections.Generic;
 #if SILVERLIGHT
@@ -163,11 +162,11 @@ namespace EvmeDex.Server.Engine
         }
         public delegate void DoPreNavigateJSAPIDel(bool s, string m);
         public delegate void NavigationDelegateContinuationDel(bool proceed, string message);
-        internal void DoPreNavigateJSAPI(string dialogName, string targetName, string errMessage, DoPreNavigateJSAPIDel callbackFunction)
+        internal void DoPreNavigateJSAPI(string cmd, string target, string errMessage, DoPreNavigateJSAPIDel callback)
         {                                   
             if (PreNavigateJSAPI != null)
             {                                         
-                PreNavigateJSAPI(this , new PreNavigateJSAPIEventArgs(dialogName, targetName, (PreNavigateJSAPIEventArgs e) => { if (e.Cancel) callbackFunction(false, e.CancelMessage); else callbackFunction(true, e.CancelMessage); }));
+                PreNavigateJSAPI(this , new PreNavigateJSAPIEventArgs(cmd, target, (PreNavigateJSAPIEventArgs e) => { if (e.Cancel) callback(false, e.CancelMessage); else callback(true, e.CancelMessage); }));
             }
         }
 
@@ -698,7 +697,7 @@ namespace EvmeDex.Server.Engine
 		}
 		public void AskVar(string varName, bool repeatStatement)
 		{
-			this.CurrentInterview.IncludeVar(varName, repeatStatement ? Interview.VariableIncludeMode.AskRepeat : Interview.VariableIncludeMode.AskOnly);
+			this.CurrentInterview.IncludeVar(varName, repeatStatement ? Interview.VariableIncludeMode.ExplicitRepeat : Interview.VariableIncludeMode.ExplicitAsk);
 		}
 		public void PushUnans()
 		{

@@ -1212,7 +1212,7 @@ namespace EvmeDex.Server.Engine {
 					_templateStack.Push(parent.TemplateOfOrigin);
 
 					// Evaluate the script of the evaluating dialog as though it was asked
-					PushScript(dlg.Name, ScriptType.AnswerSource);
+					PushScript(dlg.Name, ScriptType.Dialog);
 					AutoHideVar(iNode.Dialog.Name, iNode.AutoHidden);
 					PopScript();
 					_templateStack.Pop();
@@ -2574,7 +2574,8 @@ namespace EvmeDex.Server.Engine {
 					return Locale.FormatTextVal(ValueConverter.Convert<T, TextValue>(value).Value, formatString);
 				}
 				if (value is NumberValue) {
-					return Locale.FormatNumVal(ValueConverter.Convert<T, NumberValue>(value).Value, formatString);
+					// format[1] holds the decimal places when the caller has them; else -1, no fixed places.
+					return Locale.FormatNumVal(ValueConverter.Convert<T, NumberValue>(value).Value, formatString, (format != null && format.Length > 1 ? int.Parse(format[1]) : -1));
 				}
 				if (value is DateValue) {
 					return Locale.FormatDateVal(ValueConverter.Convert<T, DateValue>(value).Value, formatString);
@@ -2621,11 +2622,11 @@ namespace EvmeDex.Server.Engine {
 
 					// Show defaults if no format is supplied, too
 					DialogItemType dit = var.Type;
-					if (dit == DialogItemType.Number) {
+					if (dit == DialogItemType.NumberVariable) {
 						NumberVariable nv = var as NumberVariable;
 						formats = new string[2] { nv.DefFormat, nv.DecimalPlaces.ToString() };
 					}
-					else if (dit == DialogItemType.MultipleChoice) {
+					else if (dit == DialogItemType.MultipleChoiceVariable) {
 						MultipleChoiceVariable mcv = var as MultipleChoiceVariable;
 						formats = new string[2] { mcv.DefaultMergeList, mcv.DefFormat };
 					}
@@ -2635,7 +2636,7 @@ namespace EvmeDex.Server.Engine {
 				}
 
 				// For multiple choice, we also need the option index so that any MCF or ICF lists can be used
-                if (var != null && var.Type == DialogItemType.MultipleChoice)
+                if (var != null && var.Type == DialogItemType.MultipleChoiceVariable)
                 {
                     MultipleChoiceValue mcValue = ValueConverter.Convert<T, MultipleChoiceValue>(value);
                     MultipleChoiceVariable mcVariable = var as MultipleChoiceVariable;
@@ -3474,7 +3475,7 @@ namespace EvmeDex.Server.Engine {
                     IncludeVar(varName, VariableIncludeMode.ExpressionMerge, indices);
                 }
 			}
-			else if (v.Type == DialogItemType.MultipleChoice) {
+			else if (v.Type == DialogItemType.MultipleChoiceVariable) {
 				// Depends on multiple choice option list
 				MultipleChoiceVariable mcv = v as MultipleChoiceVariable;
 				MultipleChoiceValue answer = GetVarValue<MultipleChoiceValue>(varName, indices);
@@ -3554,7 +3555,7 @@ namespace EvmeDex.Server.Engine {
 			}
             Variable v = GetComponentSafe<Variable>(varName);
             if (rptIdx != null && v != null) {
-				if (v.Type == DialogItemType.Number) {
+				if (v.Type == DialogItemType.NumberVariable) {
 					NumberValue[] newIndices = RepeatIndices.Push(indices);
 					bool counted = true;
 					Answer ans;
@@ -3779,7 +3780,7 @@ namespace EvmeDex.Server.Engine {
 					// If this is a TF GROUP dialog, need to check each Variable to see if GetAnswer works
 					// if it does, need to get the count for that answer.
 				} else if (di is Dialog) {
-					if ((dialog).GroupType == TrueFalseGroupType.All) {
+					if ((dialog).GroupType == TrueFalseGroupType.None) {
 						answerCount = GetAnswerCount(di as Dialog, indices, dialog);
 					} else if (_engine.Answers.TryGetAnswer(di.Name, ValueType.TrueFalse, out answer)) {
 						// We've found the hidden proxy dialog for a GROUP dialog - poll for the count
@@ -3809,7 +3810,7 @@ namespace EvmeDex.Server.Engine {
 
 			// Answered state of the current iteration must be known before we select variable values to ask.
 			if (this.Engine.AutoInterviews) {
-				PushScript(dlg.Name, ScriptType.AnswerSource);
+				PushScript(dlg.Name, ScriptType.Dialog);
 				int[] indexes = _repeatStack.GetIndices();
 				foreach (IDialogItem i in dlg.VariableList) {
 					// Do not automatically gray dialogs, because we will create the variables that
@@ -3831,7 +3832,7 @@ namespace EvmeDex.Server.Engine {
 			// Tweak wishy-washy MC variables before we show the user anything.
 			this.BeginBulkAnswerChange();
 			foreach (IDialogItem item in dlg.VariableList) {
-				if (item.Type == DialogItemType.MultipleChoice) {
+				if (item.Type == DialogItemType.MultipleChoiceVariable) {
 					MultipleChoiceVariable v = item as MultipleChoiceVariable;
 					Answer a = this.Engine.GetAnswer(v.Name, v.ValueType);
 					if (a != null) {
@@ -3872,7 +3873,7 @@ namespace EvmeDex.Server.Engine {
 			}
 
             // Check for hidden iterations and set IterationHidden if we should
-            if (dlg.RepeatType == RepeatType.Mary) {
+            if (dlg.RepeatType == RepeatType.Series) {
                 if (dlgNode is IterationNode) {
                     bool foundUnhidden = true;
 
@@ -4071,7 +4072,7 @@ namespace EvmeDex.Server.Engine {
 	            {
 	                // Only the top frame counts. Inside a computation called from a dialog script,
 	                // this is null, while CurrentDialogScript still finds the dialog.
-	                return ((Count > 0) && (Peek().ScriptType == ScriptType.AnswerSource))
+	                return ((Count > 0) && (Peek().ScriptType == ScriptType.Dialog))
 	                    ? Peek().VariableName : null;
 	            }
 	        }
@@ -4090,7 +4091,7 @@ namespace EvmeDex.Server.Engine {
 	            {
 	                foreach (ScriptStackFrame f in this)
 	                {
-	                    if (f.ScriptType == ScriptType.AnswerSource) { return f.VariableName; }
+	                    if (f.ScriptType == ScriptType.Dialog) { return f.VariableName; }
 	                }
 	                return null;
 	            }
@@ -4110,7 +4111,7 @@ namespace EvmeDex.Server.Engine {
 	            {
 	                foreach (ScriptStackFrame f in this)
 	                {
-	                    if (f.ScriptType == ScriptType.ExplicitACA) { return true; }
+	                    if (f.ScriptType == ScriptType.Computation) { return true; }
 	                }
 	                return false;
 	            }
@@ -4124,7 +4125,7 @@ namespace EvmeDex.Server.Engine {
 	            {
 	                foreach (ScriptStackFrame f in this)
 	                {
-	                    if (f.ScriptType == ScriptType.SuppressACA) { return true; }
+	                    if (f.ScriptType == ScriptType.DoNotAskProperty) { return true; }
 	                }
 	                return false;
 	            }
@@ -4139,8 +4140,8 @@ namespace EvmeDex.Server.Engine {
 	            {
 	                foreach (ScriptStackFrame f in this)
 	                {
-	                    if (f.ScriptType == ScriptType.SuppressACA) { return false; }
-	                    if (f.ScriptType == ScriptType.DemandACA) { return true; }
+	                    if (f.ScriptType == ScriptType.DoNotAskProperty) { return false; }
+	                    if (f.ScriptType == ScriptType.AskProperty) { return true; }
 	                }
 	                return false;
 	            }

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace EvmeDex.Server.Engine
 {
@@ -600,7 +599,7 @@ namespace EvmeDex.Server.Engine
 					genTitle = variable.Name;
 					break;
 				}
-				else if (dlgItem.Type == DialogItemType.TextFormat)
+				else if (dlgItem.Type == DialogItemType.TextDialogElement)
 				{
 					TextDialogElement textDlgEl = dlgItem as TextDialogElement;
 					genTitle = TrimForUseAsTitle(textDlgEl.EvaluateText());
@@ -608,7 +607,7 @@ namespace EvmeDex.Server.Engine
 						continue;
 					break;
 				}
-				else if (dlgItem.Type == DialogItemType.HorizontalDivider)
+				else if (dlgItem.Type == DialogItemType.HorizontalDividerDialogElement)
 				{
 					HorizontalDividerDialogElement divDlgEl = dlgItem as HorizontalDividerDialogElement;
 					genTitle = divDlgEl.EvaluateCaption().Trim();
@@ -693,7 +692,7 @@ namespace EvmeDex.Server.Engine
 
 			// Spreadsheet rows are allowed through even when the dialog's true/false items are
 			// ungrouped.
-			if (_dialog.GroupType == TrueFalseGroupType.Ungrouped && !IsSpreadsheetRow)
+			if (_dialog.GroupType == TrueFalseGroupType.None && !IsSpreadsheetRow)
 				throw new InvalidOperationException("Cannot perform grouped true false operations on a dialog with ungrouped true false variables");
 
 			_interview.BeginBulkAnswerChange();  // We're going to need to sync quite a few answers, so setup bulk updates
@@ -709,7 +708,7 @@ namespace EvmeDex.Server.Engine
 				if (node != exceptThisOne)
 				{
 					IDialogItem item = node.DialogItem;
-					if (item.Type == DialogItemType.Boolean || item.Type == DialogItemType.HiddenBoolean)
+					if (item.Type == DialogItemType.TrueFalseVariable || item.Type == DialogItemType.HiddenBoolean)
 					{
 						_interview.Engine.LoadAnswerValue<TrueFalseValue>(item.Name, new TrueFalseValue(false), ((Variable)item).SaveAnswer, _indices);
 						node.SetUpdateFlags(DialogUpdateFlags.ScriptAnswer);
@@ -934,20 +933,20 @@ namespace EvmeDex.Server.Engine
 			NumberValidationResult result = variable.CheckMinMax(answerValue);
 			switch (result)
 			{
-				case NumberValidationResult.Ok:
+				case NumberValidationResult.Valid:
 					_interview.Engine.LoadAnswerValue<NumberValue>(variable.Name, answerValue, variable.SaveAnswer, _indices);
 					return true;
-				case NumberValidationResult.Illegal:
+				case NumberValidationResult.ErrorNotANumber:
 					errorMessage = Locale.GetStr("val_invnum");
 					break;
-				case NumberValidationResult.MinMax:
+				case NumberValidationResult.ErrorOutOfRange:
 					errorMessage = Locale.GetStr("val_numrng", new string[] { Locale.FormatNumberDef(variable.Min, variable.DecimalPlaces),
 																	Locale.FormatNumberDef(variable.Max, variable.DecimalPlaces) });
 					break;
-				case NumberValidationResult.Min:
+				case NumberValidationResult.ErrorTooSmall:
 					errorMessage = Locale.GetStr("val_numgt", new string[] { Locale.FormatNumberDef(variable.Min, variable.DecimalPlaces) });
 					break;
-				case NumberValidationResult.Max:
+				case NumberValidationResult.ErrorTooBig:
 					errorMessage = Locale.GetStr("val_numlt", new string[] { Locale.FormatNumberDef(variable.Max, variable.DecimalPlaces) });
 					break;
 			}
@@ -974,8 +973,8 @@ namespace EvmeDex.Server.Engine
 				// Empty text means "no selection" for spreadsheet cells, combo boxes and drop-down
 				// lists. Other styles store the empty string as a choice.
 				if (this.IsSpreadsheetRowInSpreadsheet
-					 || variable.Style == MultipleChoiceStyle.ComboBox
-					 || variable.Style == MultipleChoiceStyle.DropDownList)
+					 || variable.Style == MultipleChoiceStyle.Combobox
+					 || variable.Style == MultipleChoiceStyle.SingleSelList)
 				{
 					// consider empty string to mean null
 					// necessary for answer source grids
@@ -1007,15 +1006,15 @@ namespace EvmeDex.Server.Engine
 			// This steps back to the first item on the visual line, which is the one without
 			// SameAsLast. It then counts how many items the line holds and how many of them are
 			// marked Old.
-			while (i > 0 && ((_dialog.Placement[i] & LayoutFlag.SameAsLast) != 0))
+			while (i > 0 && ((_dialog.Placement[i] & VariablePlacement.OnPreviousLine) != 0))
 				i--;
-			if ((_dialog.Placement[i] & LayoutFlag.Old) != 0)
+			if ((_dialog.Placement[i] & VariablePlacement.Wide) != 0)
 				oldItemsOnLine++;
 
-			for (i = i + 1; (i < _dialog.Placement.Length) && ((_dialog.Placement[i] & LayoutFlag.SameAsLast) != 0); i++)
+			for (i = i + 1; (i < _dialog.Placement.Length) && ((_dialog.Placement[i] & VariablePlacement.OnPreviousLine) != 0); i++)
 			{
 				varsOnLine++;
-				if ((_dialog.Placement[i] & LayoutFlag.Old) != 0)
+				if ((_dialog.Placement[i] & VariablePlacement.Wide) != 0)
 					oldItemsOnLine++;
 			}
 			switch (varsOnLine)
@@ -1025,7 +1024,7 @@ namespace EvmeDex.Server.Engine
 					{
 						// With two items on a line, an Old item gets two thirds of the width and
 						// its partner gets one third. Two items without Old split the width 50/50.
-						if ((_dialog.Placement[varListIndex] & LayoutFlag.Old) == 0)
+						if ((_dialog.Placement[varListIndex] & VariablePlacement.Wide) == 0)
 							return (oldItemsOnLine <= 0) ? HALF_WIDTH : THIRD;
 						else
 							return TWOTHIRDS;
@@ -1040,7 +1039,7 @@ namespace EvmeDex.Server.Engine
 
 		internal bool IsItemOnPrevLine(int varListIndex)
 		{
-			return ((_dialog.Placement[varListIndex] & LayoutFlag.SameAsLast) != 0);
+			return ((_dialog.Placement[varListIndex] & VariablePlacement.OnPreviousLine) != 0);
 		}
 
 		/// <summary>
@@ -1065,29 +1064,29 @@ namespace EvmeDex.Server.Engine
 
 		/// <summary>
 		/// If an item does not have a mapping but has a ValueType, this method returns the type of the variable.
-		/// If the type of the node is undefined a ValueType of Unspecified is returned.
+		/// If the type of the node is undefined a ValueType of Unknown is returned.
 		/// </summary>
 		/// <param name="varListIndex"></param>
 		/// <returns></returns>
 		internal ValueType GetItemMapType(int varListIndex)
 		{
 			VariableMap varMap = _dialog.Mappings[varListIndex];
-			if (varMap != null && varMap.ExpectedType != ValueType.Unspecified && varMap.ExpectedType != ValueType.Unknown)
+			if (varMap != null && varMap.ExpectedType != ValueType.Unknown)
 				return varMap.ExpectedType;
 			Variable variable = _itemNodes[varListIndex].DialogItem as Variable;
 			if (variable != null && variable.Type != DialogItemType.HiddenBoolean)
 				return variable.ValueType;
-			return ValueType.Unspecified;
+			return ValueType.Unknown;
 
 		}
 
 		internal bool IsItemInProtectedGroup(int varListIndex)
 		{
-			if (this.Dialog.GroupType == TrueFalseGroupType.Ungrouped)
+			if (this.Dialog.GroupType == TrueFalseGroupType.None)
 				return false;
 
 			Variable dlgElement = _itemNodes[varListIndex].DialogItem as Variable;
-			if (dlgElement == null || dlgElement.Type != DialogItemType.Boolean && dlgElement.Type != DialogItemType.HiddenBoolean)
+			if (dlgElement == null || dlgElement.Type != DialogItemType.TrueFalseVariable && dlgElement.Type != DialogItemType.HiddenBoolean)
 				return false;
 
 			int startIndex, endIndex;
@@ -1153,8 +1152,8 @@ namespace EvmeDex.Server.Engine
 					{
 						// Only answer-file and custom sources count as answer sources. Any other
 						// source type returns false.
-						return _dialog.DataSource.Type == DataSourceType.AnswerFileEmbedded 
-							|| _dialog.DataSource.Type == DataSourceType.AnswerFileExternal || _dialog.DataSource.Type == DataSourceType.Custom;
+						return _dialog.DataSource.Type == DataSourceType.CurrentAnswerFile 
+							|| _dialog.DataSource.Type == DataSourceType.AnswerFile || _dialog.DataSource.Type == DataSourceType.Custom;
 					}
 				}
 				return false;
@@ -1212,11 +1211,11 @@ namespace EvmeDex.Server.Engine
 			{
 				// Numbers and text are accepted in either direction, since values of one type can
 				// be derived from the other.
-				if (availableType == ValueType.Double && expectedType == ValueType.String)
+				if (availableType == ValueType.Number && expectedType == ValueType.Text)
 				{
 					return true;
 				}
-				if (availableType == ValueType.String && expectedType == ValueType.Double)
+				if (availableType == ValueType.Text && expectedType == ValueType.Number)
 				{
 					return true;
 				}
@@ -1255,12 +1254,12 @@ namespace EvmeDex.Server.Engine
 
 			switch (_dialog.DataSource.Type)
 			{
-				case DataSourceType.AnswerFileEmbedded:
+				case DataSourceType.CurrentAnswerFile:
 					// Embedded sources key rows by the trimmed map name itself. External ones use
 					// the identifier form with a "Prop" prefix, and custom ones use the identifier
 					// form without a prefix.
 					return node.MapName.Trim();
-				case DataSourceType.AnswerFileExternal:
+				case DataSourceType.AnswerFile:
 					return "Prop" + Util.MakeValidIdent(node.MapName).Trim();
 				case DataSourceType.Custom:
 					return Util.MakeValidIdent(node.MapName).Trim();
@@ -1286,7 +1285,7 @@ namespace EvmeDex.Server.Engine
 
 			switch (dataSource.Type)
 			{
-				case DataSourceType.AnswerFileEmbedded:
+				case DataSourceType.CurrentAnswerFile:
 					{	// The entire answer source file is embedded in the dialog.
 
 						// Get the answer source rows directly from the current answers
@@ -1317,7 +1316,7 @@ namespace EvmeDex.Server.Engine
 						break;
 					}
 				
-				case DataSourceType.AnswerFileExternal:
+				case DataSourceType.AnswerFile:
 					{	// The answer source is in an external answer file.
 
 						// Make sure we have a cache of answer source data
@@ -1415,7 +1414,7 @@ namespace EvmeDex.Server.Engine
 
 				switch (node.DialogItem.Type)
 				{
-					case DialogItemType.Text:
+					case DialogItemType.TextVariable:
 						if (rowValue != null && rowValue.IsAnswered)
 						{
 							if (rowValue is TextValue)
@@ -1433,7 +1432,7 @@ namespace EvmeDex.Server.Engine
 						}
 						break;
 
-					case DialogItemType.Numeric:
+					case DialogItemType.NumberVariable:
 						if (rowValue != null && rowValue.IsAnswered)
 						{
 							node.DoubleAnswer = ((NumberValue)rowValue).Value;
@@ -1444,7 +1443,7 @@ namespace EvmeDex.Server.Engine
 						}
 						break;
 
-					case DialogItemType.Date:
+					case DialogItemType.DateVariable:
 						if (rowValue != null && rowValue.IsAnswered)
 						{
 							node.DateAnswer = ((DateValue)rowValue).Value;
@@ -1455,7 +1454,7 @@ namespace EvmeDex.Server.Engine
 						}
 						break;
 
-					case DialogItemType.Boolean:
+					case DialogItemType.TrueFalseVariable:
 						if (rowValue != null && rowValue.IsAnswered)
 						{
 							node.BoolAnswer = ((TrueFalseValue)rowValue).Value;
@@ -1466,7 +1465,7 @@ namespace EvmeDex.Server.Engine
 						}
 						break;
 
-					case DialogItemType.List:
+					case DialogItemType.MultipleChoiceVariable:
 						if (rowValue != null && rowValue.IsAnswered)
 						{
 							if (rowValue is MultipleChoiceValue)

@@ -84,7 +84,7 @@ namespace EvmeDex.Server.Engine
 				{
 					if (item is DialogElement)
 					{
-						if (!(item is TextDialogElement) || ((TextDialogElement) item).DisplayTextIn != DisplayTextIn.Sidebar)
+						if (!(item is TextDialogElement) || ((TextDialogElement) item).DisplayTextIn != DisplayTextIn.EditRow)
 						{
 							if (stillInVariableGroup) ++pgbcount;
 							else ++plcount;
@@ -108,7 +108,7 @@ namespace EvmeDex.Server.Engine
 			for (int i = pgbcount + 1; i < this.Dialog.VariableList.Count; ++i)
 			{
 				IDialogItem item = this.Dialog.VariableList[i];
-				if ((item is DialogElement) && !(item is TextDialogElement && ((TextDialogElement) item).DisplayTextIn == DisplayTextIn.Sidebar))
+				if ((item is DialogElement) && !(item is TextDialogElement && ((TextDialogElement) item).DisplayTextIn == DisplayTextIn.EditRow))
 					_itemNodes.Add(item.Name, this, i);
 			}
 		}
@@ -514,7 +514,7 @@ namespace EvmeDex.Server.Engine
 					spreadsheet.SetRowFocus(atIndex);
 
 					_interview.TriggerFocusEnter(spreadsheet, null, FocusDirection.Forward);
-					spreadsheet.AssertFocus(FocusOperation.FocusOn, FocusDirection.Forward, delegate(bool proceed, string message)
+					spreadsheet.AssertFocus(FocusOperation.ReassertOnly, FocusDirection.Forward, delegate(bool proceed, string message)
 					{
 						if (!_interview.InBulkAnswerChange)
 							_interview.Update();

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Browser;
-using System.Windows.Resources;
 using System.Runtime.Serialization.Json;
 using System.Windows.Threading;
 

@@ -160,7 +160,7 @@ namespace EvmeDex.Server.Engine {
         private int _index;
         private SingleSelectGroupInfo[] _singleSelectGroups;
 
-        internal DialogInfo(Dialog dialog) : base(ValueType.Dialog) {
+        internal DialogInfo(Dialog dialog) : base(ValueType.TrueFalse) {
             Initialize(dialog, null);
         }
 
@@ -184,8 +184,8 @@ namespace EvmeDex.Server.Engine {
                     for (int i = 0; i < _singleSelectGroups.Length; i++) {
                         _singleSelectGroups[i].NOTA = new TrueFalseVariable(
                             "$00NOTA" + Convert.ToChar(i + 1) + dialog.Name, null, dialog, new StaticTextEvaluator(Locale.GetStr("ui_nota")),
-                            null, FieldWidth.None, 0, ColumnWidth.Qsf, 0, false, false, false,
-                            AutoInterviewAction.DefaultToHidden, string.Empty, string.Empty, ' ', 0, MergeAlignment.Default, false);
+                            null, FieldWidth.Default, 0, ColumnWidth.Calculated, 0, false, false, false,
+                            AutoInterviewAction.Hide, string.Empty, string.Empty, ' ', 0, MergeAlignment.Left, false);
                     }
                 } else {
                     _singleSelectGroups = new SingleSelectGroupInfo[0];

@@ -113,7 +113,7 @@ namespace EvmeDex.Server.Engine {
                         info = new DialogInfo(variable as Dialog, info);
                         GetBucket(templateName)[variable.Name] = info;
                     }
-                } else if (variable.Type == DialogItemType.MultipleChoice) {
+                } else if (variable.Type == DialogItemType.MultipleChoiceVariable) {
                     MultipleChoiceInfo mChoiceInfo = info as MultipleChoiceInfo;
                     // When the options are already set, the shadow is reapplied so that a shadow
                     // added after creation still takes effect.
@@ -153,7 +153,7 @@ namespace EvmeDex.Server.Engine {
                     // Root store: a fresh info is built from the variable definition.
                     if (variable.Type == DialogItemType.Dialog) {
                         info = new DialogInfo(variable as Dialog);
-                    } else if (variable.Type == DialogItemType.MultipleChoice) {
+                    } else if (variable.Type == DialogItemType.MultipleChoiceVariable) {
                         MultipleChoiceVariable mChoiceVar = variable as MultipleChoiceVariable;
                         info = new MultipleChoiceInfo(mChoiceVar.OptionList);
                     } else {

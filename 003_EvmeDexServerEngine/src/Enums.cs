@@ -49,6 +49,8 @@ namespace EvmeDex.Server.Engine
         ScriptLinkDialogElement,
         WebLinkDialogElement,
         ImageDialogElement,
+        False,          // no component has this type; read only as a switch label beside True
+        HiddenBoolean,  // a true/false item kept out of map names and answer-source columns; no component has this type
     }
 
     public enum DisplayTextIn 
@@ -107,7 +109,8 @@ namespace EvmeDex.Server.Engine
         Combobox,
         Checkboxes,
         CheckboxGrid,
-        MultipleSelList
+        MultipleSelList,
+        TabButtons
     }
 
     /// <summary>
@@ -132,7 +135,8 @@ namespace EvmeDex.Server.Engine
     {
         None,
         Series,
-        Spreadsheet
+        Spreadsheet,
+        DynamicDialog   // a repeat that is not available for navigation
     }
 
     public enum ResourceLocation

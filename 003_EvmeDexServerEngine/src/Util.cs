@@ -6,7 +6,7 @@ namespace EvmeDex.Server.Engine
 {
 	public static class Util
 	{
-		public static string MakeValidIdent(string name)
+		public static string MakeValidIdent(this string name)
 		{
 			// Empty input also throws ArgumentNullException.
 			if (string.IsNullOrEmpty(name))

@@ -210,7 +210,7 @@ namespace EvmeDex.UploadPlugin.Model
 					Title = Title.Substring(0, index);
 				}
 			}
-			Description = description;
+			Description = String.IsNullOrEmpty(description) ? componentFile.Description : description;
 		}
 
 		private List<string> _requiredFiles = new List<string>();

@@ -28,7 +28,7 @@ namespace EvmeDex.UploadPlugin.Model
 			// folders.
 			TemporaryPackagePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
-			int index = TemporaryPackagePath.LastIndexOf('\\');
+			int index = TemporaryPackagePath.LastIndexOf(Path.DirectorySeparatorChar);
 
 			string tempStr = TemporaryPackagePath.Substring(0,index+1);
 			TemporaryPackagePath = tempStr + appTempTag + TemporaryPackagePath.Substring(index+1);
