@@ -170,16 +170,9 @@ namespace EvmeDex.Server.Engine
 			if (sourceString.IndexOf(@"\r", StringComparison.Ordinal) >= 0)
 				sourceString = sourceString.Replace(@"\r", "«.lb»");
 
-			if (formatter is HtmlFormatter)
-			{
-				sourceString = sourceString.Replace("%%lt%%", "&lt;");
-				sourceString = sourceString.Replace("%%gt%%", "&gt;");
-			}
-			else
-			{
-				sourceString = sourceString.Replace("%%lt%%", "<");
-				sourceString = sourceString.Replace("%%gt%%", ">");
-			}
+			// Every formatter gets the brackets themselves; HtmlFormatter encodes its text.
+			sourceString = sourceString.Replace("%%lt%%", "<");
+			sourceString = sourceString.Replace("%%gt%%", ">");
 
 			// PreParse comes after state is reset and before any text is written.
 			formatter.PreParse(this);

@@ -397,7 +397,7 @@ namespace EvmeDex.Server.Engine
         public void ClearAnswers()
         {
             this.BeginBulkAnswerChange();
-            _answers = new AnswerSet();
+            _answers.Clear();
             _answers.OnAnswerChanged(null, null, ValueChangeType.BecameUnanswered);
             this.EndBulkAnswerChange();
         }

@@ -206,7 +206,7 @@ namespace EvmeDex.Server.Engine
             if (uri.Scheme == "javascript")
             {
                 // JavaScript: action
-                return "HDAPI._DoWebLinkAction('" + uri.AbsolutePath + "')";
+                return "href=\"javascript:HDAPI._DoWebLinkAction('" + uri.AbsolutePath + "')\"";
             }
             else
             {

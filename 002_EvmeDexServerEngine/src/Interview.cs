@@ -3133,9 +3133,10 @@ namespace EvmeDex.Server.Engine {
 
 		/// <summary>
 		/// Keeps only the iterations for which the filter computation gives an answered true. Index
-		/// is set to each original iteration number so the filter reads that iteration's answers.
-		/// After the loop, repeatMap holds the kept original indices, and AnsweredCount and the
-		/// punctuation count shrink to match. For example, with 4 iterations where the filter
+		/// is set to each position of the map, which variable lookups turn into the original
+		/// iteration, so the filter reads that iteration's answers, also after a sort. After the
+		/// loop, repeatMap holds the kept original indices, and AnsweredCount and the punctuation
+		/// count shrink to match. For example, with 4 iterations where the filter
 		/// passes 1 and 3, the map becomes {1, 3} and the count becomes 2.
 		/// </summary>
 		internal bool FilterRepeatList(string filterName) {
@@ -3146,13 +3147,13 @@ namespace EvmeDex.Server.Engine {
 			ComputedVariable filter = GetComponent<ComputedVariable>(filterName);
 			List<int> fl = new List<int>();
 			for (int index = 0; index < currentFrame.AnsweredCount; index++) {
-				currentFrame.Index = currentFrame.repeatMap[index];
+				currentFrame.Index = index;
 				TrueFalseValue tfv = (TrueFalseValue)filter.EvaluateScript();
 				if (tfv.IsAnswered && tfv.Value) {
-					fl.Add(currentFrame.Index);
+					fl.Add(currentFrame.repeatMap[index]);
 				}
 			}
-			// Index is reset because the loop above left it at the last original index that was
+			// Index is reset because the loop above left it at the last position that was
 			// evaluated, not at the first position of the new map.
 			currentFrame.Index = 0;
 			currentFrame.repeatMap = fl;

@@ -389,7 +389,11 @@ namespace EvmeDex.Server.Engine
             if (e.Error == null && !e.Cancelled && e.Result != null)
             {
                 AssemblyPart tplAssemblyPart = new AssemblyPart();
-                Assembly tplAssembly = tplAssemblyPart.Load(e.Result);
+                // The response stream need not be seekable, so it is buffered to learn its length.
+                System.IO.MemoryStream tplBytes = new System.IO.MemoryStream();
+                e.Result.CopyTo(tplBytes);
+                tplBytes.Position = 0;
+                Assembly tplAssembly = tplAssemblyPart.Load(tplBytes);
                 // Uses the loaded assembly's full name, so the lookup matches whatever name the
                 // downloaded assembly really has.
                 string typeName = GetTemplateAssemblyQualifiedName(tplInfo.TemplateName, tplAssembly.FullName);
@@ -405,7 +409,7 @@ namespace EvmeDex.Server.Engine
                 this._downloadQueue.Remove(tplInfo.TemplateName);
                 // A finished download is recorded with its received size as both total and
                 // received, so it counts as 100 percent.
-                this._completedDownloads.Add(new DownloadProgress((int)e.Result.Length));
+                this._completedDownloads.Add(new DownloadProgress((int)tplBytes.Length));
                 this.AddNewTemplate(new Template(tplInfo.TemplateName, tplInfo.AssemblyName, tplType, _runtime));
 
                 // Kick off the next download.

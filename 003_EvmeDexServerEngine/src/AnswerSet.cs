@@ -72,6 +72,14 @@ namespace EvmeDex.Server.Engine {
 			return answer;
 		}
 
+		/// <summary>
+		/// Removes every answer, keeping the subscribers and the DTD.
+		/// </summary>
+		internal void Clear() {
+			_answers.Clear();
+			_order.Clear();
+		}
+
 		public void OnAnswerChanged(string name, int[] indices, ValueChangeType changeType) {
 			EventHandler<AnswerChangedEventArgs> handler = AnswerChanged;
 			if (handler != null) {

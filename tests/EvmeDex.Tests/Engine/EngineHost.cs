@@ -25,7 +25,7 @@ namespace EvmeDex.Tests.Engine
 		static EngineHost()
 		{
 			PageScripts.Install(templateLocator: "tests",
-				dataSources: new Dictionary<string, string> { { "Service", "http://127.0.0.1:" + DataServicePort + "/DataService.svc/" } });
+				dataSources: new Dictionary<string, string> { { "Service", "http://127.0.0.1:" + DataServicePort + "/" } });
 		}
 
 		public readonly EvmeDex.Server.Engine.Engine Engine;
@@ -88,7 +88,7 @@ namespace EvmeDex.Tests.Engine
 			Dispatcher.PushFrame(frame);
 		}
 
-		static int FreePort()
+		internal static int FreePort()
 		{
 			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
 			listener.Start();
