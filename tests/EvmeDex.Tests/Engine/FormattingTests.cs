@@ -57,9 +57,9 @@ namespace EvmeDex.Tests.Engine
 
 				DialogItemNode amount = host.Item("Amount");
 				Assert.Equal("Amount owed by <span style=\"font-weight:bold;\">[Client]</span>", amount.GetCaption(TextLayoutConstraint.AnyLength, DotCode.HTMLProcessor));
-				host.Item("Client").StringAnswer = "Ann Lee";
+				host.Item("Client").StringAnswer = "Ann & Lee";
 				EngineHost.Pump();
-				Assert.Equal("Amount owed by <span style=\"font-weight:bold;\">Ann Lee</span>", host.Item("Amount").GetCaption(TextLayoutConstraint.AnyLength, DotCode.HTMLProcessor));
+				Assert.Equal("Amount owed by <span style=\"font-weight:bold;\">Ann &amp; Lee</span>", host.Item("Amount").GetCaption(TextLayoutConstraint.AnyLength, DotCode.HTMLProcessor));
 			});
 		}
 
