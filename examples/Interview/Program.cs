@@ -97,13 +97,16 @@ namespace EvmeDex.Examples.Interview
 		}
 
 		/// <summary>
-		/// Runs the dispatcher until the work the engine posted (its refresh and focus timers) is done.
+		/// Runs the dispatcher until the work the engine posted (its refresh and focus timers) is done. Mono's
+		/// Dispatcher can drop the mark of a post from another thread, so the frame ends on a repeating timer
+		/// and the engine's priority is marked again from this thread.
 		/// </summary>
 		static void Pump()
 		{
 			DispatcherFrame frame = new DispatcherFrame();
 			DispatcherTimer done = new DispatcherTimer(DispatcherPriority.SystemIdle) { Interval = TimeSpan.FromMilliseconds(350) };
 			done.Tick += (s, e) => { done.Stop(); frame.Continue = false; };
+			Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() => { }));
 			done.Start();
 			Dispatcher.PushFrame(frame);
 		}

@@ -77,13 +77,17 @@ namespace EvmeDex.Tests.Engine
 		}
 
 		/// <summary>
-		/// Runs the dispatcher until what the engine posted (its refresh and focus timers) has run.
+		/// Runs the dispatcher until what the engine posted (its refresh and focus timers) has run. Mono's
+		/// Dispatcher can drop the mark of a post from another thread, so the frame ends on a repeating timer
+		/// and the priorities the engine and the data client post at are marked again from this thread.
 		/// </summary>
 		public static void Pump(int milliseconds = 0)
 		{
 			DispatcherFrame frame = new DispatcherFrame();
-			DispatcherTimer done = new DispatcherTimer(DispatcherPriority.SystemIdle) { Interval = TimeSpan.FromMilliseconds(milliseconds) };
+			DispatcherTimer done = new DispatcherTimer(DispatcherPriority.SystemIdle) { Interval = TimeSpan.FromMilliseconds(Math.Max(1, milliseconds)) };
 			done.Tick += (s, e) => { done.Stop(); frame.Continue = false; };
+			foreach (DispatcherPriority priority in new[] { DispatcherPriority.Normal, DispatcherPriority.Background })
+				Dispatcher.CurrentDispatcher.BeginInvoke(priority, (Action)(() => { }));
 			done.Start();
 			Dispatcher.PushFrame(frame);
 		}
