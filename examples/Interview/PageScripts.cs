@@ -25,11 +25,7 @@ namespace EvmeDex.Examples.Interview
 		/// engine reads HDTestInBrowser, HDTemplateLocator, HDDataSources and PRISARA$ only once.
 		/// </summary>
 		/// <param name="dataSources">Data source addresses by name (HDDataSources), or null for none.</param>
-		/// <param name="confirmAnswer">What window.confirm answers (the finish warning).</param>
-		/// <param name="localeId">Culture name handed to LocaleHelper.SetLocale, or null to keep the current one.</param>
-		/// <param name="pageUrl">The page address, the base of relative links.</param>
-		public static void Install(string templateLocator = null, IDictionary<string, string> dataSources = null,
-			bool confirmAnswer = true, string localeId = null, string pageUrl = "http://127.0.0.1/", string baseUrlForLinks = null)
+		public static void Install(string templateLocator = null, IDictionary<string, string> dataSources = null)
 		{
 			HtmlWindow window = HtmlPage.Window;
 			window.SetProperty("HDTestInBrowser", false);
@@ -41,13 +37,13 @@ namespace EvmeDex.Examples.Interview
 				address.SetProperty("Address", ds.Value);
 				return address;
 			}).ToArray()));
-			window.SetProperty("HDBaseURLForLinks", baseUrlForLinks);
+			window.SetProperty("HDBaseURLForLinks", null);
 			window.SetProperty("HDAPI", new ScriptObject(new Api()));
 			ScriptObject prisara = new ScriptObject();
-			prisara.SetProperty("Locale", new ScriptObject(new PageLocale(localeId)));
+			prisara.SetProperty("Locale", new ScriptObject(new PageLocale()));
 			window.SetProperty("PRISARA$", prisara);
-			window.ConfirmAnswer = confirmAnswer;
-			HtmlPage.Document.DocumentUri = new Uri(pageUrl);
+			window.ConfirmAnswer = true;
+			HtmlPage.Document.DocumentUri = new Uri("http://127.0.0.1/");
 		}
 
 		#region Script objects
@@ -96,12 +92,6 @@ namespace EvmeDex.Examples.Interview
 			};
 
 			private readonly LocaleHelper _helper = new LocaleHelper();
-
-			public PageLocale(string localeId)
-			{
-				if (localeId != null)
-					_helper.SetLocale(localeId);
-			}
 
 			/// <summary>
 			/// The string of that id; an id not in the table comes back as it is.
