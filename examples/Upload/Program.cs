@@ -57,6 +57,8 @@ namespace EvmeDex.Examples.Upload
 				Console.WriteLine("  RequiredFiles: {0}", string.Join(", ", item.RequiredFiles.Select(Path.GetFileName)));
 				Console.WriteLine("  PackageFileName: {0}", item.PackageFileName);
 				Console.WriteLine("  OtherItemsWithSameTemplateId: {0}", string.Join(", ", item.OtherItemsWithSameTemplateId.Select(o => o.FileName)));
+				Console.WriteLine(string.Format("  VersionIncompatible: {0} {1}", item.VersionIncompatible, item.VersionIncompatibleMessage).TrimEnd());
+				Console.WriteLine("  ServerIsEnabled: {0}", item.ServerIsEnabled);
 				Console.WriteLine("  Error: {0}", item.Error);
 			}
 
