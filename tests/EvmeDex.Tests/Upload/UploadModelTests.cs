@@ -134,8 +134,13 @@ namespace EvmeDex.Tests.Upload
 			Assert.True(File.Exists(item.PackageFileName));
 			Assert.Equal("l", item.TemplateId);
 			Assert.Contains("TemplateId=\"l\"", File.ReadAllText(item.PackageManifestXmlFileName));
-			Assert.Equal(new[] { Path.ChangeExtension(clause, ".cmp"), clause, Path.ChangeExtension(letter, ".cmp"), letter }, item.RequiredFiles);
+			string[] required = { Path.ChangeExtension(clause, ".cmp"), clause, Path.ChangeExtension(letter, ".cmp"), letter };
+			Assert.Equal(required, item.RequiredFiles);
 			Assert.Equal(new[] { "progress 5", "status 0", "progress 10", "status 1" }, progress.Calls);
+
+			// Preparing again lists each required file once.
+			Assert.True(_collection.PrepareUpload(new Progress(), 0, 10));
+			Assert.Equal(required, item.RequiredFiles);
 		}
 
 		[Fact]
@@ -222,11 +227,14 @@ namespace EvmeDex.Tests.Upload
 		{
 			string letter = Template("Letter.rtf", null);
 			LibraryItem item = Add(UploadItemType.Template, letter);
+			LibraryItem memo = Add(UploadItemType.Template, Template("Memo.rtf", Cmp("m")));
 
+			// The failed item fails the whole preparation, and the items after it are still prepared.
 			Assert.False(_collection.PrepareUpload(new Progress(), 0, 1));
 
 			Assert.Equal("Error: The component file \"" + Path.ChangeExtension(letter, ".cmp") + "\" was not found.", item.Error);
 			Assert.Null(item.PackageFileName);
+			Assert.True(File.Exists(memo.PackageFileName));
 		}
 
 		[Fact]

@@ -308,9 +308,10 @@ namespace EvmeDex.UploadPlugin.Model
 			if(retVal) // means "okay to procede and no cancel initiated"
 			{
 				_error = string.Empty;
-				// Cleared first so a failed build leaves no stale package path from an earlier
-				// run.
+				// Cleared first so a failed build leaves no stale package path or required files
+				// from an earlier run.
 				PackageFileName = null;
+				_requiredFiles.Clear();
 				try
 				{
 					packageManifest = CreatePackage(FileName);
@@ -329,7 +330,7 @@ namespace EvmeDex.UploadPlugin.Model
 					if (packageManifest != null)
 					{
 						// Sorted without regard to case so the required file list has a stable
-						// order; running this again appends duplicates.
+						// order.
 						_requiredFiles.AddRange(packageManifest.AllFilesExceptGenerated.OrderBy(s=>s.ToLower()).ToArray());
 						}
 					_packageManifest = packageManifest;

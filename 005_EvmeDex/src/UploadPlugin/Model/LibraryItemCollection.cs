@@ -81,21 +81,21 @@ namespace EvmeDex.UploadPlugin.Model
 			double unitValue = (toValue - fromValue) / _libraryItems.Count;
 			double currentValue = fromValue;
 
-			// retVal is overwritten for each template, so the result reflects the last template
-			// prepared, not all of them.
+			// Any item that fails makes the result false; the items after it are still prepared.
 			for (int i = 0; _libraryItems != null && i < _libraryItems.Count; ++i)
 			{
 				if (!progressContext.Canceled)
 				{
 					ILibraryItem libraryItem = _libraryItems[i];
-					// Only templates are packaged; other items keep retVal from the previous item
-					// before the duplicate check.
+					// Only templates are packaged; other items count as prepared.
+					bool itemPrepared = true;
 					if (libraryItem.UploadItemType == UploadItemType.Template)
 					{
-						retVal = libraryItem.PrepareUpload(progressContext, currentValue, currentValue + unitValue);
+						itemPrepared = libraryItem.PrepareUpload(progressContext, currentValue, currentValue + unitValue);
 					}
+					retVal &= itemPrepared;
 
-					if (retVal && !progressContext.Canceled)
+					if (itemPrepared && !progressContext.Canceled)
 					{
 						CheckForDuplicateTemplateIds(libraryItem, true);
 
