@@ -559,10 +559,9 @@ namespace EvmeDex.Server.Dialog
                     // Answers are synced before switching, so input in the current page is not
                     // lost when the content is rebuilt.
                     _interview.DoAnswerSync();
-                    // errorMessage is passed by value, so the alert below shows the empty string
-                    // set here whatever SetPageMode finds.
+                    // A refusal hands back its reason in errorMessage for the alert below.
                     string errorMessage = "";
-                    if (_interview.SetPageMode(value, errorMessage, true))
+                    if (_interview.SetPageMode(value, ref errorMessage, true))
                     {
                         _interview.Update();
                     }

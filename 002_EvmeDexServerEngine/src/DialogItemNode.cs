@@ -1603,14 +1603,14 @@ namespace EvmeDex.Server.Engine
             if (node != _parent._interview.CurrentOutlineNode)
             {
                 string errMessage = "";
-                // Navigation is asynchronous. The callback alerts with errMessage, which is the
-                // local string passed in here.
+                // Navigation is asynchronous. A refusal's callback alerts with the reason it is
+                // given.
                 _parent._interview.GotoDialog(node, errMessage, false, false,
                     delegate(bool result, string msg)
                     {
                         if (!result)
                         {
-                            Engine.Alert(errMessage);
+                            Engine.Alert(msg);
                         }
                     });
             }
@@ -1991,7 +1991,9 @@ namespace EvmeDex.Server.Engine
                 }
                 else
                 {
-                    if (operation != FocusOperation.AdvanceIfNecessary)
+                    // ReassertOnly enters an unfocused item but never moves a focused slot.
+                    if (operation == FocusOperation.Advance ||
+                            (operation == FocusOperation.ReassertOnly && _focusedItem == NoneOfTheAboveIndex))
                     {
                         if (_focusedItem == NoneOfTheAboveIndex)
                         {
@@ -2043,7 +2045,9 @@ namespace EvmeDex.Server.Engine
             }
             else if (focusableAsCheck)
             {
-                if (operation != FocusOperation.AdvanceIfNecessary)
+                // ReassertOnly enters an unfocused item but never moves a focused slot.
+                if (operation == FocusOperation.Advance ||
+                        (operation == FocusOperation.ReassertOnly && _focusedItem == NoneOfTheAboveIndex))
                 {
                     // The value -1 equals NoneOfTheAboveIndex and means no focused slot. Each
                     // advance moves one slot, and moving past either end fails below.

@@ -40,7 +40,6 @@ namespace EvmeDex.Server.Engine
         bool _initialAnswersLoaded;
         bool _askNone;
 
-        string _errorStr;
         String _imageUrl;
 
         int _bulkAnswerChangeDepth;
@@ -622,10 +621,6 @@ namespace EvmeDex.Server.Engine
                 return true;
             }
             return false;
-        }
-        internal void SetError(string message)
-        {
-            _errorStr = message;
         }
         public void DoAnswerSync()
         {

@@ -50,12 +50,12 @@ namespace EvmeDex.Server.Engine
                 sb.Append("font-style:italic; ");
             }
 
+            // Both codes share one text-decoration declaration, since a second one would replace the first.
             if (parser.IsCodeEnabled(PairedCode.Strikethrough))
             {
-                sb.Append("text-decoration:line-through; ");
+                sb.Append(parser.IsCodeEnabled(PairedCode.Underline) ? "text-decoration:line-through underline; " : "text-decoration:line-through; ");
             }
-
-            if (parser.IsCodeEnabled(PairedCode.Underline))
+            else if (parser.IsCodeEnabled(PairedCode.Underline))
             {
                 sb.Append("text-decoration:underline; ");
             }

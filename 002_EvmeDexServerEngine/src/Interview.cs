@@ -295,17 +295,18 @@ namespace EvmeDex.Server.Engine {
 		}
 
 		/// <summary>
-		/// Keeps at most one validation error per item node. A repeated error only updates the
-		/// value, and the UI is notified only for a new error.
+		/// Keeps at most one validation error per item node. A repeated error updates the value,
+		/// and the UI is notified either way, since the message can change with the value.
 		/// </summary>
 		internal void AddDialogItemNodeError(DialogItemNode itemNode, string errorValue) {
 			bool adding = true;
 
-			// If the error exists for this node, simply update the error value
+			// If the error exists for this node, update the error value and let the UI update
 			foreach (DialogItemNodeError error in _validationErrors) {
 				if (error.ItemNode == itemNode) {
 					error.ErrorValue = errorValue;
 					adding = false;
+					itemNode.OnChangeErrorState(error);
 					break;
 				}
 			}
@@ -1062,6 +1063,12 @@ namespace EvmeDex.Server.Engine {
 				}
             } catch (Exception e) {
 				_inUpdate = false;
+				// A template that threw left its run counted: clear the counts, or no update would
+				// run again and later runs would pass the insert limit.
+				_templateProcessingDepth = 0;
+				foreach (Template tpl in _templateStack) {
+					tpl.InsertDepth = 0;
+				}
                 string text = e.Message;
 				if (!(e is EvmeDexIntrinsicException)) {
 					if (e.InnerException != null) {
@@ -1489,8 +1496,8 @@ namespace EvmeDex.Server.Engine {
 			if (_curNode == null) {
 				_newNodeId = -1;
 				if (!IsPopup) {
-					// Non-popup interviews need to know this is an error condition so Engine can trow an Exception into the browser.
-					_engine.SetError(GetResourceString("err_noint"));
+					// Non-popup interviews need to know this is an error condition: Update's catch hands it to the page as ChangeUIState Error.
+					throw new EvmeDexIntrinsicException(GetResourceString("err_noint"));
 				}
 				return false;
 			}
@@ -1535,10 +1542,10 @@ namespace EvmeDex.Server.Engine {
 
 		/// <summary>
 		/// Switches between single-page and paged modes. This is refused while validation errors
-		/// exist. Leaving a spreadsheet row edit in single-page mode can navigate back to the
-		/// spreadsheet.
+		/// exist, with the reason in errMessage. Leaving a spreadsheet row edit in single-page mode
+		/// can navigate back to the spreadsheet.
 		/// </summary>
-		public bool SetPageMode(PageMode mode, string errMessage, bool navigateIfNecessary) {
+		public bool SetPageMode(PageMode mode, ref string errMessage, bool navigateIfNecessary) {
 			// Do not allow the view to change if there are validation errors
 			if (HasValidationErrors()) {
 				errMessage = Locale.GetStr("val_err");
@@ -1890,7 +1897,7 @@ namespace EvmeDex.Server.Engine {
 					if (target.HasAncestorOnSinglePage(ref this._ancestorOnSinglePage))
 					{
 						// Swap to PageMode.NormalPaged and don't navigate since we're already doing it now
-						if (!this.SetPageMode(PageMode.NormalPaged, message, false))
+						if (!this.SetPageMode(PageMode.NormalPaged, ref message, false))
 						{
 							continuationCallback(false, message);
 							return;
@@ -1914,7 +1921,7 @@ namespace EvmeDex.Server.Engine {
 						if (okToSetAncestorFlag)
 						{
 							// Overriding the previous _ancestorOnSinglePage value.  Navigate to this new location
-							if (!this.SetPageMode(PageMode.SinglePage, message, false))
+							if (!this.SetPageMode(PageMode.SinglePage, ref message, false))
 							{
 								continuationCallback(false, message);
 								return;

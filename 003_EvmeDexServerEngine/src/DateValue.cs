@@ -39,6 +39,44 @@ namespace EvmeDex.Server.Engine {
 
 		#endregion
 
+		#region Operator Overloads
+
+		/// <summary>
+		/// SET var TO UNANSWERED: the runtime's UnansweredValue (IRuntime.SetUnanswered) becomes Unanswered.
+		/// </summary>
+		public static implicit operator DateValue(UnansweredValue value) {
+			return Unanswered;
+		}
+
+		/// <summary>
+		/// Date arithmetic: adds the span's days, months or years. An unanswered date or span gives an
+		/// unanswered date.
+		/// </summary>
+		public static DateValue operator + (DateValue leftOperand, TimeSpanValue rightOperand) {
+			return leftOperand.Add(rightOperand, 1);
+		}
+
+		public static DateValue operator - (DateValue leftOperand, TimeSpanValue rightOperand) {
+			return leftOperand.Add(rightOperand, -1);
+		}
+
+		private DateValue Add(TimeSpanValue span, int sign) {
+			if (!IsAnswered || !span.IsAnswered) {
+				return Unanswered;
+			}
+			switch (span.PeriodType) {
+				case Period.Days:
+					return new DateValue(_value.Value.AddDays(sign * span.Value));
+				case Period.Months:
+					return new DateValue(_value.Value.AddMonths(sign * span.Value));
+				case Period.Years:
+					return new DateValue(_value.Value.AddYears(sign * span.Value));
+			}
+			return Unanswered;
+		}
+
+		#endregion
+
 		#region Public Overrides
 
 		public override bool Equals(object obj) {

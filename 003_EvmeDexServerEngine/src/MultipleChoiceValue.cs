@@ -4,8 +4,8 @@ using System.Xml;
 
 namespace EvmeDex.Server.Engine {
 	/// <summary>
-	/// A multiple choice answer: the selected choices in order. A null array is unanswered, while an
-	/// empty array is an answered empty selection.
+	/// A multiple choice answer: the selected choices in order. A null or empty array (every box
+	/// unchecked) is unanswered.
 	/// </summary>
 	public struct MultipleChoiceValue : IValue {
 
@@ -25,7 +25,7 @@ namespace EvmeDex.Server.Engine {
 		}
 
 		public MultipleChoiceValue(string[] choices) {
-			_choices = choices;
+			_choices = (choices == null || choices.Length == 0) ? null : choices;
 		}
 
 		#endregion
@@ -33,6 +33,13 @@ namespace EvmeDex.Server.Engine {
 		#region Public Static Members
 
 		public static readonly MultipleChoiceValue Unanswered = new MultipleChoiceValue();
+
+		/// <summary>
+		/// SET var TO UNANSWERED: the runtime's UnansweredValue (IRuntime.SetUnanswered) becomes Unanswered.
+		/// </summary>
+		public static implicit operator MultipleChoiceValue(UnansweredValue value) {
+			return Unanswered;
+		}
 
 		#endregion
 

@@ -79,6 +79,13 @@ namespace EvmeDex.Server.Engine {
 		}
 
 		/// <summary>
+		/// SET var TO UNANSWERED: the runtime's UnansweredValue (IRuntime.SetUnanswered) becomes Unanswered.
+		/// </summary>
+		public static implicit operator NumberValue(UnansweredValue value) {
+			return Unanswered;
+		}
+
+		/// <summary>
 		/// Adding to or subtracting from an unanswered value stays unanswered.
 		/// </summary>
 		public static NumberValue operator + (NumberValue leftOperand, NumberValue rightOperand) {

@@ -25,6 +25,13 @@ namespace EvmeDex.Server.Engine {
 
 		public static readonly TextValue Unanswered = new TextValue();
 
+		/// <summary>
+		/// SET var TO UNANSWERED: the runtime's UnansweredValue (IRuntime.SetUnanswered) becomes Unanswered.
+		/// </summary>
+		public static implicit operator TextValue(UnansweredValue value) {
+			return Unanswered;
+		}
+
 		#endregion
 
 		#region Public Overrides

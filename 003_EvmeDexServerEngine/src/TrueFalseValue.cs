@@ -32,6 +32,13 @@ namespace EvmeDex.Server.Engine {
 
 		public static readonly TrueFalseValue True = new TrueFalseValue(true);
 
+		/// <summary>
+		/// SET var TO UNANSWERED: the runtime's UnansweredValue (IRuntime.SetUnanswered) becomes Unanswered.
+		/// </summary>
+		public static implicit operator TrueFalseValue(UnansweredValue value) {
+			return Unanswered;
+		}
+
 		#endregion
 
 		#region Public Overrides

@@ -43,12 +43,16 @@ namespace EvmeDex.Tests.Engine
 		{
 			var host = new EngineHost("Demo");
 			DialogItemNode age = host.Item("Client Age");
+			var shownErrors = new List<string>();
+			age.ChangeErrorState += (s, e) => shownErrors.Add(e.ErrorMessage);
 			age.DoubleAnswer = 30;
 			string error, shown;
 			Assert.Equal(SetAnswerResult.InvalidAnswer, age.SetAnswerString("abc", out error));
 			Assert.Equal("Please enter a number.", error);
 			Assert.Equal(SetAnswerResult.OutOfRange, age.SetAnswerString("150", out error));
 			Assert.Equal("Please enter a number from 0 to 120.", error);
+			// The item's error on screen follows each refusal.
+			Assert.Equal(new[] { "Please enter a number.", "Please enter a number from 0 to 120." }, shownErrors);
 
 			// The typed text stays as the item's error, the stored answer is kept, and navigation is refused.
 			Assert.False(age.GetAnswerString(out shown));
@@ -139,6 +143,9 @@ namespace EvmeDex.Tests.Engine
 			DialogItemNode colour = new EngineHost("Demo").Item("Colour");
 			colour.ListAnswer = new[] { "Purple", "Green", "Red" };
 			Assert.Equal(new[] { "Green" }, colour.ListAnswer);
+			// Every box unchecked is no answer.
+			colour.ListAnswer = new string[0];
+			Assert.False(colour.IsAnswered);
 		}
 
 		[Fact]
@@ -146,11 +153,13 @@ namespace EvmeDex.Tests.Engine
 		{
 			var host = new EngineHost("Demo");
 			host.Item("Client Age").StringAnswer = "abc";
-			Assert.False(host.Interview.SetPageMode(PageMode.SinglePage, "", true));
+			string message = "";
+			Assert.False(host.Interview.SetPageMode(PageMode.SinglePage, ref message, true));
+			Assert.Equal("Please correct the answers that are not valid first.", message);
 			Assert.False(host.Interview.IsSinglePage);
 
 			host.Item("Client Age").ClearAnswer();
-			Assert.True(host.Interview.SetPageMode(PageMode.SinglePage, "", true));
+			Assert.True(host.Interview.SetPageMode(PageMode.SinglePage, ref message, true));
 			host.Interview.Update();
 			Assert.True(host.Go(host.Interview.GotoNext).ok);
 			Assert.Equal("Children", host.Current.Title);

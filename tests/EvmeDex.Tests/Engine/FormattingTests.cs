@@ -72,6 +72,7 @@ namespace EvmeDex.Tests.Engine
 			EvmeDex.Server.Engine.Engine.Alert("See «.w \"http://example.com/a b\"»the site«.we» or «.w \"help.html\"»help«.we»");
 			EvmeDex.Server.Engine.Engine.Alert("«.w \"javascript:alert(1)\"»run«.we»");
 			EvmeDex.Server.Engine.Engine.Alert("1 %%lt%% 2 & 3");
+			EvmeDex.Server.Engine.Engine.Alert("«.u»«.x»void«.xe»«.ue»");
 			Assert.Equal(new[]
 			{
 				"<span style=\"font-weight:bold;\">Bold</span> and <span style=\"font-style:italic;\">italic</span>",
@@ -79,6 +80,7 @@ namespace EvmeDex.Tests.Engine
 				"See <a href=\"http://example.com/a%20b\" target=\"_blank\">the site</a> or <a href=\"http://127.0.0.1/help.html\" target=\"_blank\">help</a>",
 				"<a href=\"javascript:HDAPI._DoWebLinkAction('alert(1)')\">run</a>",
 				"1 &lt; 2 &amp; 3",
+				"<span style=\"text-decoration:line-through underline;\">void</span>",
 			}, EngineHost.Messages);
 		}
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using EvmeDex.Server.Engine;
 using Xunit;
@@ -62,6 +63,37 @@ namespace EvmeDex.Tests.Engine
 			host.Engine.GotoBookmark(host.Engine.QueuedBookmark);
 			EngineHost.Pump();
 			Assert.Equal("Children[1]", At(host));
+		}
+
+		[Fact]
+		public void ReassertedFocusKeepsTheFocusedChoice()
+		{
+			// Radio buttons (Demo's Colour) and check boxes (Formatting's Colours), as the page reasserts focus after a
+			// page-mode switch.
+			foreach (var (template, item, option) in new[] { ("Demo", "Colour", "Red"), ("Formatting", "Colours", "Blue") })
+			{
+				var host = new EngineHost(template);
+				var entered = new List<string>();
+				DialogItemNode node = host.Item(item);
+				node.FocusEntering += (s, e) => entered.Add(e.OptionName);
+				node.SetFocus(option);
+				host.Current.ReassertFocus(FocusDirection.Forward);
+				EngineHost.Pump();
+				Assert.Equal(new[] { option }, entered);
+			}
+		}
+
+		[Fact]
+		public void RefusedMoveToAFocusedItemIsShown()
+		{
+			// On the single page, focusing Remark goes past Account, whose required Full Name is unanswered.
+			var host = new EngineHost("Scripts");
+			string message = "";
+			Assert.True(host.Interview.SetPageMode(PageMode.SinglePage, ref message, true));
+			host.Interview.Update();
+			host.Interview.Root.Children[1].ItemNodes["Remark"].SetFocus(null);
+			EngineHost.Pump();
+			Assert.Contains("has required questions that are not answered", Assert.Single(EngineHost.Messages));
 		}
 
 		[Fact]

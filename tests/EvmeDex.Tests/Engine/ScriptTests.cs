@@ -1,6 +1,8 @@
+using System;
 using System.Linq;
 using EvmeDex.Server.Engine;
 using Xunit;
+using ValueType = EvmeDex.Server.Engine.ValueType;
 
 namespace EvmeDex.Tests.Engine
 {
@@ -18,7 +20,7 @@ namespace EvmeDex.Tests.Engine
 			Assert.True(host.Item("Nickname").Gray);
 			Assert.True(host.Item("Secret").Hidden);
 			Assert.Equal(new[] { "Basic" }, host.Item("Plan").GetOptions().Select(o => o.Name));
-			Assert.Equal(new[] { "Member", "Full Name", "Nickname", "Plan" }, host.Current.AnswerSourceColumns.Select(n => n.DialogItem.Name));
+			Assert.Equal(new[] { "Member", "Full Name", "Nickname", "Start", "Plan" }, host.Current.AnswerSourceColumns.Select(n => n.DialogItem.Name));
 
 			host.Item("Member").BoolAnswer = true;
 			EngineHost.Pump();
@@ -61,6 +63,8 @@ namespace EvmeDex.Tests.Engine
 			{
 				e.LoadAnswerValue("Age", new NumberValue(30));
 				e.LoadAnswerValue("Nickname", new TextValue("Bob"));
+				e.LoadAnswerValue("Member", new TrueFalseValue(true));
+				e.LoadAnswerValue("Start", new DateValue(2024, 3, 1));
 			});
 			Assert.Empty(host.Errors);
 			Assert.Equal(new[] { "Account", "Remark", "Comment" }, host.Interview.Root.Children.Select(n => n.Variable.Name));
@@ -68,11 +72,30 @@ namespace EvmeDex.Tests.Engine
 			Assert.Equal(29, Number(host, "Prev Age"));
 			Assert.Equal("Bob", Text(host, "Nickname"));
 			Assert.Equal("none", Text(host, "Remark"));
+			Assert.Equal(new DateTime(2025, 2, 28), Date(host, "Term End"));
+			host.Item("Member").BoolAnswer = false;
+			Assert.False(host.Engine.GetAnswerValue<DateValue>("Term End", ValueType.Date).IsAnswered);
 
 			host.Item("Age").DoubleAnswer = 40;
 			Assert.Equal(41, Number(host, "Next Age"));
 			host.Item("Age").DoubleAnswer = null;
 			Assert.False(host.Engine.GetAnswerValue<NumberValue>("Next Age", ValueType.Number).IsAnswered);
+		}
+
+		[Fact]
+		public void InterviewUpdatesAgainAfterAScriptError()
+		{
+			var host = new EngineHost("Scripts");
+			DialogItemNode start = host.Item("Start");
+			// DATE OF(DAY OF(Start), MONTH OF(Start), YEAR OF(Start) + 1) fails on 29 February; 21 such errors
+			// pass the limit of 20 nested inserts.
+			for (int year = 2000; year <= 2080; year += 4)
+				start.DateAnswer = new DateTime(year, 2, 29);
+			Assert.StartsWith("Using the DATE OF function will create an invalid date.", Assert.Single(host.Errors));
+
+			start.DateAnswer = new DateTime(2024, 3, 1);
+			Assert.Equal(new DateTime(2025, 3, 1), Date(host, "Anniversary"));
+			Assert.Single(host.Errors);
 		}
 
 		[Fact]
@@ -101,6 +124,11 @@ namespace EvmeDex.Tests.Engine
 		static double Number(EngineHost host, string name)
 		{
 			return host.Engine.GetAnswerValue<NumberValue>(name, ValueType.Number).Value;
+		}
+
+		static DateTime Date(EngineHost host, string name)
+		{
+			return host.Engine.GetAnswerValue<DateValue>(name, ValueType.Date).Value;
 		}
 
 		static string Text(EngineHost host, string name)

@@ -37,6 +37,13 @@ namespace EvmeDex.Tests.Engine
 		}
 
 		[Fact]
+		public void TemplateThatAsksNothingIsReported()
+		{
+			var host = new EngineHost("Silent");
+			Assert.Equal(new[] { "The template has no interview." }, host.Errors);
+		}
+
+		[Fact]
 		public void StartsInterviewForDownloadedTemplateAndDownloadsItsInsert()
 		{
 			byte[] dll;

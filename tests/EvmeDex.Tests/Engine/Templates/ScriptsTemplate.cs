@@ -1,6 +1,6 @@
 // Test template "Scripts", written as the server would emit it: a dialog with a dialog script (GRAY, HIDE,
 // REQUIRE, ERROR, CONCEAL, OMIT, CLEAR, ADD), script links to computations, and an interview using ASK,
-// ASK NONE, SET, DEFAULT, INC and DEC.
+// ASK NONE, SET (date arithmetic, DATE OF, TO UNANSWERED), DEFAULT, INC and DEC.
 using System.Collections.Generic;
 using EvmeDex.Server.Engine;
 
@@ -19,11 +19,12 @@ namespace EvmeDex.Server.Tmpl_Scripts
 			Add(Text("Nickname"));
 			Add(Text("Secret"));
 			Add(Number("Age"));
+			Add(Date("Start"));
 			Add(new MultipleChoiceVariable("Plan", null, null, null, null, FieldWidth.Default, 0, ColumnWidth.Calculated, 0, true, true, true, AutoInterviewAction.Ignore, null, null, ' ', 0, MergeAlignment.Left,
 				new OptionList(new List<Option> { new Option("Basic", null, null), new Option("Gold", null, null) }), MultipleChoiceStyle.RadioButtons, false, null, null));
 			Add(Link("Edit Address", "Ask Address"));
 			Add(Link("Renew", "Renewal"));
-			Add(Dlg("Account", new DialogScriptEvaluator(AccountScript), "Member", "Full Name", "Nickname", "Secret", "Age", "Plan", "Edit Address", "Renew"));
+			Add(Dlg("Account", new DialogScriptEvaluator(AccountScript), "Member", "Full Name", "Nickname", "Secret", "Age", "Start", "Plan", "Edit Address", "Renew"));
 			Add(Text("Street"));
 			Add(Dlg("Address", null, "Street"));
 			Add(Computation("Ask Address", AskAddress));
@@ -34,6 +35,8 @@ namespace EvmeDex.Server.Tmpl_Scripts
 			Add(Text("Renewed"));
 			Add(Number("Next Age"));
 			Add(Number("Prev Age"));
+			Add(Date("Term End"));
+			Add(Date("Anniversary"));
 		}
 
 		public Dictionary<string, Component> GetComponents()
@@ -42,9 +45,10 @@ namespace EvmeDex.Server.Tmpl_Scripts
 		}
 
 		/// <summary>
-		/// ASK Account; SET Next Age TO Age, INC Next Age; SET Prev Age TO Age, DEC Prev Age; DEFAULT Nickname and
-		/// Remark; ASK Next Age (already SET); ASK NONE, then Hint read and Remark asked; Street read by Comment's
-		/// do-not-ask property; Comment read.
+		/// ASK Account; SET Next Age TO Age, INC Next Age; SET Prev Age TO Age, DEC Prev Age; IF Member SET Term End
+		/// TO Start + 1 YEARS - 1 DAYS ELSE SET Term End TO UNANSWERED; SET Anniversary TO DATE OF(DAY OF(Start),
+		/// MONTH OF(Start), YEAR OF(Start) + 1); DEFAULT Nickname and Remark; ASK Next Age (already SET); ASK NONE,
+		/// then Hint read and Remark asked; Street read by Comment's do-not-ask property; Comment read.
 		/// </summary>
 		public void Interview()
 		{
@@ -55,6 +59,18 @@ namespace EvmeDex.Server.Tmpl_Scripts
 			_rt.IncVarValue("Next Age");
 			_rt.SetVarValue("Prev Age", age);
 			_rt.DecVarValue("Prev Age");
+			_rt.PushUnans();
+			TrueFalseValue member = _rt.GetVarValueAllowUnans<TrueFalseValue>("Member");
+			DateValue start = _rt.GetVarValueAllowUnans<DateValue>("Start");
+			if (member.IsAnswered && member.Value)
+				_rt.SetVarValue("Term End", start + new TimeSpanValue(1, Period.Years) - new TimeSpanValue(1, Period.Days));
+			else
+				_rt.SetVarValue<DateValue>("Term End", _rt.SetUnanswered());
+			_rt.PopUnans();
+			_rt.PushUnans();
+			start = _rt.GetVarValueAllowUnans<DateValue>("Start");
+			_rt.SetVarValue("Anniversary", _rt.DateOf(_rt.DayOf(start), _rt.MonthOf(start), _rt.YearOf(start) + 1));
+			_rt.PopUnans();
 			_rt.DefaultVarValue("Nickname", new TextValue("Buddy"));
 			_rt.DefaultVarValue("Remark", new TextValue("none"));
 			_rt.AskVar("Next Age", false);
@@ -130,6 +146,11 @@ namespace EvmeDex.Server.Tmpl_Scripts
 		static NumberVariable Number(string name)
 		{
 			return new NumberVariable(name, null, null, null, null, FieldWidth.Default, 0, ColumnWidth.Calculated, 0, true, true, true, AutoInterviewAction.Ignore, null, null, ' ', 0, MergeAlignment.Left, 0, null, 0.0, 0.0);
+		}
+
+		static DateVariable Date(string name)
+		{
+			return new DateVariable(name, null, null, null, null, FieldWidth.Default, 0, ColumnWidth.Calculated, 0, true, true, true, AutoInterviewAction.Ignore, null, null, ' ', 0, MergeAlignment.Left);
 		}
 
 		static ScriptLinkDialogElement Link(string name, string computation)
