@@ -1316,7 +1316,7 @@ namespace EvmeDex.Server.Engine
             this.GetTrueFalseGroupBounds(out firstIdx, out lastIdx);
             if (firstIdx >= 0)
             {
-                // Choosing the NOTA, or any item in a Protected group, clears the other grouped
+                // Choosing the NOTA, or any item in a SingleSelect group, clears the other grouped
                 // items first, so at most one stays selected.
                 if (this.NoneOfTheAbove || _parent.Dialog.GroupType == TrueFalseGroupType.SingleSelect)
                 {
@@ -1943,8 +1943,8 @@ namespace EvmeDex.Server.Engine
                 else if ((mcStyle == MultipleChoiceStyle.SingleSelList || mcStyle == MultipleChoiceStyle.TabButtons)
                         && options.Count == 0)
                 {
-                    // Dropdown and tab styles with no options have nothing to focus, so only
-                    // Advance-independent entry fails as well.
+                    // SingleSelList and TabButtons styles with no options have nothing to focus, so
+                    // only Advance-independent entry fails as well.
                     itemCount = 0;
                 }
             }

@@ -68,7 +68,7 @@ namespace EvmeDex.Server.Engine
 			_itemNodes = new DialogItemNodeList(coreVarCount + toftVarCount);
             int groupNo = -1, groupFirst = -1, groupLast = -1;
             // The group boundaries are tracked whenever none-of-the-above proxies are needed, or
-            // when Minimal grouping has groups.
+            // when SingleSelect grouping has groups.
             bool tftGroupsExist = toftVarCount > 0 || this.Dialog.GroupType == TrueFalseGroupType.SingleSelect && this.Dialog.TrueFalseGroupCount > 0;
 			for (int i = 0; i < coreVarCount; i++) {
 				// On passing a group's last index, the group's NOTA proxy is inserted before the

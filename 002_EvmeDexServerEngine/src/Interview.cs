@@ -3766,7 +3766,7 @@ namespace EvmeDex.Server.Engine {
 		/// <summary>
 		/// Returns the largest answer count among the dialog's variables. For example, if member A
 		/// has 3 iterations and member B has 5, it returns 5. Nested dialogs count through their
-		/// members (group type All) or their true/false proxy. Only top-level calls require a
+		/// members (group type None) or their true/false proxy. Only top-level calls require a
 		/// repeated dialog.
 		/// </summary>
 		private int GetAnswerCount(Dialog dialog, int[] indices, Dialog parent = null) {

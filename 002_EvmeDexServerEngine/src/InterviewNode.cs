@@ -1004,8 +1004,8 @@ namespace EvmeDex.Server.Engine
 			int varsOnLine = 1;
 			int i = varListIndex;
 			// This steps back to the first item on the visual line, which is the one without
-			// SameAsLast. It then counts how many items the line holds and how many of them are
-			// marked Old.
+			// OnPreviousLine. It then counts how many items the line holds and how many of them are
+			// marked Wide.
 			while (i > 0 && ((_dialog.Placement[i] & VariablePlacement.OnPreviousLine) != 0))
 				i--;
 			if ((_dialog.Placement[i] & VariablePlacement.Wide) != 0)
@@ -1022,8 +1022,8 @@ namespace EvmeDex.Server.Engine
 				case 1: return FULL_WIDTH;
 				case 2:
 					{
-						// With two items on a line, an Old item gets two thirds of the width and
-						// its partner gets one third. Two items without Old split the width 50/50.
+						// With two items on a line, a Wide item gets two thirds of the width and
+						// its partner gets one third. Two items without Wide split the width 50/50.
 						if ((_dialog.Placement[varListIndex] & VariablePlacement.Wide) == 0)
 							return (oldItemsOnLine <= 0) ? HALF_WIDTH : THIRD;
 						else
@@ -1255,8 +1255,8 @@ namespace EvmeDex.Server.Engine
 			switch (_dialog.DataSource.Type)
 			{
 				case DataSourceType.CurrentAnswerFile:
-					// Embedded sources key rows by the trimmed map name itself. External ones use
-					// the identifier form with a "Prop" prefix, and custom ones use the identifier
+					// CurrentAnswerFile sources key rows by the trimmed map name itself. AnswerFile ones
+					// use the identifier form with a "Prop" prefix, and Custom ones use the identifier
 					// form without a prefix.
 					return node.MapName.Trim();
 				case DataSourceType.AnswerFile:

@@ -74,8 +74,8 @@ namespace EvmeDex.Server.Engine
 		private void BuildItemNodes()
 		{
 			// pgbcount counts visible elements before the first non-element item and plcount those
-			// after it; sidebar text is left out of both. When the repeat is on its parent both
-			// stay 0 and only the grid node is added.
+			// after it; text with DisplayTextIn EditRow is left out of both. When the repeat is on
+			// its parent both stay 0 and only the grid node is added.
 			int pgbcount = 0, plcount = 0;
 			if (!this.IsOnParent)
 			{

@@ -1,8 +1,6 @@
 // Stand-in for System.Windows.Browser.HtmlWindow of the browser plug-in runtime: the page's window object.
 // Its global variables are the properties the host side sets; Eval only looks up such a global by name;
 // Confirm answers what the host side set instead of asking a user.
-using System.Collections.Generic;
-
 namespace System.Windows.Browser
 {
 	/// <summary>
@@ -10,20 +8,10 @@ namespace System.Windows.Browser
 	/// </summary>
 	public class HtmlWindow : ScriptObject
 	{
-		private readonly List<string> _confirmMessages = new List<string>();
-
 		/// <summary>
 		/// What Confirm answers (the user's OK or Cancel).
 		/// </summary>
 		public bool ConfirmAnswer { get; set; }
-
-		/// <summary>
-		/// Every message Confirm was asked, in order.
-		/// </summary>
-		public IList<string> ConfirmMessages
-		{
-			get { return _confirmMessages; }
-		}
 
 		/// <summary>
 		/// Evaluates a script expression; only the name of a global (a property of the window) is understood.
@@ -35,7 +23,6 @@ namespace System.Windows.Browser
 
 		public bool Confirm(string confirmText)
 		{
-			_confirmMessages.Add(confirmText);
 			return ConfirmAnswer;
 		}
 	}
