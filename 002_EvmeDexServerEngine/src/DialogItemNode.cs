@@ -1316,7 +1316,7 @@ namespace EvmeDex.Server.Engine
             this.GetTrueFalseGroupBounds(out firstIdx, out lastIdx);
             if (firstIdx >= 0)
             {
-                // Choosing the NOTA, or any item in a Protected group, clears the other grouped
+                // Choosing the NOTA, or any item in a SingleSelect group, clears the other grouped
                 // items first, so at most one stays selected.
                 if (this.NoneOfTheAbove || _parent.Dialog.GroupType == TrueFalseGroupType.SingleSelect)
                 {
@@ -1603,14 +1603,14 @@ namespace EvmeDex.Server.Engine
             if (node != _parent._interview.CurrentOutlineNode)
             {
                 string errMessage = "";
-                // Navigation is asynchronous. The callback alerts with errMessage, which is the
-                // local string passed in here.
+                // Navigation is asynchronous. A refusal's callback alerts with the reason it is
+                // given.
                 _parent._interview.GotoDialog(node, errMessage, false, false,
                     delegate(bool result, string msg)
                     {
                         if (!result)
                         {
-                            Engine.Alert(errMessage);
+                            Engine.Alert(msg);
                         }
                     });
             }
@@ -1943,8 +1943,8 @@ namespace EvmeDex.Server.Engine
                 else if ((mcStyle == MultipleChoiceStyle.SingleSelList || mcStyle == MultipleChoiceStyle.TabButtons)
                         && options.Count == 0)
                 {
-                    // Dropdown and tab styles with no options have nothing to focus, so only
-                    // Advance-independent entry fails as well.
+                    // SingleSelList and TabButtons styles with no options have nothing to focus, so
+                    // only Advance-independent entry fails as well.
                     itemCount = 0;
                 }
             }
@@ -1991,7 +1991,9 @@ namespace EvmeDex.Server.Engine
                 }
                 else
                 {
-                    if (operation != FocusOperation.AdvanceIfNecessary)
+                    // ReassertOnly enters an unfocused item but never moves a focused slot.
+                    if (operation == FocusOperation.Advance ||
+                            (operation == FocusOperation.ReassertOnly && _focusedItem == NoneOfTheAboveIndex))
                     {
                         if (_focusedItem == NoneOfTheAboveIndex)
                         {
@@ -2043,7 +2045,9 @@ namespace EvmeDex.Server.Engine
             }
             else if (focusableAsCheck)
             {
-                if (operation != FocusOperation.AdvanceIfNecessary)
+                // ReassertOnly enters an unfocused item but never moves a focused slot.
+                if (operation == FocusOperation.Advance ||
+                        (operation == FocusOperation.ReassertOnly && _focusedItem == NoneOfTheAboveIndex))
                 {
                     // The value -1 equals NoneOfTheAboveIndex and means no focused slot. Each
                     // advance moves one slot, and moving past either end fails below.
