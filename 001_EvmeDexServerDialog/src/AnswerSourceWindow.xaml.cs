@@ -99,13 +99,11 @@ namespace EvmeDex.Server.Dialog
                 // out of the grid.
                 switch (dialogItemNode.DialogItem.Type)
                 {
-                    case DialogItemType.SingleLine:
-                    case DialogItemType.MultiLine:
-                    case DialogItemType.WholeNumber:
-                    case DialogItemType.Number:
+                    case DialogItemType.TextVariable:
+                    case DialogItemType.NumberVariable:
                         dataGridBoundColumn = new DataGridTextColumn();
                         break;
-                    case DialogItemType.TrueFalse:
+                    case DialogItemType.TrueFalseVariable:
                         dataGridBoundColumn = new DataGridCheckBoxColumn();
                         break;
                     default:
@@ -194,7 +192,7 @@ namespace EvmeDex.Server.Dialog
                     // Dates use a fixed pattern, with the month abbreviation taken from the
                     // current culture.
                     return ((DateValue)modelValue).Value.ToString("d MMM yyyy");
-                case EvmeDex.Server.Engine.ValueType.Boolean:
+                case EvmeDex.Server.Engine.ValueType.TrueFalse:
                     return ((TrueFalseValue)modelValue).Value;
                 case EvmeDex.Server.Engine.ValueType.MultipleChoice:
                     return ((MultipleChoiceValue)modelValue).Value;

@@ -68,7 +68,7 @@ namespace EvmeDex.Server.Dialog
                     else
                     {
                         // Add toggle button.
-                        if (value == TrueFalseGroupType.RadioButton)
+                        if (value == TrueFalseGroupType.SingleSelect)
                         {
                             // A RadioButton raises no Unchecked of its own here, so only CheckBox
                             // types subscribe to Unchecked below.

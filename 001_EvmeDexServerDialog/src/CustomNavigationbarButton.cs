@@ -10,7 +10,6 @@ using EvmeDex.Server.Engine;
 
 namespace EvmeDex.Server.Dialog
 {
-    public delegate void ButtonIsActiveDel(bool isActive);
     public class CustomNavigationbarButton : Button
     {
         private string _id;
@@ -57,8 +56,8 @@ namespace EvmeDex.Server.Dialog
             _activeDel = activeDel;
             _separator = separator;
 
-            //default button type is always Button (in case supplied buttonType is invalid or button has no image)
-            if (buttonType != HDNavBtnType.Button && !string.IsNullOrEmpty(imageName))
+            //default button type is always TextOnly (in case supplied buttonType is invalid or button has no image)
+            if (buttonType != HDNavBtnType.TextOnly && !string.IsNullOrEmpty(imageName))
                 _normalBitmapImage = GetCustomButtonImageSource(imageName);
 
             _toolTip = tooltip;
@@ -81,7 +80,7 @@ namespace EvmeDex.Server.Dialog
 
             //determine the custom button's layout ---------------------
             //create Image object if there is an image
-            if (buttonType != HDNavBtnType.Button && _normalBitmapImage != null)
+            if (buttonType != HDNavBtnType.TextOnly && _normalBitmapImage != null)
             {
                 buttonImage = new Image();
                 buttonImage.Stretch = Stretch.None;

@@ -29,7 +29,7 @@ namespace EvmeDex.Server.Dialog
 				string stringAnswer = value as string;
 				// Rejected text stays cached and shown until a script change clears it; accepted
 				// text clears the cache.
-				if (this.DialogItemNode.SetAnswerString(stringAnswer, out errorMsg) == SetAnswerResult.None)
+				if (this.DialogItemNode.SetAnswerString(stringAnswer, out errorMsg) == SetAnswerResult.AnswerWasSet)
 					this._cachedAnswer = null;
 				else
 					this._cachedAnswer = stringAnswer;

@@ -1,5 +1,4 @@
 using EvmeDex.Server.Engine;
-using EvmeDex.Server.Resources;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -162,18 +161,18 @@ namespace EvmeDex.Server.Dialog
         /// </summary>
         internal static bool DisplayAnswerSourceButton(InterviewNode interviewNode)
         {
-            // SQL sources always show the button. XML file sources show it only when the engine
-            // has an address registered for the source name.
+            // Current-answer-file sources always show the button. Answer-file and custom sources
+            // show it only when the engine has an address registered for the source name.
             if (interviewNode.HasAnswerSource)
             {
                 DataSource dataSource = interviewNode.Dialog.DataSource;
                 switch (dataSource.Type)
                 {
-                    case DataSourceType.SQLDatabase:
+                    case DataSourceType.CurrentAnswerFile:
                         return true;
 
-                    case DataSourceType.LocalXMLFile:
-                    case DataSourceType.RemoteXMLFile:
+                    case DataSourceType.AnswerFile:
+                    case DataSourceType.Custom:
                         return Engine.Engine.DataSourceAddressDict != null && Engine.Engine.DataSourceAddressDict.ContainsKey(dataSource.Name);                        
                 }
             }
@@ -541,10 +540,10 @@ namespace EvmeDex.Server.Dialog
         {
             get
             {
-                // A true IsSinglePage maps to PageMode.SinglePage, and otherwise to OnePage.
+                // A true IsSinglePage maps to PageMode.SinglePage, and otherwise to NormalPaged.
                 if (!_interview.IsSinglePage)
                 {
-                    return PageMode.OnePage;
+                    return PageMode.NormalPaged;
                 }
                 else
                 {
@@ -1104,7 +1103,7 @@ namespace EvmeDex.Server.Dialog
             TitleGrid.Visibility = Visibility.Collapsed;
             // The grid is updated only when a descendant reports a change in content, visibility,
             // enabled state or children.
-            if ((_interview.Root.DescendantUpdateflags & (InterviewNode.RefreshFlags.ContentChanged | InterviewNode.RefreshFlags.VisibilityChanged | InterviewNode.RefreshFlags.EnabledChanged | InterviewNode.RefreshFlags.ChildrenChanged)) != 0)
+            if ((_interview.Root.DescendantUpdateflags & (DialogUpdateFlags.DialogContentRelated | DialogUpdateFlags.Hidden | DialogUpdateFlags.NodeEnabled | DialogUpdateFlags.ChildCount)) != 0)
             {
                 Thickness dialogMargin = (Thickness)Application.Current.Resources["InterDialogSpacing"];
                 // Bottom margin is dropped and the first item also loses its top margin, so
@@ -1115,9 +1114,9 @@ namespace EvmeDex.Server.Dialog
                 {
                     InterviewNode node = _interview.Root.Children[i];
                     FrameworkElement uiElement = null;
-                    // Controls are reused by node ID unless the node was recreated. Row i keeps
+                    // Controls are reused by node ID unless the node was newly added. Row i keeps
                     // the invariant that children 0..i-1 match Root.Children 0..i-1.
-                    if ((node.UpdateFlags & InterviewNode.RefreshFlags.Recreated) != InterviewNode.RefreshFlags.Recreated)
+                    if ((node.UpdateFlags & DialogUpdateFlags.NewlyAdded) != DialogUpdateFlags.NewlyAdded)
                     {
                         // There is a chance that this node's control exists farther down the content grid when sections get collapsed, so look down further
                         int j;
@@ -1147,7 +1146,7 @@ namespace EvmeDex.Server.Dialog
                         }
                         else
                         {
-                            newNodeControl = new DialogContentControl(node, node.Type != InterviewNodeType.SpreadsheetCell);
+                            newNodeControl = new DialogContentControl(node, node.Type != InterviewNodeType.Repeat);
                         }
                         newNodeControl.NavigationKeyPress += interviewNodeControl_NavigationKeyPress;
                         newNodeControl.ResourceUpdate += new EventHandler<ResourceUpdateEventArgs>(interviewNodeControl_ResourceUpdate);
@@ -1233,10 +1232,10 @@ namespace EvmeDex.Server.Dialog
                 }
                 fullUpdate = true;
             }
-            // Unlike single-page mode, a ChildrenChanged flag alone does not trigger an update
+            // Unlike single-page mode, a ChildCount flag alone does not trigger an update
             // here.
             if (fullUpdate || (_interview.Root.DescendantUpdateflags &
-                (InterviewNode.RefreshFlags.ContentChanged | InterviewNode.RefreshFlags.EnabledChanged | InterviewNode.RefreshFlags.VisibilityChanged)) != 0)
+                (DialogUpdateFlags.DialogContentRelated | DialogUpdateFlags.NodeEnabled | DialogUpdateFlags.Hidden)) != 0)
             {
                 for (int i = 0; i < TitleGrid.Children.Count; i++)
                 {
@@ -1999,7 +1998,7 @@ namespace EvmeDex.Server.Dialog
                 {
                     str = oRsrc.EvaluateText();
                 }
-                else if (oRsrc.ResourceType == ResourceType.URL)
+                else if (oRsrc.ResourceType == ResourceType.Url)
                 {
                     str = oRsrc.Url;
                 }
@@ -2013,7 +2012,7 @@ namespace EvmeDex.Server.Dialog
                         // first.
                         sb.Append("<hr/>");
                     }
-                    if (oRsrc.ResourceType == ResourceType.URL)
+                    if (oRsrc.ResourceType == ResourceType.Url)
                     {
 
                         string sType = string.Empty;

@@ -49,12 +49,12 @@ namespace EvmeDex.Server.Dialog
             base.Update(forceUpdate);
             // Each part is refreshed only when forced or when the node's update flags mark it as
             // changed.
-            if (forceUpdate || (_dialogItemNode.UpdateFlags & UpdateFlag.AnsweredStatus) == UpdateFlag.AnsweredStatus)
+            if (forceUpdate || (_dialogItemNode.UpdateFlags & DialogUpdateFlags.AnsweredStatus) == DialogUpdateFlags.AnsweredStatus)
             {
                 _childDialogControl.AnsweredStatus = _dialogItemNode.AnsweredStatus;
             }
 
-            if (forceUpdate || (_dialogItemNode.UpdateFlags & UpdateFlag.Componentization) == UpdateFlag.Componentization)
+            if (forceUpdate || (_dialogItemNode.UpdateFlags & DialogUpdateFlags.Prompt) == DialogUpdateFlags.Prompt)
             {
                 PromptParserSource ps = new PromptParserSource(_dialogItemNode);
                 // The prompt is rendered inside the child control, because DisplayPrompt is false
@@ -78,7 +78,7 @@ namespace EvmeDex.Server.Dialog
         {
             get
             {
-                return FieldWidth.MultiLine;
+                return FieldWidth.Full;
             }
         }
 

@@ -12,7 +12,6 @@ using System.Windows.Media.Imaging;
 using System.Globalization;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
-using Liquid.HtmlRichTextArea;
 
 using EvmeDex.Server.Engine;
 
@@ -64,9 +63,9 @@ namespace EvmeDex.Server.Dialog
         internal override void Update(bool forceUpdate)
         {
             base.Update(forceUpdate);
-            // AnsweredStatus is re-raised only on a forced update or when UpdateFlag4 is set on
+            // AnsweredStatus is re-raised only on a forced update or when AnsweredStatus is set on
             // the node.
-            if (forceUpdate || (DialogItemNode.UpdateFlags & UpdateFlags.UpdateFlag4) == UpdateFlags.UpdateFlag4)
+            if (forceUpdate || (DialogItemNode.UpdateFlags & DialogUpdateFlags.AnsweredStatus) == DialogUpdateFlags.AnsweredStatus)
             {
                 NotifyPropertyChanged("AnsweredStatus");
             }
@@ -234,13 +233,13 @@ namespace EvmeDex.Server.Dialog
             if (!forceUpdate)
             {
                 // Without a forced update, the message is rebuilt only if this node or any direct
-                // child carries UpdateFlag23.
-                updateChildren = (_interviewNode.UpdateFlags & UpdateFlags.UpdateFlag23) == UpdateFlags.UpdateFlag23;
+                // child carries NodeError.
+                updateChildren = (_interviewNode.UpdateFlags & DialogUpdateFlags.NodeError) == DialogUpdateFlags.NodeError;
                 if (!updateChildren)
                 {
                     for (int i = 0; i < _interviewNode.Children.Count; ++i)
                     {
-                        if ((_interviewNode.Children[i].UpdateFlags & UpdateFlags.UpdateFlag23) == UpdateFlags.UpdateFlag23)
+                        if ((_interviewNode.Children[i].UpdateFlags & DialogUpdateFlags.NodeError) == DialogUpdateFlags.NodeError)
                         {
                             updateChildren = true;
                             break;
@@ -336,7 +335,7 @@ namespace EvmeDex.Server.Dialog
         /// </summary>
         public void Update(bool forceUpdate)
         {
-            if (forceUpdate || (_interviewNode.UpdateFlags & UpdateFlags.UpdateFlag11) == UpdateFlags.UpdateFlag11)
+            if (forceUpdate || (_interviewNode.UpdateFlags & DialogUpdateFlags.Title) == DialogUpdateFlags.Title)
             {
                 StringBuilder _builder = new StringBuilder();
 				// The title is parsed into plain text with wrapping and then has its ampersands
@@ -365,14 +364,7 @@ namespace EvmeDex.Server.Dialog
 
     #endregion
 
-    #region ITextMetrics, TextMetrics, ControlMetrics, TextBlockMetrics
-
-    public interface ITextMetrics
-    {
-        double GetTextWidth(string text);
-        double QuixelFactor { get; }
-        double LineHeight { get; }
-    }
+    #region TextMetrics, ControlMetrics, TextBlockMetrics
 
     public abstract class TextMetrics : ITextMetrics
     {
@@ -903,9 +895,9 @@ namespace EvmeDex.Server.Dialog
         {
             AnswerDatePicker picker = _dateControl as AnswerDatePicker;
             string errorMessage;
-            // SetAnswerString is called only for an editable picker. Any result other than None
+            // SetAnswerString is called only for an editable picker. Any result other than AnswerWasSet
             // clears both the picker text and the stored string answer.
-            if (picker != null && _dialogItemNode.SetAnswerString(picker.RawText, out errorMessage) != SetAnswerResult.None)
+            if (picker != null && _dialogItemNode.SetAnswerString(picker.RawText, out errorMessage) != SetAnswerResult.AnswerWasSet)
             {
                 picker.RawText = string.Empty;
                 _dialogItemNode.StringAnswer = string.Empty;

@@ -21,7 +21,7 @@ namespace EvmeDex.Server.Dialog
         // I need this to predict the amount of space the TextBox will take up
         protected abstract double QuixelFactor { get; }
         /// <summary>
-        /// The subclass's own pixel width, used when the field width is neither Auto nor Exact.
+        /// The subclass's own pixel width, used when the field width is neither Full nor Exact.
         /// </summary>
         protected abstract double CalculatedWidth { get; }
         /// <summary>
@@ -60,7 +60,7 @@ namespace EvmeDex.Server.Dialog
 			_prompt.IsReadOnly = true;
 			_prompt.IsTabStop = false;
 			_prompt.CustomNamespaces.Add(string.Format("xmlns:hd=\"{0}\"", DialogControl.DialogNamespace));
-            // Initial placement only: Auto starts at Left. The LayoutUpdated handler moves it to
+            // Initial placement only: Automatic starts at Left. The LayoutUpdated handler moves it to
             // Top once the prompt wraps.
             this.PositionPrompt(this.PromptPosition == PromptPosition.Top ? PromptPosition.Top : PromptPosition.Left);
             _prompt.LayoutUpdated += new EventHandler(_prompt_LayoutUpdated);
@@ -222,7 +222,7 @@ namespace EvmeDex.Server.Dialog
                 PromptPosition updatedPromptPosition;
 
                 // Determine the correct prompt position
-                if (this.PromptPosition == PromptPosition.Auto)
+                if (this.PromptPosition == PromptPosition.Automatic)
                     updatedPromptPosition = _prompt.NumberOfLines > 1 ? PromptPosition.Top : PromptPosition.Left;
                 else
                     updatedPromptPosition = this.PromptPosition;
@@ -256,15 +256,15 @@ namespace EvmeDex.Server.Dialog
 			DialogUpdateFlags updateFlags = _dialogItemNode.UpdateFlags;
 
 			// Handle visibility (not hidden)
-			if (forceUpdate || (updateFlags & DialogUpdateFlags.NotHiddenChanged) == DialogUpdateFlags.NotHiddenChanged)
+			if (forceUpdate || (updateFlags & DialogUpdateFlags.Hidden) == DialogUpdateFlags.Hidden)
 				this.Visibility = _dialogItemNode.Hidden ? Visibility.Collapsed : Visibility.Visible;
 
 			// Set the value of the control to the answer
-			if (forceUpdate || (_dialogItemNode.UpdateFlags & DialogUpdateFlags.AnswerChanged) == DialogUpdateFlags.AnswerChanged)
+			if (forceUpdate || (_dialogItemNode.UpdateFlags & DialogUpdateFlags.AnswerRelated) != 0)
 				SetControlAnswer();
 
 			// Update the readonly status of the node
-			if (forceUpdate || (updateFlags & (DialogUpdateFlags.ReadOnlyChanged | DialogUpdateFlags.GrayChanged)) != 0)
+			if (forceUpdate || (updateFlags & (DialogUpdateFlags.SetByDialogScript | DialogUpdateFlags.Gray)) != 0)
 			{
                 // Gray wins over SetByDialogScript, which wins over ReadOnly. In each branch the
                 // flag being set to true is assigned last. IsGray and IsSetByDialogScript both
@@ -296,13 +296,13 @@ namespace EvmeDex.Server.Dialog
                 }
 
 				// If the gray flag was set (which means the tooltip may have changed) then update the prompt
-				if (forceUpdate || (updateFlags & DialogUpdateFlags.GrayChanged) == DialogUpdateFlags.GrayChanged)
-					updateFlags |= DialogUpdateFlags.P2Changed;
+				if (forceUpdate || (updateFlags & DialogUpdateFlags.Gray) == DialogUpdateFlags.Gray)
+					updateFlags |= DialogUpdateFlags.Prompt;
 			}
 
-			// Update the prompt if the tooltip or width has changed
-			if (forceUpdate || (updateFlags & (DialogUpdateFlags.TooltipChanged | DialogUpdateFlags.WidthChanged)) != 0)
-				updateFlags |= DialogUpdateFlags.P2Changed;
+			// Update the prompt if the prompt or the required flag has changed
+			if (forceUpdate || (updateFlags & (DialogUpdateFlags.Prompt | DialogUpdateFlags.Required)) != 0)
+				updateFlags |= DialogUpdateFlags.Prompt;
 
 			// Set up the prompt
 			// Update the prompt if necessary
@@ -310,7 +310,7 @@ namespace EvmeDex.Server.Dialog
 			{
 				_prompt.Visibility = Visibility.Visible;
 
-				if (forceUpdate || (updateFlags & DialogUpdateFlags.P2Changed) == DialogUpdateFlags.P2Changed)
+				if (forceUpdate || (updateFlags & DialogUpdateFlags.Prompt) == DialogUpdateFlags.Prompt)
 				{
 					PromptParserSource source = new PromptParserSource(_dialogItemNode);
 
@@ -324,7 +324,7 @@ namespace EvmeDex.Server.Dialog
 					_prompt.RichText = s_richTextXml.ToString();
 
                     // Force prompt position to left if auto-sensing prompts have had their prompt set
-                    if (this.PromptPosition == PromptPosition.Auto && _resolvedPromptPosition != PromptPosition.Left)
+                    if (this.PromptPosition == PromptPosition.Automatic && _resolvedPromptPosition != PromptPosition.Left)
                         PositionPrompt(PromptPosition.Left);
 
                     _updatePromptLayout = true;
@@ -415,6 +415,14 @@ namespace EvmeDex.Server.Dialog
 		protected EvmeDex.Server.Engine.Dialog Dialog
 		{
 			get { return _dialogItemNode.Parent.Dialog; }
+		}
+
+		/// <summary>
+		/// The node's dialog item as the variable type T, or null if it is another kind of item.
+		/// </summary>
+		protected T Variable<T>() where T : EvmeDex.Server.Engine.Variable
+		{
+			return _dialogItemNode.DialogItem as T;
 		}
 
 		protected string GetResourceString(string key)
@@ -519,9 +527,9 @@ namespace EvmeDex.Server.Dialog
 
 		protected void UpdateControlWidth()
 		{
-			// Auto leaves the column unconstrained. Exact sizes by character count, and any other
+			// Full leaves the column unconstrained. Exact sizes by character count, and any other
 			// mode uses the subclass's CalculatedWidth.
-			if (this.FieldWidth != FieldWidth.Auto)
+			if (this.FieldWidth != FieldWidth.Full)
                 this.ControlGrid.ColumnDefinitions[this.ControlColumn].MaxWidth = (this.FieldWidth == FieldWidth.Exact ? this.ExactWidth : this.CalculatedWidth);
 		}
 

@@ -72,16 +72,16 @@ namespace EvmeDex.Server.Dialog {
 				// Cell order follows GetColumnItemNodes, so a cell's index in _cells is also its
 				// spreadsheet column number.
 				switch (dialogItemNode.DialogItem.Type) {
-					case DialogItemType.Text: cell = new TextVariableCell(dialogItemNode); break;
-					case DialogItemType.Number: cell = new NumberVariableCell(dialogItemNode); break;
-					case DialogItemType.Date: cell = new DateVariableCell(dialogItemNode); break;
-					case DialogItemType.TrueFalse: cell = new TrueFalseVariableCell(dialogItemNode); break;
-					case DialogItemType.MultipleChoice:
+					case DialogItemType.TextVariable: cell = new TextVariableCell(dialogItemNode); break;
+					case DialogItemType.NumberVariable: cell = new NumberVariableCell(dialogItemNode); break;
+					case DialogItemType.DateVariable: cell = new DateVariableCell(dialogItemNode); break;
+					case DialogItemType.TrueFalseVariable: cell = new TrueFalseVariableCell(dialogItemNode); break;
+					case DialogItemType.MultipleChoiceVariable:
 						mcvc = new MultipleChoiceVariableCell(dialogItemNode);
 						mcvc.OptionSelected += mcVarCell_OptionSelected;
 						cell = mcvc;
 						break;
-					case DialogItemType.ChildRepeater:
+					case DialogItemType.Dialog:
 						cdc = new ChildDialogCell(dialogItemNode);
 						cdc.NavigateToChild += childDialogCell_NavigateToChild;
 						cell = cdc;
@@ -257,8 +257,8 @@ namespace EvmeDex.Server.Dialog {
 		internal void Update(bool forceUpdate) {
 			// Without forceUpdate, the cells are refreshed only when the iteration node reports
 			// one of these update flags; other flags leave the row untouched.
-			if (forceUpdate || (_iterationNode.UpdateFlags & (UpdateFlags.Enabled | UpdateFlags.Optional |
-					UpdateFlags.ErrorState | UpdateFlags.Question | UpdateFlags.MetaData | UpdateFlags.History)) != 0) {
+			if (forceUpdate || (_iterationNode.UpdateFlags & (DialogUpdateFlags.NodeEnabled | DialogUpdateFlags.Required |
+					DialogUpdateFlags.HasError | DialogUpdateFlags.Prompt | DialogUpdateFlags.AnswerRelated)) != 0) {
 				// Update VariableCells
 				foreach (VariableCell cell in _cells) {
 					cell.Update(forceUpdate);
@@ -285,11 +285,11 @@ namespace EvmeDex.Server.Dialog {
 			TraceHelper.Focus(dialogItemNode, "SetCurrentDialogItem");
 			// Child repeater cells take focus with the fixed option name "$00GROUPED"; every other
 			// type passes null.
-			_editOptionName = dialogItemNode.DialogItem.Type == DialogItemType.ChildRepeater ? "$00GROUPED" : null;
+			_editOptionName = dialogItemNode.DialogItem.Type == DialogItemType.Dialog ? "$00GROUPED" : null;
 			dialogItemNode.SetFocus(_editOptionName);
 			// The edit is opened only in the callback of AssertFocus, once the engine has accepted
 			// focus entering the item; the proceed flag is not consulted.
-			dialogItemNode.AssertFocus(FocusOperation.Stop, FocusDirection.Enter,
+			dialogItemNode.AssertFocus(FocusOperation.ReassertOnly, FocusDirection.Forward,
 				delegate(bool proceed, string message) {
 					// TrueFalse and child repeater cells open their edit directly on the cell
 					// content; all other columns go through the grid's own BeginEdit, which in

@@ -190,9 +190,9 @@ namespace EvmeDex.Server.Dialog
 
             if (forceUpdate || (updateFlags & DialogUpdateFlags.Gray) == DialogUpdateFlags.Gray)
             {
-                // Only the underlined text of the Link display type is recoloured. The Button
+                // Only the underlined text of the Hyperlink display type is recoloured. The Button
                 // display type relies on IsEnabled alone for its greyed look.
-                if (linkDialogElement.LinkDisplayType == LinkDisplayType.Link && _linkTextBlock != null)
+                if (linkDialogElement.LinkDisplayType == LinkDisplayType.Hyperlink && _linkTextBlock != null)
                     _linkTextBlock.Foreground = new SolidColorBrush((_dialogItemNode.Gray) ? Colors.Gray : Colors.Blue);
 
                 ((LayoutRoot.Children[0] as Button)).IsEnabled = !(_dialogItemNode.Gray);

@@ -16,10 +16,10 @@ namespace EvmeDex.Server.Dialog
             get {
                 switch (this.Variable<MultipleChoiceVariable>().Style)
                 {
-                    case MultipleChoiceStyle.VerticalRadiobutton:
-                    case MultipleChoiceStyle.HorizontalRadiobutton:
-                    case MultipleChoiceStyle.VerticalCheckbox:
-                    case MultipleChoiceStyle.VerticalCheckboxTruncated:
+                    case MultipleChoiceStyle.RadioButtons:
+                    case MultipleChoiceStyle.RadioButtonGrid:
+                    case MultipleChoiceStyle.Checkboxes:
+                    case MultipleChoiceStyle.CheckboxGrid:
                         return PromptPosition.Left;
 
                     default:
@@ -73,13 +73,13 @@ namespace EvmeDex.Server.Dialog
         protected override FieldWidth FieldWidth {
             get {
                 FieldWidth fieldWidth = base.FieldWidth;
-                if (fieldWidth == FieldWidth.NotSpecified) {
+                if (fieldWidth == FieldWidth.Default) {
                     switch (this.Variable<MultipleChoiceVariable>().Style) {
-                        case MultipleChoiceStyle.VerticalRadiobutton:
-                        case MultipleChoiceStyle.HorizontalRadiobutton:
-                        case MultipleChoiceStyle.VerticalCheckbox:
-                        case MultipleChoiceStyle.VerticalCheckboxTruncated:
-                            fieldWidth = FieldWidth.Variable;
+                        case MultipleChoiceStyle.RadioButtons:
+                        case MultipleChoiceStyle.RadioButtonGrid:
+                        case MultipleChoiceStyle.Checkboxes:
+                        case MultipleChoiceStyle.CheckboxGrid:
+                            fieldWidth = FieldWidth.Calculated;
                             break;
 
                         default:
@@ -88,7 +88,7 @@ namespace EvmeDex.Server.Dialog
                     }
                 }
                 else if ((fieldWidth == FieldWidth.Exact) && (_otherTextBox != null)) {
-                    fieldWidth = FieldWidth.Variable;
+                    fieldWidth = FieldWidth.Calculated;
                 }
 
                 return fieldWidth;
@@ -98,10 +98,10 @@ namespace EvmeDex.Server.Dialog
         protected override double ExactWidth {
             get {
                 switch (this.Variable<MultipleChoiceVariable>().Style) {
-                    case MultipleChoiceStyle.VerticalRadiobutton:
-                    case MultipleChoiceStyle.HorizontalRadiobutton:
-                    case MultipleChoiceStyle.VerticalCheckbox:
-                    case MultipleChoiceStyle.VerticalCheckboxTruncated:
+                    case MultipleChoiceStyle.RadioButtons:
+                    case MultipleChoiceStyle.RadioButtonGrid:
+                    case MultipleChoiceStyle.Checkboxes:
+                    case MultipleChoiceStyle.CheckboxGrid:
                         return FieldWidthValue * QuixelFactor;
 
                     default:
@@ -140,10 +140,10 @@ namespace EvmeDex.Server.Dialog
 
                     switch (variable.Style)
                     {
-                        case MultipleChoiceStyle.VerticalRadiobutton:
-                        case MultipleChoiceStyle.HorizontalRadiobutton:
-                        case MultipleChoiceStyle.VerticalCheckbox:
-                        case MultipleChoiceStyle.VerticalCheckboxTruncated:
+                        case MultipleChoiceStyle.RadioButtons:
+                        case MultipleChoiceStyle.RadioButtonGrid:
+                        case MultipleChoiceStyle.Checkboxes:
+                        case MultipleChoiceStyle.CheckboxGrid:
                             // The width is the sum of the group box margin, border and padding on
                             // both sides, plus for each column the widest option text, half a
                             // quixel and 18. Gaps between columns are added once per gap. For
@@ -185,8 +185,8 @@ namespace EvmeDex.Server.Dialog
                             }
                             break;
 
-                        case MultipleChoiceStyle.List:
-                        case MultipleChoiceStyle.ListTruncated:
+                        case MultipleChoiceStyle.SingleSelList:
+                        case MultipleChoiceStyle.MultipleSelList:
                             _calculatedWidth = ControlWidth(_listBox) + MaxOptionPromptWidth + 28;
                             break;
                     }
@@ -206,10 +206,10 @@ namespace EvmeDex.Server.Dialog
 
             switch (multipleChoiceVariable.Style)
             {
-                case MultipleChoiceStyle.VerticalRadiobutton:
-                case MultipleChoiceStyle.HorizontalRadiobutton:
-                case MultipleChoiceStyle.VerticalCheckbox:
-                case MultipleChoiceStyle.VerticalCheckboxTruncated:
+                case MultipleChoiceStyle.RadioButtons:
+                case MultipleChoiceStyle.RadioButtonGrid:
+                case MultipleChoiceStyle.Checkboxes:
+                case MultipleChoiceStyle.CheckboxGrid:
                 {
                     // Capacity is one more than the option count to allow room for "none of the
                     // above".
@@ -229,13 +229,13 @@ namespace EvmeDex.Server.Dialog
                     innerStackPanel.HorizontalAlignment = HorizontalAlignment.Stretch;
                     innerStackPanel.Orientation = Orientation.Vertical;
 
-                    if ((multipleChoiceVariable.Style == MultipleChoiceStyle.HorizontalRadiobutton) ||
-                        (multipleChoiceVariable.Style == MultipleChoiceStyle.VerticalCheckboxTruncated))
+                    if ((multipleChoiceVariable.Style == MultipleChoiceStyle.RadioButtonGrid) ||
+                        (multipleChoiceVariable.Style == MultipleChoiceStyle.CheckboxGrid))
                     {
                         // For truncated checkboxes, "none of the above" counts toward the layout
                         // size, so it can take the last slot of the final column.
                         int size = _dialogItemNode.GetOptions().Count;
-                        if (multipleChoiceVariable.OtherAllowed && (multipleChoiceVariable.Style == MultipleChoiceStyle.VerticalCheckboxTruncated)) {
+                        if (multipleChoiceVariable.OtherAllowed && (multipleChoiceVariable.Style == MultipleChoiceStyle.CheckboxGrid)) {
                             ++size;
                         }
 
@@ -278,7 +278,7 @@ namespace EvmeDex.Server.Dialog
                         }
 
                         if (multipleChoiceVariable.OtherAllowed &&
-                            (multipleChoiceVariable.Style == MultipleChoiceStyle.VerticalCheckboxTruncated))
+                            (multipleChoiceVariable.Style == MultipleChoiceStyle.CheckboxGrid))
                         {
                             // The option loop stops adding columns once the options run out. If it
                             // used fewer than _numColumns columns, "none of the above" gets a new
@@ -305,7 +305,7 @@ namespace EvmeDex.Server.Dialog
                             else {
                                 columnStackPanel = columnGrid.Children[_numColumns - 1] as StackPanel;
                             }
-                            _noneOfTheAboveButton = CreateButton(MultipleChoiceStyle.VerticalCheckbox,
+                            _noneOfTheAboveButton = CreateButton(MultipleChoiceStyle.Checkboxes,
                                                                  "$00NOTA",
                                                                  GetResourceString("ui_nota"),
                                                                  _noneOfTheAboveButton_Checked,
@@ -321,7 +321,7 @@ namespace EvmeDex.Server.Dialog
                         }
 
                         innerStackPanel.Children.Add(columnGrid);
-                        if (multipleChoiceVariable.OtherAllowed && (multipleChoiceVariable.Style == MultipleChoiceStyle.HorizontalRadiobutton))
+                        if (multipleChoiceVariable.OtherAllowed && (multipleChoiceVariable.Style == MultipleChoiceStyle.RadioButtonGrid))
                         {
                             columnGrid = CreateOtherGrid();
                             columnGrid.Margin = new Thickness(0, 10, 0, 0);
@@ -343,12 +343,12 @@ namespace EvmeDex.Server.Dialog
                         }
 
                         if (multipleChoiceVariable.OtherAllowed) {
-                            if (multipleChoiceVariable.Style == MultipleChoiceStyle.VerticalRadiobutton) {
+                            if (multipleChoiceVariable.Style == MultipleChoiceStyle.RadioButtons) {
                                 innerStackPanel.Children.Add(CreateOtherGrid());
                             }
                             else
                             {
-                                _noneOfTheAboveButton = CreateButton(MultipleChoiceStyle.VerticalCheckbox,
+                                _noneOfTheAboveButton = CreateButton(MultipleChoiceStyle.Checkboxes,
                                                                      "$00NOTA",
                                                                      GetResourceString("ui_nota"),
                                                                      _noneOfTheAboveButton_Checked,
@@ -364,8 +364,8 @@ namespace EvmeDex.Server.Dialog
                     break;
                 }
 
-                case MultipleChoiceStyle.List:
-                case MultipleChoiceStyle.ListTruncated:
+                case MultipleChoiceStyle.SingleSelList:
+                case MultipleChoiceStyle.MultipleSelList:
                 {
                     var grid = new Grid();
                     int row = 0;
@@ -373,7 +373,7 @@ namespace EvmeDex.Server.Dialog
                     // Only single-select lists get a free-text box above the list. It both
                     // searches the list and holds an "other" answer. Multi-select lists with other
                     // allowed offer "none of the above" instead.
-                    if (multipleChoiceVariable.Style == MultipleChoiceStyle.List && multipleChoiceVariable.OtherAllowed)
+                    if (multipleChoiceVariable.Style == MultipleChoiceStyle.SingleSelList && multipleChoiceVariable.OtherAllowed)
                     {
                         grid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
                         _otherTextBox = new TextBox { Style = Application.Current.Resources[_dialogItemNode.ReadOnly ? "MultipleChoiceTextBoxReadOnlyStyle" : "MultipleChoiceTextBoxInputStyle"] as Style };
@@ -383,9 +383,9 @@ namespace EvmeDex.Server.Dialog
                         grid.Children.Add(_otherTextBox);
                     }
 
-                    // Single selection for List, extended selection for ListTruncated. The
+                    // Single selection for SingleSelList, extended selection for MultipleSelList. The
                     // answer-handling code relies on this split.
-                    var listSelectionMode = (multipleChoiceVariable.Style == MultipleChoiceStyle.List) ? SelectionMode.Single : SelectionMode.Extended;
+                    var listSelectionMode = (multipleChoiceVariable.Style == MultipleChoiceStyle.SingleSelList) ? SelectionMode.Single : SelectionMode.Extended;
 
                     _optionPromptList =
                         _dialogItemNode.GetOptions().Select(option => OptionPrompt.ToOptionPrompt(option)).ToList();
@@ -469,8 +469,8 @@ namespace EvmeDex.Server.Dialog
                                           RoutedEventHandler buttonCheckedHandler, RoutedEventHandler buttonUncheckedHandler)
         {
             ToggleButton button;
-            if ((style == MultipleChoiceStyle.VerticalRadiobutton) ||
-                (style == MultipleChoiceStyle.HorizontalRadiobutton))
+            if ((style == MultipleChoiceStyle.RadioButtons) ||
+                (style == MultipleChoiceStyle.RadioButtonGrid))
             {
                 button = new RadioButton();
                 // All radio buttons of one control, including "other", share one generated group
@@ -512,7 +512,7 @@ namespace EvmeDex.Server.Dialog
 
             // "Other" is always a radio button, whatever the style, because CreateOtherGrid is
             // used only by the radio styles.
-            _otherButton = CreateButton(MultipleChoiceStyle.VerticalRadiobutton,
+            _otherButton = CreateButton(MultipleChoiceStyle.RadioButtons,
                                         "$00OTHER", GetResourceString("ui_other"),
                                         _otherButton_Checked, _otherButton_Unchecked);
             _otherButton.VerticalAlignment = VerticalAlignment.Center;
@@ -539,14 +539,14 @@ namespace EvmeDex.Server.Dialog
                 MultipleChoiceVariable multipleChoiceVariable = Variable<MultipleChoiceVariable>();
                 switch (multipleChoiceVariable.Style)
                 {
-                    case MultipleChoiceStyle.VerticalRadiobutton:
-                    case MultipleChoiceStyle.HorizontalRadiobutton:
+                    case MultipleChoiceStyle.RadioButtons:
+                    case MultipleChoiceStyle.RadioButtonGrid:
                         // A radio check replaces the whole answer with the one option name.
                         _dialogItemNode.ListAnswer = new[] { (e.OriginalSource as RadioButton).Tag as string };
                         break;
 
-                    case MultipleChoiceStyle.VerticalCheckbox:
-                    case MultipleChoiceStyle.VerticalCheckboxTruncated:
+                    case MultipleChoiceStyle.Checkboxes:
+                    case MultipleChoiceStyle.CheckboxGrid:
                         if (multipleChoiceVariable.OtherAllowed) {
                             // Unchecking "none of the above" raises its Unchecked handler. That
                             // handler would otherwise clear ListAnswer, so _inCheckedButton
@@ -572,8 +572,8 @@ namespace EvmeDex.Server.Dialog
                 MultipleChoiceVariable multipleChoiceVariable = Variable<MultipleChoiceVariable>();
                 switch (multipleChoiceVariable.Style)
                 {
-                    case MultipleChoiceStyle.VerticalCheckbox:
-                    case MultipleChoiceStyle.VerticalCheckboxTruncated:
+                    case MultipleChoiceStyle.Checkboxes:
+                    case MultipleChoiceStyle.CheckboxGrid:
                         // Buttons cleared by "none of the above" are skipped; that handler stores
                         // the final answer itself.
                         if (!_inCheckedNoneOfTheAbove) {
@@ -716,7 +716,7 @@ namespace EvmeDex.Server.Dialog
                 var i = _listBox.SelectedItems;
                 if ((i != null) && (i.Count > 0)) {
                     var multipleChoiceVariable = Variable<MultipleChoiceVariable>();
-                    if (multipleChoiceVariable.Style == MultipleChoiceStyle.List) {
+                    if (multipleChoiceVariable.Style == MultipleChoiceStyle.SingleSelList) {
                         if (multipleChoiceVariable.OtherAllowed) {
                             // Picking an item copies its prompt into the other text box and
                             // focuses it, so the box and the list stay in step.
@@ -821,8 +821,8 @@ namespace EvmeDex.Server.Dialog
 
             switch (multipleChoiceVariable.Style)
             {
-                case MultipleChoiceStyle.VerticalRadiobutton:
-                case MultipleChoiceStyle.HorizontalRadiobutton:
+                case MultipleChoiceStyle.RadioButtons:
+                case MultipleChoiceStyle.RadioButtonGrid:
                 {
                     if (choicesList != null) {
                         // Only answers naming a real option select a button. Any other non-empty
@@ -857,8 +857,8 @@ namespace EvmeDex.Server.Dialog
                     break;
                 }
 
-                case MultipleChoiceStyle.VerticalCheckbox:
-                case MultipleChoiceStyle.VerticalCheckboxTruncated:
+                case MultipleChoiceStyle.Checkboxes:
+                case MultipleChoiceStyle.CheckboxGrid:
                 {
                     if (choicesList != null) {
                         if (_dialogItemNode.GetOptions().FirstOrDefault(option => (choicesList.Contains(option.Name))) != null) {
@@ -934,7 +934,7 @@ namespace EvmeDex.Server.Dialog
                     break;
                 }
 
-                case MultipleChoiceStyle.List:
+                case MultipleChoiceStyle.SingleSelList:
                 {
                     if (choicesList != null) {
                         Option option = _dialogItemNode.GetOptions().FirstOrDefault(o => choicesList.Contains(o.Name));
@@ -955,7 +955,7 @@ namespace EvmeDex.Server.Dialog
                     break;
                 }
 
-                case MultipleChoiceStyle.ListTruncated:
+                case MultipleChoiceStyle.MultipleSelList:
                 {
                     if (choicesList != null) {
                         var vals = _dialogItemNode.GetOptions().Where(o => choicesList.Contains(o.Name)).Select(o => OptionPrompt.ToOptionPrompt(o)).ToList();
@@ -995,8 +995,8 @@ namespace EvmeDex.Server.Dialog
                 default:
                     return;
 
-                case MultipleChoiceStyle.VerticalRadiobutton:
-                case MultipleChoiceStyle.HorizontalRadiobutton:
+                case MultipleChoiceStyle.RadioButtons:
+                case MultipleChoiceStyle.RadioButtonGrid:
                 {
                     var button = _buttons.FirstOrDefault(b => (b.Tag as string == optionName));
                     if (button != null) {
@@ -1016,8 +1016,8 @@ namespace EvmeDex.Server.Dialog
                     break;
                 }
 
-                case MultipleChoiceStyle.VerticalCheckbox:
-                case MultipleChoiceStyle.VerticalCheckboxTruncated:
+                case MultipleChoiceStyle.Checkboxes:
+                case MultipleChoiceStyle.CheckboxGrid:
                 {
                     var button = _buttons.FirstOrDefault(b => (b.Tag as string == optionName));
                     if (button != null) {
@@ -1028,7 +1028,7 @@ namespace EvmeDex.Server.Dialog
                     break;
                 }
 
-                case MultipleChoiceStyle.List:
+                case MultipleChoiceStyle.SingleSelList:
                 {
                     if (multipleChoiceVariable.OtherAllowed) {
                         _otherTextBox.Focus();
@@ -1041,7 +1041,7 @@ namespace EvmeDex.Server.Dialog
                     break;
                 }
 
-                case MultipleChoiceStyle.ListTruncated:
+                case MultipleChoiceStyle.MultipleSelList:
                 {
                     _listBox.Focus();
                     DialogControl.ScrollIntoView(_listBox);
@@ -1075,8 +1075,8 @@ namespace EvmeDex.Server.Dialog
                 default:
                     return;
 
-                case MultipleChoiceStyle.VerticalRadiobutton:
-                case MultipleChoiceStyle.HorizontalRadiobutton:
+                case MultipleChoiceStyle.RadioButtons:
+                case MultipleChoiceStyle.RadioButtonGrid:
                     // On save, non-empty other text wins over any checked option and becomes the
                     // answer, and the other button is checked to match.
                     if (multipleChoiceVariable.OtherAllowed && !string.IsNullOrEmpty(_otherTextBox.Text)) {
@@ -1085,7 +1085,7 @@ namespace EvmeDex.Server.Dialog
                     }
                     break;
 
-                case MultipleChoiceStyle.List:
+                case MultipleChoiceStyle.SingleSelList:
                     if (multipleChoiceVariable.OtherAllowed) {
                         // Text equal to an option's prompt leaves the list-driven answer alone.
                         // Any other text becomes the answer, and empty text clears it.
@@ -1135,8 +1135,8 @@ namespace EvmeDex.Server.Dialog
             get {
                 var multipleChoiceVariable = Variable<MultipleChoiceVariable>();
                 switch (multipleChoiceVariable.Style) {
-                    case MultipleChoiceStyle.VerticalRadiobutton:
-                    case MultipleChoiceStyle.HorizontalRadiobutton:
+                    case MultipleChoiceStyle.RadioButtons:
+                    case MultipleChoiceStyle.RadioButtonGrid:
                         var control = FocusManager.GetFocusedElement() as Control;
                         if ((control != null) && (control.Tag != null)) {
                             if (multipleChoiceVariable.OtherAllowed) {
@@ -1155,8 +1155,8 @@ namespace EvmeDex.Server.Dialog
                         }
                         return string.Empty;
 
-                    case MultipleChoiceStyle.VerticalCheckbox:
-                    case MultipleChoiceStyle.VerticalCheckboxTruncated:
+                    case MultipleChoiceStyle.Checkboxes:
+                    case MultipleChoiceStyle.CheckboxGrid:
                         var control2 = FocusManager.GetFocusedElement() as Control;
                         if ((control2 != null) && (control2.Tag != null) && (control2 is CheckBox)) {
                             var button = _buttons.FirstOrDefault(b => (control2.Tag.Equals(b.Tag)));
@@ -1186,8 +1186,8 @@ namespace EvmeDex.Server.Dialog
         {
             if ((e.Key == Key.Left) || (e.Key == Key.Up) || (e.Key == Key.Right) || (e.Key == Key.Down)) {
                 var multipleChoiceVariable = Variable<MultipleChoiceVariable>();
-                if ((multipleChoiceVariable.Style == MultipleChoiceStyle.VerticalRadiobutton) ||
-                    (multipleChoiceVariable.Style == MultipleChoiceStyle.HorizontalRadiobutton)) {
+                if ((multipleChoiceVariable.Style == MultipleChoiceStyle.RadioButtons) ||
+                    (multipleChoiceVariable.Style == MultipleChoiceStyle.RadioButtonGrid)) {
                     var choices = _dialogItemNode.GetOptions().Select(option => option.Name).ToList();
                     var values = new List<string>(choices);
                     if (multipleChoiceVariable.OtherAllowed) {
@@ -1234,8 +1234,8 @@ namespace EvmeDex.Server.Dialog
                         e.Handled = true;
                     }
                 }
-                else if ((multipleChoiceVariable.Style == MultipleChoiceStyle.List) ||
-                         (multipleChoiceVariable.Style == MultipleChoiceStyle.ListTruncated)) {
+                else if ((multipleChoiceVariable.Style == MultipleChoiceStyle.SingleSelList) ||
+                         (multipleChoiceVariable.Style == MultipleChoiceStyle.MultipleSelList)) {
                     // In list styles, when nothing is selected, Up or Down jumps to the item
                     // matching the typed text, or to index 0. Otherwise the selection moves one
                     // step and stops at the ends without wrapping.

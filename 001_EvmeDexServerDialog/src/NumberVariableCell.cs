@@ -28,9 +28,9 @@ namespace EvmeDex.Server.Dialog
 			{
 				string errorMsg;
 				string stringAnswer = value as string;
-				// Text the node accepts (result None) clears the cache. Rejected text is cached
+				// Text the node accepts (result AnswerWasSet) clears the cache. Rejected text is cached
 				// and shown in place of the stored answer until the script changes the answer.
-				if (this.DialogItemNode.SetAnswerString(stringAnswer, out errorMsg) == SetAnswerResult.None)
+				if (this.DialogItemNode.SetAnswerString(stringAnswer, out errorMsg) == SetAnswerResult.AnswerWasSet)
 					this._cachedAnswer = null;
 				else
 					this._cachedAnswer = stringAnswer;

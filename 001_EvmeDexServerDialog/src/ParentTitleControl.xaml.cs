@@ -25,19 +25,19 @@ namespace EvmeDex.Server.Dialog
 			// Configure the context menu
 			this.ContextMenu.InterviewNode = interviewNode;
 
-			// Only chapters have the interview context menu
-			if (interviewNode == null || interviewNode.Type != InterviewNodeType.Chapter)
+			// Only dialogs have the interview context menu
+			if (interviewNode == null || interviewNode.Type != InterviewNodeType.Dialog)
 				this.ContextMenu.Visibility = Visibility.Collapsed;
 		}
 
 		/// <summary>
-		/// The text is rebuilt only when forced or when the node's update flags include Text.
+		/// The text is rebuilt only when forced or when the node's update flags include NodeTitle.
 		/// Otherwise the current title is kept.
 		/// </summary>
 		public void Update(bool forceUpdate)
 		{
 			// Make sure text is up-to-date.
-			if (forceUpdate || (this.ContextMenu.InterviewNode.UpdateFlags & InterviewNodeUpdateFlags.Text) == InterviewNodeUpdateFlags.Text)
+			if (forceUpdate || (this.ContextMenu.InterviewNode.UpdateFlags & DialogUpdateFlags.NodeTitle) == DialogUpdateFlags.NodeTitle)
 			{
 				StringBuilder displayText = new StringBuilder();
 				// The parse goes to a plain string with Wrap, so marked-up line breaks become

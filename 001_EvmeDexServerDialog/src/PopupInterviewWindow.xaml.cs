@@ -39,7 +39,7 @@ namespace EvmeDex.Server.Dialog
         private void _dialogControl_FocusLeaving(object sender, FocusLeavingEventArgs e)
         {
             // Wraps tab focus around inside the popup rather than letting it leave the window.
-            if (e.FocusDirection == FocusDirection.Next)
+            if (e.FocusDirection == FocusDirection.Forward)
                 _dialogControl.SetFocusToFirstControl();
             else
                 _dialogControl.SetFocusToLastControl();

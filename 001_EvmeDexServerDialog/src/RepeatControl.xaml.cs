@@ -47,7 +47,7 @@ namespace EvmeDex.Server.Dialog
         public void Update(bool forceUpdate)
         {
             // Only update if we're forced to do so or if our update flags indicate we need to...
-            if (forceUpdate || ((_repeatNode.UpdateFlags & UpdateFlags.TextUpdateDependentsOnly) == UpdateFlags.TextUpdateDependentsOnly) || ((_repeatNode.DescendantUpdateflags & DescendantUpdateFlags.Update) != 0))
+            if (forceUpdate || ((_repeatNode.UpdateFlags & DialogUpdateFlags.ChildCount) == DialogUpdateFlags.ChildCount) || ((_repeatNode.DescendantUpdateflags & DialogUpdateFlags.DialogRelated) != 0))
             {
                 // Grab dialog spacing from the theme resources and zero-out the bottom margin...
                 Thickness margin = (Thickness)Application.Current.Resources["InterDialogSpacing"];
@@ -68,7 +68,7 @@ namespace EvmeDex.Server.Dialog
                     control = null;
 
                     // If it wasn't newly created in this update...
-                    if ((childNode.UpdateFlags & UpdateFlags.TextNewBitsDependentsOnly) != UpdateFlags.TextNewBitsDependentsOnly)
+                    if ((childNode.UpdateFlags & DialogUpdateFlags.NewlyAdded) != DialogUpdateFlags.NewlyAdded)
                     {
                         // See if the element has already been added by looking throughout the layout root's children
                         // for a control with the same ID...
@@ -160,7 +160,7 @@ namespace EvmeDex.Server.Dialog
                         control = LayoutRoot.Children[index] as DialogContentControl;
                         // The add button is forced to refresh for a new iteration as well as on a
                         // forced update.
-                        control.UpdateAddButton(forceUpdate || ((childNode.UpdateFlags & UpdateFlags.TextNewBitsDependentsOnly) == UpdateFlags.TextNewBitsDependentsOnly));
+                        control.UpdateAddButton(forceUpdate || ((childNode.UpdateFlags & DialogUpdateFlags.NewlyAdded) == DialogUpdateFlags.NewlyAdded));
                     }
                 }
             }

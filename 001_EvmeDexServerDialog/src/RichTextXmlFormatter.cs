@@ -130,13 +130,13 @@ namespace EvmeDex.Server.Dialog
             {
                 _contentWriter.WriteAttributeString("FontStyle", "Italic");
             }
-            if (parser.IsCodeEnabled(PairedCode.Subscript))
+            if (parser.IsCodeEnabled(PairedCode.SmallCaps))
             {
-                // Subscript text is drawn at three quarters of the base size, for example 12
+                // SmallCaps text is drawn at three quarters of the base size, for example 12
                 // becomes 9.
                 sizeAdj = sizeAdj * .75;
             }
-            if (parser.IsCodeEnabled(PairedCode.BiggerSmaller))
+            if (parser.IsCodeEnabled(PairedCode.FontSizeChange))
             {
                 sizeAdj = parser.ChangeFontSize(sizeAdj);
             }
@@ -153,7 +153,7 @@ namespace EvmeDex.Server.Dialog
 
         /// <summary>
         /// Builds a key from the indexes of enabled paired codes 0 to 5, plus the size change for
-        /// BiggerSmaller; for example Bold, Italic and a bigger-by-2 change might give "01"
+        /// FontSizeChange; for example Bold, Italic and a bigger-by-2 change might give "01"
         /// followed by the code index and "+2".
         /// </summary>
         private static string GetStyleKey(IDotCodeParser parser)
@@ -165,23 +165,23 @@ namespace EvmeDex.Server.Dialog
                 {
                     builder.AppendFormat(CultureInfo.InvariantCulture, "{0}", i);
 
-                    // The BiggerSmaller code is the only paired code that has an associated parameter.
+                    // The FontSizeChange code is the only paired code that has an associated parameter.
                     // So, we use this value in our style key which determines the set of Style elements that we have
                     // previously published. There is a rare, but valid case where two calls to IDotCodeParser.IsCodeEnabled 
-                    // would return true for the BiggerSmaller code. However, the formatting would then be different because
+                    // would return true for the FontSizeChange code. However, the formatting would then be different because
                     // the FontSizeChange structures would e different. e.g.
                     //
                     //     Default font size = 12 pt,
-                    //     First call to IsCodeEnabled selects the FontSizeChange = {Direction: ChangeDirection.Smaller; Amount: 2;}
-                    //     Second call to IsCodeEnabled selects the FontSizeChange = {Direction: ChangeDirection.Bigger; Amount: 4;}
+                    //     First call to IsCodeEnabled selects the FontSizeChange = {Direction: ChangeDirection.Decrease; Amount: 2;}
+                    //     Second call to IsCodeEnabled selects the FontSizeChange = {Direction: ChangeDirection.Increase; Amount: 4;}
                     //
                     // In this rare case, the resulting font sizes applied to the text are 10 and 16, respectively. We must
                     // be careful to use different styles in these cases (we could use the same style, but we would need to
                     // either split the run of text into two and/or use nesting the Span elements.
-                    if (i == (int)PairedCode.BiggerSmaller)
+                    if (i == (int)PairedCode.FontSizeChange)
                     {
                         FontSizeChange fontsSizeChange = parser.FontSizeChange;
-                        builder.AppendFormat(CultureInfo.InvariantCulture, "{0}{1}", fontsSizeChange.Direction == FontSizeChange.ChangeDirection.Bigger ? '+' : '-', fontsSizeChange.Amount);
+                        builder.AppendFormat(CultureInfo.InvariantCulture, "{0}{1}", fontsSizeChange.Direction == FontSizeChange.ChangeDirection.Increase ? '+' : '-', fontsSizeChange.Amount);
                     }
                 }
             }
@@ -206,7 +206,7 @@ namespace EvmeDex.Server.Dialog
             {
                 _styleWriter.WriteAttributeString("FontStyle", "Italic");
             }
-            if (parser.IsCodeEnabled(PairedCode.Strikeout))
+            if (parser.IsCodeEnabled(PairedCode.Strikethrough))
             {
                 _styleWriter.WriteAttributeString("Effect", "Strike");
             }
@@ -214,13 +214,13 @@ namespace EvmeDex.Server.Dialog
             {
                 _styleWriter.WriteAttributeString("Decoration", "Underline");
             }
-            if (parser.IsCodeEnabled(PairedCode.Subscript))
+            if (parser.IsCodeEnabled(PairedCode.SmallCaps))
             {
-                // Subscript is scaled before the BiggerSmaller change, so the parser's adjustment
+                // SmallCaps is scaled before the FontSizeChange code, so the parser's adjustment
                 // applies to the already reduced size.
                 sizeAdj = sizeAdj * .75;
             }
-            if (parser.IsCodeEnabled(PairedCode.BiggerSmaller))
+            if (parser.IsCodeEnabled(PairedCode.FontSizeChange))
             {
                 sizeAdj = parser.ChangeFontSize(sizeAdj);
             }

@@ -45,12 +45,12 @@ namespace EvmeDex.Server.Dialog
 		{
 			switch (dialogItemNode.DialogItem.Type)
 			{
-				case DialogItemType.Text:
-				case DialogItemType.Number:
-				case DialogItemType.Date:
-				case DialogItemType.TrueFalse:
-				case DialogItemType.MultipleChoice:
-				case DialogItemType.ChildDialog:
+				case DialogItemType.TextVariable:
+				case DialogItemType.NumberVariable:
+				case DialogItemType.DateVariable:
+				case DialogItemType.TrueFalseVariable:
+				case DialogItemType.MultipleChoiceVariable:
+				case DialogItemType.Dialog:
 					return true;
 				default:
 					return false;
@@ -123,12 +123,12 @@ namespace EvmeDex.Server.Dialog
 				VariableColumn column;
 				switch (node.DialogItem.Type)
 				{
-					case DialogItemType.Text: column = new TextVariableColumn(Spreadsheet.Columns.Count); break;
-					case DialogItemType.Number: column = new NumberVariableColumn(Spreadsheet.Columns.Count); break;
-					case DialogItemType.Date: column = new DateVariableColumn(Spreadsheet.Columns.Count); break;
-					case DialogItemType.TrueFalse: column = new TrueFalseVariableColumn(Spreadsheet.Columns.Count, node.Parent.Dialog.GroupType); break;
-					case DialogItemType.MultipleChoice: column = new MultipleChoiceVariableColumn(Spreadsheet.Columns.Count, node.DialogItem as MultipleChoiceVariable); break;
-					case DialogItemType.ChildDialog: column = new ChildDialogColumn(Spreadsheet.Columns.Count, node.Parent.Dialog.GroupType); break;
+					case DialogItemType.TextVariable: column = new TextVariableColumn(Spreadsheet.Columns.Count); break;
+					case DialogItemType.NumberVariable: column = new NumberVariableColumn(Spreadsheet.Columns.Count); break;
+					case DialogItemType.DateVariable: column = new DateVariableColumn(Spreadsheet.Columns.Count); break;
+					case DialogItemType.TrueFalseVariable: column = new TrueFalseVariableColumn(Spreadsheet.Columns.Count, node.Parent.Dialog.GroupType); break;
+					case DialogItemType.MultipleChoiceVariable: column = new MultipleChoiceVariableColumn(Spreadsheet.Columns.Count, node.DialogItem as MultipleChoiceVariable); break;
+					case DialogItemType.Dialog: column = new ChildDialogColumn(Spreadsheet.Columns.Count, node.Parent.Dialog.GroupType); break;
 					default: throw new Exception("Invalid spreadsheet column type.");
 				}
 				// The column index becomes the header content, which the header template binds to
@@ -140,7 +140,7 @@ namespace EvmeDex.Server.Dialog
 				// This is used for showing the resource icon. We only need it if one of the node's items has a resource.
 				if (node.Resource != null)
 					_hasResource = true;
-				else if (node.DialogItem.Type == DialogItemType.MultipleChoice)
+				else if (node.DialogItem.Type == DialogItemType.MultipleChoiceVariable)
 				{
 					// A multiple-choice column also counts when any one of its options has a
 					// resource.
@@ -179,10 +179,10 @@ namespace EvmeDex.Server.Dialog
 
 			// Only show the select button if the dialog has a data source of a supported type
 			DataSource dataSource = ((Engine.Dialog)DialogItemNode.DialogItem).DataSource;
-			// Select is shown only for File, TableContentServer and CDataContentServer data
+			// Select is shown only for CurrentAnswerFile, AnswerFile and Custom data
 			// sources.
 			if (dataSource == null
-				|| (dataSource.Type != DataSourceType.File && dataSource.Type != DataSourceType.TableContentServer && dataSource.Type != DataSourceType.CDataContentServer))
+				|| (dataSource.Type != DataSourceType.CurrentAnswerFile && dataSource.Type != DataSourceType.AnswerFile && dataSource.Type != DataSourceType.Custom))
 			{
 				SelectCmd.Visibility = SelectCmdSeparator.Visibility = Visibility.Collapsed;
 			}
@@ -282,13 +282,13 @@ namespace EvmeDex.Server.Dialog
 			_inUpdate = true;
 
 			// Check if we need to update the header text or the column visibility
-			if (forceUpdate || (_dialogItemNode.UpdateFlags & UpdateFlags.Visibility) == UpdateFlags.Visibility)
+			if (forceUpdate || (_dialogItemNode.UpdateFlags & DialogUpdateFlags.Hidden) == DialogUpdateFlags.Hidden)
 				Visibility = _dialogItemNode.Hidden ? Visibility.Collapsed : Visibility.Visible;
-			if (forceUpdate || (_dialogItemNode.UpdateFlags & UpdateFlags.Gray) == UpdateFlags.Gray)
+			if (forceUpdate || (_dialogItemNode.UpdateFlags & DialogUpdateFlags.Gray) == DialogUpdateFlags.Gray)
 				IsEnabled = !_dialogItemNode.Gray;
 
 			if (_columnHeaders != null
-				&& (forceUpdate || (_repeatNode.DescendantUpdateflags & (UpdateFlags.Visibility | UpdateFlags.Gray)) != 0))
+				&& (forceUpdate || (_repeatNode.DescendantUpdateflags & (DialogUpdateFlags.Hidden | DialogUpdateFlags.Gray)) != 0))
 			{
 				// Columns are matched to the first iteration's items by index, so column order
 				// must follow GetColumnItemNodes.
@@ -298,9 +298,9 @@ namespace EvmeDex.Server.Dialog
 				{
 					DialogItemNode columnNode = columnNodes[i];
 
-					if (forceUpdate || (columnNode.UpdateFlags & UpdateFlags.Visibility) == UpdateFlags.Visibility)
+					if (forceUpdate || (columnNode.UpdateFlags & DialogUpdateFlags.Hidden) == DialogUpdateFlags.Hidden)
 						Spreadsheet.Columns[i].Visibility = columnNode.Hidden ? Visibility.Collapsed : Visibility.Visible;
-					if (forceUpdate || (columnNode.UpdateFlags & (UpdateFlags.Gray | UpdateFlags.Prompt)) != 0) {
+					if (forceUpdate || (columnNode.UpdateFlags & (DialogUpdateFlags.Gray | DialogUpdateFlags.Prompt)) != 0) {
 						var textBlock = _columnHeaders[i];
 						// A prompt of exactly "NONE" leaves the header text unchanged.
 						if (String.CompareOrdinal(columnNode.Prompt, "NONE") != 0) {
@@ -314,17 +314,17 @@ namespace EvmeDex.Server.Dialog
 							double fixedCharWidth=0.0;
 							if (columnNode.DialogItem is Variable vble)
 							{
-								if (vble.ColumnWidth == ColumnWidth.Characters)
+								if (vble.ColumnWidth == ColumnWidth.AtLeast)
 									fixedCharWidth = vble.ColumnWidthValue;
 								else
 									switch (columnNode.DialogItem.Type) {
-										case DialogItemType.Text:
+										case DialogItemType.TextVariable:
 											fixedCharWidth=24.0; break;
-										case DialogItemType.Number:
+										case DialogItemType.NumberVariable:
 											fixedCharWidth=12.0; break;
-										case DialogItemType.Date:
+										case DialogItemType.DateVariable:
 											fixedCharWidth=10.0; break;
-										case DialogItemType.MultipleChoice:
+										case DialogItemType.MultipleChoiceVariable:
 											fixedCharWidth=16.0; break;
 										// We let everything else default to natural width.
 										default: break;
@@ -339,7 +339,7 @@ namespace EvmeDex.Server.Dialog
 				}
 			}
 
-			if (forceUpdate || (_repeatNode.DescendantUpdateflags & (UpdateFlags.Iterations | UpdateFlags.Answer)) != 0)
+			if (forceUpdate || (_repeatNode.DescendantUpdateflags & (DialogUpdateFlags.ChildCount | DialogUpdateFlags.RepeatAnswer)) != 0)
 			{
 				// Update the iterations.
 				ObservableCollection<IterationRow> data = Spreadsheet.ItemsSource as ObservableCollection<IterationRow>;
@@ -351,8 +351,8 @@ namespace EvmeDex.Server.Dialog
 					IterationNode node = _repeatNode.Children[i] as IterationNode;
 					IterationRow iterationRow = null;
 
-					// Update the iteration row if it wasn't deleted.
-					if ((node.UpdateFlags & UpdateFlags.Iterations) != UpdateFlags.Iterations) // Was not deleted
+					// Update the iteration row if it wasn't newly added.
+					if ((node.UpdateFlags & DialogUpdateFlags.NewlyAdded) != DialogUpdateFlags.NewlyAdded) // Was not newly added
 					{
 						int j = i;
 						// Scan forward from row i for the row holding this node's ID; rows in
@@ -843,7 +843,7 @@ namespace EvmeDex.Server.Dialog
 				{
 					// A child-dialog cell in the first column is entered with the option name
 					// "$00GROUPED".
-					string optionName = iterationRow.Cells[0].DialogItemNode.DialogItem.Type == DialogItemType.ChildDialog
+					string optionName = iterationRow.Cells[0].DialogItemNode.DialogItem.Type == DialogItemType.Dialog
 						? "$00GROUPED"
 						: null;
 					// Deferred until the focus change that raised this event is done.
@@ -964,7 +964,7 @@ namespace EvmeDex.Server.Dialog
 					DialogItemNode node = variableCell.DialogItemNode;
 
 					// Do these two tasks for multiple choices...
-					if (node.DialogItem.Type == DialogItemType.MultipleChoice)
+					if (node.DialogItem.Type == DialogItemType.MultipleChoiceVariable)
 					{
 						// Get the proper ResourceOptionName...
 						Control control = iterationRow.EditControl;
@@ -999,7 +999,7 @@ namespace EvmeDex.Server.Dialog
 			DialogItemNode node = e.ChildDialogCell.DialogItemNode;
 			// Entering a child of a grouped true/false dialog also sets that cell's answer to
 			// true.
-			if (node.Parent.Dialog.GroupType != TrueFalseGroupType.General)
+			if (node.Parent.Dialog.GroupType != TrueFalseGroupType.None)
 				e.ChildDialogCell.Answer = true;
 
 			// Find the child node that corresponds to the link just clicked
@@ -1089,7 +1089,7 @@ namespace EvmeDex.Server.Dialog
 			// Clear the answer
 			node.ClearAnswer();
 
-			if (node.DialogItem.Type == DialogItemType.MultipleChoice)
+			if (node.DialogItem.Type == DialogItemType.MultipleChoiceVariable)
 			{
 				// Deselect the selected item
 				MultipleChoiceVariable varx = node.DialogItem as MultipleChoiceVariable;

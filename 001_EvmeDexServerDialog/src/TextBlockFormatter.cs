@@ -47,7 +47,7 @@ namespace EvmeDex.Server.Dialog
 		{
 			Run run = new Run();
 			// Each run gets its own absolute size, worked out from the base size and not
-			// inherited. For example, a base of 16 with Small enabled gives 12.
+			// inherited. For example, a base of 16 with SmallCaps enabled gives 12.
 			double fontSize = _fontSize; // must compute an absolute font size
 
 			if (parser.IsCodeEnabled(PairedCode.Bold))
@@ -59,11 +59,11 @@ namespace EvmeDex.Server.Dialog
 				run.TextDecorations = TextDecorations.Underline;
 
 			// Compute font size
-			if (parser.IsCodeEnabled(PairedCode.Small))
+			if (parser.IsCodeEnabled(PairedCode.SmallCaps))
 				fontSize *= 0.75;
-			// The alternate-font size is applied after the Small reduction, so the parser receives
+			// The FontSizeChange size is applied after the SmallCaps reduction, so the parser receives
 			// the already-reduced value.
-			if (parser.IsCodeEnabled(PairedCode.AlternateFont))
+			if (parser.IsCodeEnabled(PairedCode.FontSizeChange))
 				fontSize = parser.ChangeFontSize(fontSize);
 
 			run.FontSize = fontSize;

@@ -191,7 +191,7 @@ namespace EvmeDex.Server.Dialog
                     return base.FieldWidth;
                 }
 
-                return FieldWidth.MultiLine;
+                return FieldWidth.Full;
             }
         }
 

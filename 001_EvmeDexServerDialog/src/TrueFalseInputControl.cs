@@ -33,7 +33,7 @@ namespace EvmeDex.Server.Dialog
             // checking the group type; only the yes/no layout adds _buttons[1].
             switch (Dialog.GroupType)
             {
-                case TrueFalseGroupType.TrueFalse:
+                case TrueFalseGroupType.None:
                     content = new TextBlock()
                     {
                         Style = Application.Current.Resources["DialogTextStyle"] as Style,
@@ -108,8 +108,8 @@ namespace EvmeDex.Server.Dialog
                     }
                     break;
 
-                case TrueFalseGroupType.Check:
-                case TrueFalseGroupType.RadioButton:
+                case TrueFalseGroupType.MultipleSelect:
+                case TrueFalseGroupType.SingleSelect:
                     var tb = new TextBlock()
                     {
                         Style = Application.Current.Resources["DialogTextStyle"] as Style,
@@ -118,12 +118,12 @@ namespace EvmeDex.Server.Dialog
                     };
                     // Each single radio button gets a fresh GUID group name so it never joins a
                     // group with radio buttons in other controls.
-                    ToggleButton b = (Dialog.GroupType == TrueFalseGroupType.RadioButton) ? (ToggleButton)new RadioButton() {
+                    ToggleButton b = (Dialog.GroupType == TrueFalseGroupType.SingleSelect) ? (ToggleButton)new RadioButton() {
                                                                                                      GroupName = Guid.NewGuid().ToString()
                                                                                                        } : new CheckBox();
                     // A lone radio button cannot be unchecked by the user, so only the checkbox
                     // also needs an Unchecked handler.
-                    if (Dialog.GroupType == TrueFalseGroupType.RadioButton)
+                    if (Dialog.GroupType == TrueFalseGroupType.SingleSelect)
                         b.Checked += button1_Checked;
                     else
                     {
@@ -144,9 +144,9 @@ namespace EvmeDex.Server.Dialog
 
             // Single-button layouts draw the prompt as the button's own text instead of a separate
             // prompt, so the text is parsed into that TextBlock here.
-            if (Dialog.GroupType != TrueFalseGroupType.TrueFalse && base.DisplayPrompt)
+            if (Dialog.GroupType != TrueFalseGroupType.None && base.DisplayPrompt)
             {
-                if (forceUpdate || ((_dialogItemNode.UpdateFlags & UpdateFlags.HeadingText) == UpdateFlags.HeadingText))
+                if (forceUpdate || ((_dialogItemNode.UpdateFlags & DialogUpdateFlags.Prompt) == DialogUpdateFlags.Prompt))
                 {
                     var tb = _buttons[0].Content as TextBlock;
                     DialogControl.DotCodeParser.Parse(new PromptParserSource(_dialogItemNode), new TextBlockFormatter(tb, tb.FontSize, Colors.Black, false), false);
@@ -166,7 +166,7 @@ namespace EvmeDex.Server.Dialog
             {
                 // The separate prompt is suppressed for single-button layouts because the prompt
                 // already sits in the button.
-                if (Dialog.GroupType != TrueFalseGroupType.TrueFalse)
+                if (Dialog.GroupType != TrueFalseGroupType.None)
                     return false;
                 return base.DisplayPrompt;
             }
@@ -178,7 +178,7 @@ namespace EvmeDex.Server.Dialog
             {
                 // The stacked yes/no layout always puts its prompt above the group box.
                 if (!this.Variable<TrueFalseVariable>().TrueFalseSameLine)
-                    return PromptPosition.Above;
+                    return PromptPosition.Top;
                 return base.PromptPosition;
             }
         }
@@ -187,7 +187,7 @@ namespace EvmeDex.Server.Dialog
         {
             get
             {
-                if (Dialog.GroupType == TrueFalseGroupType.TrueFalse)
+                if (Dialog.GroupType == TrueFalseGroupType.None)
                 {
                     // Stacked layout uses the configured field width; side-by-side and
                     // single-button layouts size to their measured content.
@@ -211,7 +211,7 @@ namespace EvmeDex.Server.Dialog
                 {
                     switch (Dialog.GroupType)
                     {
-                        case TrueFalseGroupType.TrueFalse:
+                        case TrueFalseGroupType.None:
                             if (this.Variable<TrueFalseVariable>().TrueFalseSameLine)
                             {
                                 _calculatedWidth = ControlWidth(_buttons[0]);
@@ -235,8 +235,8 @@ namespace EvmeDex.Server.Dialog
                                 _calculatedWidth += Math.Max((_buttons[0].Content as TextBlock).ActualWidth, (_buttons[1].Content as TextBlock).ActualWidth);
                             }
                             break;
-                        case TrueFalseGroupType.RadioButton:
-                        case TrueFalseGroupType.Check:
+                        case TrueFalseGroupType.SingleSelect:
+                        case TrueFalseGroupType.MultipleSelect:
                             _calculatedWidth = ControlWidth(_buttons[0]);
                             _calculatedWidth += 18;  //radio button width 4 + space between button and text
                             var tb = (TextBlock)_buttons[0].Content;
@@ -260,7 +260,7 @@ namespace EvmeDex.Server.Dialog
             var b = _dialogItemNode.BoolAnswer;
             switch (Dialog.GroupType)
             {
-                case TrueFalseGroupType.TrueFalse:
+                case TrueFalseGroupType.None:
                     // A null answer leaves both buttons unchecked rather than treating it as
                     // false.
                     if (b != null)
@@ -272,8 +272,8 @@ namespace EvmeDex.Server.Dialog
                         _buttons[0].IsChecked = _buttons[1].IsChecked = false;
                     break;
 
-                case TrueFalseGroupType.RadioButton:
-                case TrueFalseGroupType.Check:
+                case TrueFalseGroupType.SingleSelect:
+                case TrueFalseGroupType.MultipleSelect:
                     if (b != null)
                         _buttons[0].IsChecked = b;
                     else
@@ -318,12 +318,12 @@ namespace EvmeDex.Server.Dialog
         {
             switch (Dialog.GroupType)
             {
-                case TrueFalseGroupType.TrueFalse:
+                case TrueFalseGroupType.None:
                     // Any option name other than "True", null included, focuses the "No" button.
                     _buttons[optionName == "True" ? 0 : 1].Focus();
                     break;
-                case TrueFalseGroupType.RadioButton:
-                case TrueFalseGroupType.Check:
+                case TrueFalseGroupType.SingleSelect:
+                case TrueFalseGroupType.MultipleSelect:
                     _buttons[0].Focus();
                     break;
             }
@@ -339,7 +339,7 @@ namespace EvmeDex.Server.Dialog
             {
                 switch (Dialog.GroupType)
                 {
-                    case TrueFalseGroupType.TrueFalse:
+                    case TrueFalseGroupType.None:
                         // Reports which yes/no button has focus; anything other than the "Yes"
                         // button, including no focus, reads as "False".
                         if (!ReferenceEquals(_buttons[0], FocusManager.GetFocusedElement()))
@@ -355,7 +355,7 @@ namespace EvmeDex.Server.Dialog
         {
             // In the yes/no layout any arrow key flips the answer to the other button and moves
             // focus with it, then resyncs both buttons.
-            if (Dialog.GroupType == TrueFalseGroupType.TrueFalse)
+            if (Dialog.GroupType == TrueFalseGroupType.None)
             {
                 switch (e.Key)
                 {

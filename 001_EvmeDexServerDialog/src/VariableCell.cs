@@ -115,7 +115,7 @@ namespace EvmeDex.Server.Dialog
 		internal virtual void Update(bool forceUpdate)
 		{
 			// Check whether the answer changed
-			if (forceUpdate || (this._dialogItemNode.UpdateFlags & UpdateFlags.AnswerChanged) == UpdateFlags.AnswerChanged)
+			if (forceUpdate || (this._dialogItemNode.UpdateFlags & DialogUpdateFlags.AnswerRelated) != 0)
 			{
 				// Cached answers are dropped before listeners are told, so a rebinding reads the
 				// new value from the node.
@@ -124,7 +124,7 @@ namespace EvmeDex.Server.Dialog
 			}
 
 			// Check whether it's enabled or not and should therefore be grayed out
-			if (forceUpdate || (this._dialogItemNode.UpdateFlags & (UpdateFlags.GrayChanged | UpdateFlags.SetByScriptChanged | UpdateFlags.ReadOnlyChanged)) != UpdateFlags.None)
+			if (forceUpdate || (this._dialogItemNode.UpdateFlags & (DialogUpdateFlags.Gray | DialogUpdateFlags.SetByDialogScript)) != DialogUpdateFlags.None)
 			{
 				// All three are raised together because each one depends on the same three flags.
 				this.NotifyPropertyChanged("Foreground");

@@ -161,8 +161,8 @@ namespace EvmeDex.Server.Dialog {
 					Mode = BindingMode.TwoWay
 				}
 			};
-			// Any group type other than Radio renders as a CheckBox.
-			string controlTypeName = (groupType == TrueFalseGroupType.Radio) ? "RadioButton" : "CheckBox";
+			// Any group type other than SingleSelect renders as a CheckBox.
+			string controlTypeName = (groupType == TrueFalseGroupType.SingleSelect) ? "RadioButton" : "CheckBox";
 			CellTemplate = CreateCellTemplate(null, null, controlTypeName, controlBindings, "HorizontalAlignment='Center' VerticalAlignment='Center' Style='{StaticResource SpreadsheetTrueFalseInputStyle}'");
 			// The control is editable directly in the display template, so the grid's separate
 			// edit mode is turned off.
