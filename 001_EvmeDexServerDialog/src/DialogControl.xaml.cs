@@ -1409,14 +1409,14 @@ namespace EvmeDex.Server.Dialog
                         }
 
                         // Going backward into an iteration, its visible, enabled Add button,
-                        // assumed to be the last layout child, takes focus before the fields.
+                        // the last button of the last layout child, takes focus before the fields.
                         if (direction == FocusDirection.Reverse && interviewNode.Type == InterviewNodeType.Iteration)
                         {
                             IterationNode node = interviewNode as IterationNode;
                             if (node.DisplayAddButton && node.AddButtonVisibility == Visibility.Visible && node.AddButtonIsEnabled)
                             {
                                 DialogContentControl dialogNodeCtrl = FindDialogContentControl(this.ContentGrid.Children, node.ID);
-                                Button addButton = dialogNodeCtrl.LayoutRoot.Children[dialogNodeCtrl.LayoutRoot.Children.Count - 1] as Button;
+                                Button addButton = (dialogNodeCtrl.LayoutRoot.Children[dialogNodeCtrl.LayoutRoot.Children.Count - 1] as Grid).Children.Last() as Button;
                                 addButton.Focus();
 
                                 callbackFunction(true);
