@@ -2,14 +2,14 @@ using System.Windows.Controls;
 
 namespace EvmeDex.Server.Dialog
 {
+    /// <summary>
+    /// The root visual: hosts the engine's current interview, the root interview, which has no script link and
+    /// no computation variable. It is pushed on the interview stack first, so pop-ups count from depth 2.
+    /// </summary>
     public class InterviewPage : UserControl, IInterview
     {
         private DialogControl _dialogControl;
 
-        /// <summary>
-        /// The root visual: hosts the engine's current interview, the root interview, which has no script link and
-        /// no computation variable. It is pushed on the interview stack first, so pop-ups count from depth 2.
-        /// </summary>
         public InterviewPage(Engine.Engine engine)
         {
             _dialogControl = new DialogControl(engine.CurrentInterview);
