@@ -218,8 +218,10 @@ namespace EvmeDex.Server.Dialog
             switch (itemNode.DialogItem.Type)
             {
                 case DialogItemType.TextVariable:
-                case DialogItemType.NumberVariable:
                     control = new TextInputControl(itemNode);
+                    break;
+                case DialogItemType.NumberVariable:
+                    control = new NumberInputControl(itemNode);
                     break;
                 case DialogItemType.DateVariable:
                     control = new DateInputControl(itemNode);
