@@ -233,11 +233,24 @@ namespace EvmeDex.Server.Dialog
                     control = new MultipleChoiceInputControl(itemNode);
                     break;
                 case DialogItemType.Dialog:
-                    // A spreadsheet shown on this page is the grid itself; any other child dialog
-                    // is a link to its own page.
+                    // A spreadsheet shown on this page is the grid itself; another child dialog shown
+                    // on this page is its node's page, drawn in place as DialogControl draws a node;
+                    // any other child dialog is a link to its own page.
                     if (itemNode.IsSpreadsheet)
                     {
                         control = new SpreadsheetControl(itemNode, SelectFromAnswerSource);
+                    }
+                    else if (itemNode.IsDialogOnParent)
+                    {
+                        InterviewNode node = itemNode.Parent.Children[itemNode.DialogItem.Name, itemNode.Parent.TemplateOfOrigin];
+                        if (node is RepeatNode && !((RepeatNode)node).IsSpreadsheet)
+                        {
+                            control = new RepeatControl((RepeatNode)node);
+                        }
+                        else
+                        {
+                            control = new DialogContentControl(node, true);
+                        }
                     }
                     else
                     {

@@ -1,6 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 
 using EvmeDex.Server.Engine;
 
@@ -41,6 +43,7 @@ namespace EvmeDex.Server.Dialog
         public NumberInputControl(DialogItemNode dialogItemNode) : base(dialogItemNode)
         {
             _textBox = new AnswerTextBox() { Style = Application.Current.Resources[_dialogItemNode.ReadOnly ? "TextReadOnlyStyle" : "TextInputStyle"] as Style };
+            _textBox.NavigationKeyPress += new EventHandler<KeyEventArgs>(_textBox_NavigationKeyPress);
             _textMetrics = _dialogItemNode.ReadOnly ? s_textReadOnlyMetrics : s_textInputMetrics;
 
             // Dispose uses the same ReadOnly test, so it detaches exactly what is attached here.
@@ -85,6 +88,42 @@ namespace EvmeDex.Server.Dialog
             // Refused text stays in the box beside the error that ChangeErrorState shows; accepted
             // text that the engine formats differently comes back through AnswerReformatted.
             _dialogItemNode.SetAnswerString(_textBox.Text, out errorMessage);
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether the control's value is set by dialog script.
+        /// </summary>
+        protected override bool IsSetByDialogScript
+        {
+            get
+            {
+                return _isSetByDialogScript;
+            }
+            set
+            {
+                if (value != _isSetByDialogScript)
+                {
+                    if (value)
+                    {
+                        // Drawn read-only like plain text, as TextInputControl draws it.
+                        _textBox.IsReadOnly = true;
+                        _textBox.BorderThickness = new Thickness(0);
+                        _textBox.Foreground = Application.Current.Resources["SetByDialogScriptForeground"] as Brush;
+                        _textBox.Background = new SolidColorBrush(Colors.Transparent);
+                        _textBox.ReadOnlyBackground = new SolidColorBrush(Colors.Transparent);
+                    }
+                    else
+                    {
+                        _textBox.IsReadOnly = false;
+                        _textBox.ClearValue(TextBox.BorderThicknessProperty);
+                        _textBox.ClearValue(TextBox.ForegroundProperty);
+                        _textBox.ClearValue(TextBox.BackgroundProperty);
+                        _textBox.ClearValue(AnswerTextBox.ReadOnlyBackgroundProperty);
+                    }
+
+                    _isSetByDialogScript = value;
+                }
+            }
         }
 
         /// <summary>
@@ -156,6 +195,14 @@ namespace EvmeDex.Server.Dialog
         #endregion Protected Properties
 
         #region Private Event Handlers
+
+        /// <summary>
+        /// Hands Page Up and Page Down typed into the box on to the page.
+        /// </summary>
+        private void _textBox_NavigationKeyPress(object sender, KeyEventArgs e)
+        {
+            FireNavigationKeyPress(e);
+        }
 
         /// <summary>
         /// Shows the node's validation error, or hides it when the error is cleared.
