@@ -136,7 +136,7 @@ namespace EvmeDex.Server.Dialog
 			AnswerDatePicker picker = d as AnswerDatePicker;
 
 			if (picker._textBox != null)
-				picker._textBox.Text = e.NewValue.ToString();
+				picker._textBox.Text = (string)e.NewValue ?? String.Empty;
 		}
 
 		#endregion
