@@ -15,8 +15,8 @@ namespace EvmeDex.Server.Dialog
 	public partial class ContextMenuControl : UserControl
 	{
         /// <summary>
-        /// Built on first open and reused afterwards, so menu items and their enabled states
-        /// reflect the node as it was at that first click.
+        /// Built on first open and reused afterwards; the repeat items' enabled states are
+        /// re-read on each later opening.
         /// </summary>
         Popup _popup;
 
@@ -90,18 +90,35 @@ namespace EvmeDex.Server.Dialog
                         canvas.Children.Add(menu);
                         _popup = new Popup() { Child = canvas };
                     }
+                    else if (InterviewNode.Type == InterviewNodeType.Repeat)
+                    {
+                        // Re-read enabled states, since iterations may have changed since the menu was built.
+                        RepeatNode repeatNode = InterviewNode.Parent as RepeatNode;
+                        int iterationNumber = (InterviewNode as IterationNode).IterationNumber;
+                        foreach (object item in ((_popup.Child as Canvas).Children[0] as Liquid.Menu).Items)
+                        {
+                            MenuItem menuItem = item as MenuItem;
+                            if (menuItem != null && menuItem.Tag is Command && (Command)menuItem.Tag != Command.EraseAnswers)
+                            {
+                                Command command = (Command)menuItem.Tag;
+                                menuItem.IsEnabled = CommandHandler.IsRepeatCommandEnabled(command, repeatNode, iterationNumber);
+                                menuItem.IconImageSource = CommandHandler.GetRepeatCommandImage(command, menuItem.IsEnabled);
+                            }
+                        }
+                    }
 
-                    // Placement happens in menu_SizeChanged once the menu has measured, since
-                    // ActualWidth is still zero before the first layout.
+                    // On first open placement is corrected in menu_SizeChanged once the menu has
+                    // measured, since ActualWidth is still zero before the first layout.
                     _popup.IsOpen = true;
+                    UpdateContextMenuLayout();
                 }
             }
 		}
 
         private MenuItem CreateRepeatCommandMenuItem(string menuTextStringId, Command command, RepeatNode repeatNode, int iterationNumber)
         {
-            // Enabled state is read once per item creation, so it is not refreshed on later
-            // openings of the cached popup.
+            // Enabled state is read at item creation; later openings of the cached popup
+            // refresh it.
             bool isEnabled = CommandHandler.IsRepeatCommandEnabled(command, repeatNode, iterationNumber);
             return new Liquid.MenuItem(this.InterviewNode.GetResourceString(menuTextStringId)) { Tag = command, IsEnabled = isEnabled, IconImageSource = CommandHandler.GetRepeatCommandImage(command, isEnabled) };
         }
