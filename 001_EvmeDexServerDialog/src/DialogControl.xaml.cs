@@ -1598,10 +1598,11 @@ namespace EvmeDex.Server.Dialog
                                                 (spreadPanel.Children.First() as Button).Focus();
                                             }
                                             e.Handled = true;
+                                            return;
                                         }
                                     }
-                                    // This also runs after the answer source or Add button has
-                                    // taken focus, with direction Forward.
+                                    // This runs when no answer source or Add button has taken
+                                    // focus.
                                     AdvanceFocus(direction, v => e.Handled = v);
                                 }
                             });
