@@ -31,7 +31,7 @@ namespace EvmeDex.Server.Dialog
 				}));
 			// Image resource blocks are dropped whole before tag filtering, since their inner tags
 			// would otherwise survive piecemeal.
-			html = Regex.Replace(html, @"<div.*?hd-img hd-rsrc.*?\/div>", "");
+			html = Regex.Replace(html, @"<div[^>]*?hd-img hd-rsrc.*?\/div>", "");
 			// Only tags in the list below survive; any other tag markup is removed while its inner
 			// text stays.
 			html = Regex.Replace(html, @"<([\w/]\w*).*?>", new MatchEvaluator(
