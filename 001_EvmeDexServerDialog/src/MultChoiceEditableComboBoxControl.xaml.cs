@@ -67,6 +67,9 @@ namespace EvmeDex.Server.Dialog
                 // Fire the event...
                 OnSelectionChanged();
             }
+
+            // The pending selection is used up by this close...
+            _dropDownSelection = null;
         }
 
         void EditableComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -75,8 +78,8 @@ namespace EvmeDex.Server.Dialog
             // save that as a pending selection...
             if (e.AddedItems.Count > 0)
             {
-                // Only additions are stored. Removals leave the pending value as it was, so it can
-                // persist into the next close.
+                // Only additions are stored. Removals leave the pending value as it was until the
+                // drop-down closes.
                 _dropDownSelection = e.AddedItems[0] as OptionPrompt;
             }
         }
