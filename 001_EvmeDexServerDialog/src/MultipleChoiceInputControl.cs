@@ -159,13 +159,18 @@ namespace EvmeDex.Server.Dialog
                                 foreach (ToggleButton button in _buttons) {
                                     // This reads the rendered ActualWidth of each TextBlock, so
                                     // the result is correct only after layout has run. Before that
-                                    // the widths are 0, and a zero total would be recalculated on
-                                    // the next read.
+                                    // the widths are 0, and such a total is not cached, so it is
+                                    // recalculated on the next read.
                                     maxButtonWidth = Math.Max(maxButtonWidth, (button.Content as TextBlock).ActualWidth);
                                 }
                                 _calculatedWidth += _numColumns * (maxButtonWidth + (QuixelFactor / 2));
                                 _calculatedWidth += (_numColumns - 1) * InterColumnSpacing;
                                 _calculatedWidth += _numColumns * 18;
+                                if (maxButtonWidth == 0) {
+                                    double uncachedWidth = _calculatedWidth;
+                                    _calculatedWidth = 0;
+                                    return uncachedWidth;
+                                }
                             }
                             break;
 
@@ -639,7 +644,7 @@ namespace EvmeDex.Server.Dialog
             int index = 0;
             // This is a case-insensitive prefix match on the first item. Empty text or no match
             // gives index 0, never -1.
-            var searchTextBoxText = _otherTextBox.Text.ToUpper();
+            var searchTextBoxText = (_otherTextBox != null) ? _otherTextBox.Text.ToUpper() : string.Empty;
             if (!string.IsNullOrEmpty(searchTextBoxText))
             {
                 for (int i = 0; i < _optionPromptList.Count; ++i) {
@@ -738,9 +743,10 @@ namespace EvmeDex.Server.Dialog
                             // real options drops it, so it never appears in a multi-item answer.
                             // Removing it from SelectedItems raises SelectionChanged again, and
                             // the answer is then rebuilt from the remaining items.
-                            if ((count > 1) && ((i[count - 1] as OptionPrompt).Name == "$00NOTA")) {
-                                // None of the above is always the last item in the list, so if it's in the list, remove it since there now must be at least 2 items in the list
-                                _listBox.SelectedItems.RemoveAt(count - 1);
+                            var notaItem = i.Cast<OptionPrompt>().FirstOrDefault(o => o.Name == "$00NOTA");
+                            if ((count > 1) && (notaItem != null)) {
+                                // If none of the above is among the selected items, remove it since there now must be at least 2 items in the list
+                                _listBox.SelectedItems.Remove(notaItem);
                                 --count;
                             }
                             var array = new string[count];
