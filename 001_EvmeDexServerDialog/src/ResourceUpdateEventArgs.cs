@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
 using EvmeDex.Server.Engine;
  
 namespace EvmeDex.Server.Dialog {
@@ -37,11 +38,12 @@ namespace EvmeDex.Server.Dialog {
 		}
 		
 		/// <summary>
-		/// This hash is per instance, so two instances that compare equal can still hash
-		/// differently; hashed collections will not merge them.
+		/// The hash combines the node object's identity and the option name, so instances that
+		/// compare equal hash the same and hashed collections merge them.
 		/// </summary>
 		public override int GetHashCode() {
-			return base.GetHashCode();
+			int hash = RuntimeHelpers.GetHashCode(_dialogItemNode);
+			return hash ^ ((_optionName == null) ? 0 : _optionName.GetHashCode());
 		}
 		#endregion
 
