@@ -1149,7 +1149,7 @@ namespace EvmeDex.Server.Dialog
 			if (iterationRow != null && iterationRow.EditColumnNumber >= 0)
 			{
 				DialogItemNode node = iterationRow.Cells[iterationRow.EditColumnNumber].DialogItemNode;
-				if (node.Resource != null)
+				if (node.Resource != null || _resourceOptionName != null)
 				{
 					resourceText = DialogControl.GetResourceText(node, _resourceOptionName, false);
 					resourceCaption = node.Parent.GetResourceButtonCaption();
