@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
@@ -121,13 +122,16 @@ namespace EvmeDex.Server.Dialog
 				}
 
 				// Runs the completion action only after all four downloads finish; any failure
-				// throws inside the continuation instead of calling it.
+				// is thrown on the UI thread instead of calling it.
+				SynchronizationContext uiContext = SynchronizationContext.Current;
 				Task.Factory.ContinueWhenAll(new Task[] { downloadNormalSpriteTask, downloadDisabledSpriteTask, downloadSystemNormalSpriteTask, downloadSystemDisabledSpriteTask }, (tasks) =>
 				{
 					var firstError = tasks.Where(t => t.Exception != null).Select(t => t.Exception).FirstOrDefault();
 					if (firstError != null)
 					{
-						throw new Exception("Failed to download the sprite images files.", firstError);
+						var error = new Exception("Failed to download the sprite images files.", firstError);
+						uiContext.Post(state => { throw error; }, null);
+						return;
 					}
 					s_spriteSystemBitmap = downloadSystemNormalSpriteTask.Result;
 					s_spriteSystemBitmapGray = downloadSystemDisabledSpriteTask.Result;
