@@ -74,9 +74,8 @@ namespace EvmeDex.Server.Dialog {
 		}
 
 		public override int GetHashCode() {
-			// Uses reference identity, which does not follow Equals: two equal instances can give
-			// different hash codes, so hashed collections will not match them.
-			return base.GetHashCode();
+			// Built from the same fields as Equals, so equal instances give equal hash codes.
+			return _iterationId * 397 ^ _column;
 		}
 
 		#region IEquatable<ErrorStateChangeEventArgs> Members
