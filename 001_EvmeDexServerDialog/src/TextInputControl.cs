@@ -311,6 +311,10 @@ namespace EvmeDex.Server.Dialog
                 {
                     if (value)
                     {
+                        _textBox.IsReadOnly = true;
+                    }
+                    else
+                    {
                         _textBox.ClearValue(TextBox.IsReadOnlyProperty);
                     }
 
