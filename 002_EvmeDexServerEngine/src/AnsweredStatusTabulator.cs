@@ -203,13 +203,18 @@ namespace EvmeDex.Server.Engine
 
         /// <summary>
         /// Counts add up, but the child's required and error flags only reach the parent as
-        /// descendant flags; error flags are not carried up here.
+        /// descendant flags.
         /// </summary>
         public static void Aggregate(ref AnsweredStatusTabulator parent, AnsweredStatusTabulator child)
         {
             parent._explicitlyAnswered += child._explicitlyAnswered;
             parent._implicitlyAnswered += child._implicitlyAnswered;
             parent._flags |= (child._flags & (Flags.OptionalAnswered|Flags.OptionalAnsweredImplicitly));
+
+            if (child.IsHasErrorText)
+            {
+                parent._flags |= Flags.DescendantHasErrorText;
+            }
 
             if (child._unanswered > 0)
             {
