@@ -29,6 +29,12 @@ namespace EvmeDex.Server.Engine
 			System.Data.Services.Client.DataServiceContext dataContext = GetDataContext(serviceAddress);
 			Action<string> dataSourceDefinedAction = (resourceName) =>
 				{
+					dataSourceCollection = GetDataSourceCollection(dataSourceId);
+					if (dataSourceCollection != null)
+					{
+						dataSourceCollectionLoadedAction(dataSourceCollection);
+						return;
+					}
 					dataSourceCollection = CreateDataSource(
 						dataContext, dataSourceId, entityType, resourceName);
 					dataSourceCollection.Load();
@@ -148,8 +154,7 @@ namespace EvmeDex.Server.Engine
 				DataSourceCollection result = new DataSourceCollection(dataCollectionObject, queryObject);
 
 				s_dataSourceCollectionDict = s_dataSourceCollectionDict ?? new Dictionary<string, DataSourceCollection>();
-				// Add throws if dataSourceId is already cached, e.g. when two loads for one id
-				// overlap before either finishes.
+				// Add throws if dataSourceId is already cached, so callers look it up first.
 				s_dataSourceCollectionDict.Add(dataSourceId, result);
 
 				return result;
