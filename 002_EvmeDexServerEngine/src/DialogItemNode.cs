@@ -789,9 +789,10 @@ namespace EvmeDex.Server.Engine
             if ((diff & DialogItemNodeFlags.Hidden) != 0)
             {
                 _updateFlags |= DialogUpdateFlags.Hidden;
-                // The check only needs children to exist; the lookup expects the child dialog's
-                // node to be present.
-                if (this.DialogItem is Dialog && _parent.Children.Count > 0)
+                // The check needs children to exist and the child dialog's node to be
+                // present.
+                if (this.DialogItem is Dialog && _parent.Children.Count > 0 &&
+                    _parent.Children[this.DialogItem.Name, _parent.TemplateOfOrigin] != null)
                 {
                     _parent.Children[this.DialogItem.Name, _parent.TemplateOfOrigin].Active = !this.Hidden; // deal with auto-hiding stuff
                 }
@@ -1897,6 +1898,7 @@ namespace EvmeDex.Server.Engine
                         //This is the call that goes through the first loop (and if necessary, through all other loops) to look to see
                         //if any of the rows can have focus.
                         assertFocusLoop.Invoke();
+                        return;
                     }
                     //needed because with AdvanceIfNecessary it doesn't go down the asserting loop, so it needs to make sure it has
                     //an 'active' spreadsheet row to focus on.
