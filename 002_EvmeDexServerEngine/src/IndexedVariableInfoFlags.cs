@@ -10,11 +10,10 @@ namespace EvmeDex.Server.Engine
 	public enum IndexedVariableInfoFlags
 	{
 		/// <summary>
-		/// Interview shares the value 0 with None, so testing for it with a bitwise AND is always
-		/// false.
+		/// None has the value 0; Interview has its own bit, so it can be tested with a bitwise AND.
 		/// </summary>
 		None = 0,
-		Interview = 0,
+		Interview = 2,
 		Used = 1,
 		/// <summary>
 		/// ~0 sets every bit.
