@@ -61,7 +61,7 @@ namespace EvmeDex.Server.Engine
 
     private BaseInterviewNode FollowPath(int currentPathItem, int repeatDepth, BaseInterviewNode outlineNode, bool returnClosestIfNotFound)
     {
-      if (outlineNode == null || currentPathItem == _path.Count)
+      if (outlineNode == null || _path == null || currentPathItem == _path.Count)
         return outlineNode;
 
       int num;
