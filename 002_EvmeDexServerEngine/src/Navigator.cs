@@ -616,7 +616,7 @@ namespace EvmeDex.Server.Engine
                             // Lands on the repeat's last real iteration, stepping back over one
                             // trailing hidden new row.
                             iCurrentNode = currentNode.Children.Count - 1;
-                            if (currentNode.Children[iCurrentNode].IsHiddenNew)
+                            if (iCurrentNode > 0 && currentNode.Children[iCurrentNode].IsHiddenNew)
                                 iCurrentNode--;
                             currentNode = currentNode.Children[iCurrentNode];
                         }
