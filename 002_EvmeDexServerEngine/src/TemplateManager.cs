@@ -401,6 +401,8 @@ namespace EvmeDex.Server.Engine
                 Type tplType = Type.GetType(typeName, false, true);
                 if (tplType == null)
                 {
+                    this._downloadQueue.Remove(tplInfo.TemplateName);
+                    this.EnqueueTemplateDownload(null);
                     throw new Exception(string.Format("Type '{0}' not found in template '{1}'.", GetTemplateClassName(tplInfo.TemplateName), tplInfo.TemplateName));
                 }
 
@@ -417,6 +419,8 @@ namespace EvmeDex.Server.Engine
             }
             else
             {
+                this._downloadQueue.Remove(tplInfo.TemplateName);
+                this.EnqueueTemplateDownload(null);
                 throw new Exception(string.Format("Failed to download the compiled template '{0}.dll'.", tplInfo.TemplateName), e.Error);
             }
         }
