@@ -296,9 +296,9 @@ namespace EvmeDex.Server.Engine {
 			// regexes for parsing out the things we expect to see in a time
 			if (_timeValidatorHM == null)
 			{
-				// Match is unanchored, so \d+ skips leading non-digits such as ':' or spaces.
+				// Match is unanchored, so [0-9]+ skips leading non-digits such as ':' or spaces.
 				// Group 2 is the rest.
-				_timeValidatorHM = new Regex(@"(\d+)(.*)");
+				_timeValidatorHM = new Regex(@"([0-9]+)(.*)");
 				_timeValidatorAP = new Regex(@"\b([APap])(.*)");
 			}
 						
