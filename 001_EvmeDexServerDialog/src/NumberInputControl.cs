@@ -127,6 +127,33 @@ namespace EvmeDex.Server.Dialog
         }
 
         /// <summary>
+        /// Gets or sets a value indicating whether the control is read-only.
+        /// </summary>
+        protected override bool IsReadOnly
+        {
+            get
+            {
+                return _isReadOnly;
+            }
+            set
+            {
+                if (value != _isReadOnly)
+                {
+                    if (value)
+                    {
+                        _textBox.IsReadOnly = true;
+                    }
+                    else
+                    {
+                        _textBox.ClearValue(TextBox.IsReadOnlyProperty);
+                    }
+
+                    _isReadOnly = value;
+                }
+            }
+        }
+
+        /// <summary>
         /// Sets focus to the control.
         /// </summary>
         protected override void SetFocus(string optionName)
