@@ -529,7 +529,8 @@ namespace EvmeDex.Server.Engine {
                                     }
                                 }
 					            // Update the matching InterviewNode status as well
-					            if (idn.Parent.Children.Count > 0) {
+					            if (idn.Parent.Children.Count > 0 &&
+                                    idn.Parent.Children[e.VariableName, idn.Parent.TemplateOfOrigin] != null) {
                                     idn.Parent.Children[e.VariableName, idn.Parent.TemplateOfOrigin].Active = newStatus;
 					            }
                             }
