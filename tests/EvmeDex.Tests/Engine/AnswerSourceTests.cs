@@ -65,6 +65,29 @@ namespace EvmeDex.Tests.Engine
 		}
 
 		[Fact]
+		public void AnswerFileAskedTwiceBeforeServiceAnswersGivesBothRows()
+		{
+			// The answer source is opened a second time before the service has defined it.
+			using (new DataService("Regulars", "[{\"PropClient_0020Name\":\"Ann\"},{\"PropClient_0020Name\":\"Bob\"},{\"PropClient_0020Name\":\"Cy\"}]"))
+			{
+				var host = new EngineHost("Sources");
+				InterviewNode node = Open(host, "File Twice");
+				DataSourceLoadResult first = null, second = null;
+				node.LoadDataSourceRows(r => first = r);
+				node.LoadDataSourceRows(r => second = r);
+				PumpUntil(() => (first != null && second != null) || EngineHost.Messages.Count > 0);
+
+				Assert.Empty(EngineHost.Messages);
+				foreach (DataSourceLoadResult result in new[] { first, second })
+				{
+					Assert.NotNull(result);
+					Assert.Null(result.Error);
+					Assert.Equal(3, result.DataSourceRows.Count);
+				}
+			}
+		}
+
+		[Fact]
 		public void ServiceDownReportsError()
 		{
 			var host = new EngineHost("Sources");

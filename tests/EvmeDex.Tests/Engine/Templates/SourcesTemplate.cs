@@ -29,6 +29,7 @@ namespace EvmeDex.Server.Tmpl_Sources
 				new VariableMap("Past Name", ValueType.Text, BackfillType.BackfillNever), new VariableMap("Past Age", ValueType.Number, BackfillType.BackfillNever));
 			AddDialog("File Pick", new DataSource("Clients", "Service", DataSourceType.AnswerFile), null, null, null, null);
 			AddDialog("Custom Pick", new DataSource("Custom Clients", "Service", DataSourceType.Custom), null, null, null, null);
+			AddDialog("File Twice", new DataSource("Regulars", "Service", DataSourceType.AnswerFile), null, null, null, null);
 			AddDialog("File Down", new DataSource("Gone", "Service", DataSourceType.AnswerFile), null, null, null, null);
 			AddDialog("Custom Down", new DataSource("Custom Gone", "Service", DataSourceType.Custom), null, null, null, null);
 		}
@@ -44,7 +45,7 @@ namespace EvmeDex.Server.Tmpl_Sources
 		public void Interview()
 		{
 			_rt.PushUnans();
-			foreach (string dialog in new[] { "Current Pick", "File Pick", "Custom Pick", "File Down", "Custom Down" })
+			foreach (string dialog in new[] { "Current Pick", "File Pick", "Custom Pick", "File Twice", "File Down", "Custom Down" })
 				_rt.AskVar(dialog, false);
 			_rt.PopUnans();
 		}
@@ -108,6 +109,14 @@ namespace EvmeDex.Server.Tmpl_Sources.DataSources
 	/// Rows of the answer file data source "Gone", shaped as "Clients".
 	/// </summary>
 	public class DataSourceGone : DataSourceClients
+	{
+		public static new ValueType GetPropertyType(string propertyName) { return TypeOf(propertyName); }
+	}
+
+	/// <summary>
+	/// Rows of the answer file data source "Regulars", shaped as "Clients".
+	/// </summary>
+	public class DataSourceRegulars : DataSourceClients
 	{
 		public static new ValueType GetPropertyType(string propertyName) { return TypeOf(propertyName); }
 	}
