@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Threading;
 using System.Xml.Linq;
@@ -55,6 +56,7 @@ namespace EvmeDex.Tests.Engine
 			}
 			string address = "http://127.0.0.1:" + EngineHost.FreePort() + "/";
 			var requests = new List<string>();
+			var hostMade = new ManualResetEventSlim();
 			var listener = new HttpListener();
 			listener.Prefixes.Add(address);
 			listener.Start();
@@ -67,7 +69,14 @@ namespace EvmeDex.Tests.Engine
 						HttpListenerContext context = listener.GetContext();
 						lock (requests)
 							requests.Add(context.Request.RawUrl);
-						context.Response.OutputStream.Write(dll, 0, dll.Length);
+						// The first request fails once the host is made, so the failure reaches the test's pump.
+						if (requests.Count == 1)
+						{
+							hostMade.Wait(10000);
+							context.Response.StatusCode = 404;
+						}
+						else
+							context.Response.OutputStream.Write(dll, 0, dll.Length);
 						context.Response.Close();
 					}
 				}
@@ -81,11 +90,24 @@ namespace EvmeDex.Tests.Engine
 			try
 			{
 				var host = new EngineHost("Remote Letter", address + "template?name=", "");
+				hostMade.Set();
+				// The plug-in hands what the completion throws to the application; here it leaves the pump.
+				Exception failure = null;
+				for (DateTime end = DateTime.Now.AddSeconds(10); DateTime.Now < end && failure == null; )
+				{
+					try { EngineHost.Pump(20); }
+					catch (TargetInvocationException e) { failure = e.InnerException; }
+				}
+				Assert.Equal("Failed to download the compiled template 'Remote Letter.dll'.", failure?.Message);
+				Assert.Equal(0, host.Engine.Templates.IncompleteDownloads);
+				// Asking again downloads it again.
+				Template root;
+				Assert.False(host.Engine.Templates.GetTemplate("Remote Letter", "", out root));
 				for (DateTime end = DateTime.Now.AddSeconds(10); DateTime.Now < end && host.Interview.Root?.OutlineChildren.Count() != 2; )
 					EngineHost.Pump(20);
 				Assert.Empty(host.Errors);
 				lock (requests)
-					Assert.Equal(new[] { "/template?name=Remote+Letter", "/template?name=Addendum" }, requests);
+					Assert.Equal(new[] { "/template?name=Remote+Letter", "/template?name=Remote+Letter", "/template?name=Addendum" }, requests);
 				Assert.Equal(new[] { "Letter", "Notes" }, host.Interview.Root.OutlineChildren.Select(n => n.Title));
 				Assert.Equal("Letter", host.Current.Title);
 			}
