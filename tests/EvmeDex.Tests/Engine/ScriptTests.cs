@@ -46,6 +46,7 @@ namespace EvmeDex.Tests.Engine
 			host.Item("Age").DoubleAnswer = 15;
 			EngineHost.Pump();
 			Assert.Equal("Members must be 18 or older.", host.Current.ErrorText);
+			Assert.True(host.Interview.Root.AnsStatus.IsHasErrorText);
 			result = host.Go(host.Interview.GotoNext);
 			Assert.False(result.ok);
 			Assert.Equal("The dialog \"Account\" has an error: Members must be 18 or older.\r\nCorrect it before you go on.", result.message);
