@@ -139,9 +139,9 @@ namespace EvmeDex.Server.Engine
 			// Peek throws on an empty stack, which happens after a «.z» whose parameter did not
 			// parse; +20 turns 10pt into 12pt, -20 into 8pt.
 			if (s_fontSizeChangeStack.Peek().Direction == FontSizeChange.ChangeDirection.Increase)
-				fontSize = fontSize * (1.0 + (double)s_fontSizeChangeStack.Peek().Amount / 100.0);
+				fontSize = fontSize * (1.0 + s_fontSizeChangeStack.Peek().Amount / 100.0);
 			else
-				fontSize = fontSize - (fontSize * (double)s_fontSizeChangeStack.Peek().Amount / 100.0);
+				fontSize = fontSize - (fontSize * s_fontSizeChangeStack.Peek().Amount / 100.0);
 			return fontSize;
 		}
 

@@ -2404,7 +2404,7 @@ namespace EvmeDex.Server.Engine {
 			Dialog d = skipDoNotAsk ? null : v.Parent;	// Do not stop if we're trying to create a default Node for a variable that says 'Do Not Ask'
 			// Inside the repeat of a dialog that is not asked automatically, iterations are added
 			// only through the repeat itself, not through variable references.
-			if (d != null && d.IsRepeated && !((Variable)d).AskAutomatically && InRpt && d.Name == _repeatStack.Peek().DialogName) {
+			if (d != null && d.IsRepeated && !d.AskAutomatically && InRpt && d.Name == _repeatStack.Peek().DialogName) {
 				return;
 			}
 
@@ -2441,8 +2441,8 @@ namespace EvmeDex.Server.Engine {
 				if (v == d) {
 					// If any enclosing dialog is already in the interview, this dialog is asked as
 					// part of it, and adding it again would duplicate the node.
-					while (((Variable)d).Parent != null) {
-						d = ((Variable)d).Parent;
+					while (d.Parent != null) {
+						d = d.Parent;
 						vi = _varInfo.GetInfo(d, CurrentTemplate.Name);
 						if (vi.AddedToInterview) {
 							return; // Repeat happened in some outer dialog

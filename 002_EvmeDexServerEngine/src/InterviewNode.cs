@@ -71,7 +71,7 @@ namespace EvmeDex.Server.Engine
 		/// </summary>
 		public virtual Variable Variable
 		{
-			get { return (Variable)_dialog; }
+			get { return _dialog; }
 		}
 
 		/// <summary>
@@ -352,7 +352,7 @@ namespace EvmeDex.Server.Engine
 				{
 					// The explicit upcast is needed because C# does not allow a direct "as"
 					// conversion from this type to the derived IterationNode.
-					IterationNode itNode = (InterviewNode)this as IterationNode;
+					IterationNode itNode = this as IterationNode;
 					// A new iteration with a nonzero IterationNumber should not be checked for requirements.
 					if (itNode.New && itNode.IterationNumber > 0)
 						return false;
@@ -1730,18 +1730,18 @@ namespace EvmeDex.Server.Engine
 					}
 					else
 					{	// Otherwise just the index.
-						bookmark.Append((Int32)this._focusedItem);
+						bookmark.Append(this._focusedItem);
 					}
 				}
 				else
 				{	// No item index
-					bookmark.Append((Int32)(-1));
+					bookmark.Append(-1);
 				}
 
 				for (int i = 0; i < _indices.Length; i++)
 				{
 					bookmark.Append('|');
-					bookmark.Append((Int32)_indices[i]);
+					bookmark.Append(_indices[i]);
 				}
 			}
 

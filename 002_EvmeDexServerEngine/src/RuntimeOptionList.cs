@@ -42,7 +42,7 @@ namespace EvmeDex.Server.Engine {
 
         private void PrepareForMod(bool copyOrig) {
             if (copyOrig) {
-                _list = new List<Option>(_origOptions as IEnumerable<Option>);
+                _list = new List<Option>(_origOptions);
             } else {
                 // Clearing an unmodified list starts empty, with capacity at least 8.
                 _list = new List<Option>(Math.Max(_origOptions.Count, 8));

@@ -75,7 +75,7 @@ namespace EvmeDex.Server.Engine {
 		#region Operator Overloads
 
 		public static implicit operator NumberValue(int value) {
-			return new NumberValue((double)value);
+			return new NumberValue(value);
 		}
 
 		/// <summary>
