@@ -109,7 +109,7 @@ namespace EvmeDex.Server.Engine
             _flags = DialogItemNodeFlags.None;
             _prompt = null;
             _promptIsSingleLine = true;
-            _focusedItem = -1;
+            _focusedItem = NoneOfTheAboveIndex;
         }
 
         #endregion
@@ -2051,9 +2051,9 @@ namespace EvmeDex.Server.Engine
                 if (operation == FocusOperation.Advance ||
                         (operation == FocusOperation.ReassertOnly && _focusedItem == NoneOfTheAboveIndex))
                 {
-                    // The value -1 equals NoneOfTheAboveIndex and means no focused slot. Each
-                    // advance moves one slot, and moving past either end fails below.
-                    if (_focusedItem == -1)
+                    // NoneOfTheAboveIndex means no focused slot. Each advance moves one slot, and
+                    // moving past either end fails below.
+                    if (_focusedItem == NoneOfTheAboveIndex)
                     {
                         _focusedItem = direction == FocusDirection.Forward ? 0 : itemCount - 1;
                     }
