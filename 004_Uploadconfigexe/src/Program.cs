@@ -41,13 +41,13 @@ namespace Upload.config.exe
 					}
 
 					//write the informaion to the registry
-                    using (RegistryKey locksKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\EvmeDex\EvmeDex\UploadLocations"))
+                    using (RegistryKey locationsKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\EvmeDex\EvmeDex\UploadLocations"))
 					{
-						if (locksKey != null)
+						if (locationsKey != null)
 						{
 							// The site name becomes the value name, so rerunning with the same
 							// name overwrites its URL, while a new name adds another location.
-							locksKey.SetValue(siteName, siteURL, RegistryValueKind.String);
+							locationsKey.SetValue(siteName, siteURL, RegistryValueKind.String);
 						}
 						else
 						{
