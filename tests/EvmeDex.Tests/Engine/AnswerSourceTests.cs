@@ -8,7 +8,7 @@ using Xunit;
 namespace EvmeDex.Tests.Engine
 {
 	/// <summary>
-	/// J17: a dialog's answer source lists rows, and the row the user picks fills the dialog. The data service is
+	/// A dialog's answer source lists rows, and the row the user picks fills the dialog. The data service is
 	/// the stand-in stubs/DataService, run on EngineHost.DataServicePort (the HDDataSources "Service" address).
 	/// Every dialog has its own data-source id, since the engine caches loaded sources for the process's life.
 	/// </summary>
