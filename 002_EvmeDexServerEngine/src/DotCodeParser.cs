@@ -136,8 +136,8 @@ namespace EvmeDex.Server.Engine
 
 		public double ChangeFontSize(double fontSize)
 		{
-			// Peek throws on an empty stack, which happens after a «.z» whose parameter did not
-			// parse; +20 turns 10pt into 12pt, -20 into 8pt.
+			// Called only while a «.z» is open, so the stack is not empty; +20 turns 10pt into
+			// 12pt, -20 into 8pt.
 			if (s_fontSizeChangeStack.Peek().Direction == FontSizeChange.ChangeDirection.Increase)
 				fontSize = fontSize * (1.0 + s_fontSizeChangeStack.Peek().Amount / 100.0);
 			else
@@ -258,8 +258,8 @@ namespace EvmeDex.Server.Engine
 							{
 								int pxsize;
 
-								// The code counter is pushed even when the parameter is invalid;
-								// in that case nothing goes on the size stack.
+								// The code counter and the size stack are pushed together, so each
+								// «.ze» pops its own «.z»; an invalid parameter keeps the size in force.
 								WriteTextAndPushCode(formatter, PairedCode.FontSizeChange);
 
 								if (!string.IsNullOrEmpty(dotCodeParam) &&
@@ -269,6 +269,8 @@ namespace EvmeDex.Server.Engine
 								{
 									s_fontSizeChangeStack.Push(new FontSizeChange(dotCodeParam[0] == '+' ? FontSizeChange.ChangeDirection.Increase : FontSizeChange.ChangeDirection.Decrease, pxsize));
 								}
+								else
+									s_fontSizeChangeStack.Push(s_fontSizeChangeStack.Count > 0 ? s_fontSizeChangeStack.Peek() : new FontSizeChange(FontSizeChange.ChangeDirection.Increase, 0));
 							}
 							break;
 						case ".ze":

@@ -73,6 +73,7 @@ namespace EvmeDex.Tests.Engine
 			EvmeDex.Server.Engine.Engine.Alert("«.w \"javascript:alert(1)\"»run«.we»");
 			EvmeDex.Server.Engine.Engine.Alert("1 %%lt%% 2 & 3");
 			EvmeDex.Server.Engine.Engine.Alert("«.u»«.x»void«.xe»«.ue»");
+			EvmeDex.Server.Engine.Engine.Alert("«.z +20»big «.z x»same«.ze» big«.ze» plain");
 			Assert.Equal(new[]
 			{
 				"<span style=\"font-weight:bold;\">Bold</span> and <span style=\"font-style:italic;\">italic</span>",
@@ -81,6 +82,7 @@ namespace EvmeDex.Tests.Engine
 				"<a href=\"javascript:HDAPI._DoWebLinkAction('alert(1)')\">run</a>",
 				"1 &lt; 2 &amp; 3",
 				"<span style=\"text-decoration:line-through underline;\">void</span>",
+				"<span style=\"font-size:120%;\">big </span><span style=\"font-size:120%;\">same</span><span style=\"font-size:120%;\"> big</span> plain",
 			}, EngineHost.Messages);
 		}
 
