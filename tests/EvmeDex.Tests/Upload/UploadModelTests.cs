@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -69,6 +70,15 @@ namespace EvmeDex.Tests.Upload
 				File.WriteAllText(Path.ChangeExtension(path, ".cmp"), cmp);
 			}
 			return path;
+		}
+
+		static void Chattr(string flag, string path)
+		{
+			using (Process chattr = Process.Start(new ProcessStartInfo("chattr", flag + " \"" + path + "\"") { UseShellExecute = false }))
+			{
+				chattr.WaitForExit();
+				Assert.Equal(0, chattr.ExitCode);
+			}
 		}
 
 		LibraryItem Add(UploadItemType type, string path)
@@ -199,6 +209,29 @@ namespace EvmeDex.Tests.Upload
 
 			Assert.False(Directory.Exists(root));
 			Assert.False(File.Exists(item.PackageFileName));
+		}
+
+		[Fact]
+		public void DisposeKeepsFolderOfFileInUse()
+		{
+			LibraryItem item = Add(UploadItemType.Template, Template("Letter.rtf", Cmp("l")));
+			LibraryItem url = Add(UploadItemType.Url, "http://127.0.0.1/forms/intake");
+			Assert.True(_collection.PrepareUpload(new Progress(), 0, 1));
+			string root = _collection.TemporaryPackagePath;
+
+			// Mono deletes open files, so the file is made undeletable the way a file in use is on Windows.
+			Chattr("+i", url.FileName);
+			try
+			{
+				_collection.Dispose();
+				Assert.True(File.Exists(url.FileName));
+				Assert.False(File.Exists(item.PackageFileName));
+			}
+			finally
+			{
+				Chattr("-i", url.FileName);
+				Directory.Delete(root, true);
+			}
 		}
 
 		[Fact]

@@ -135,7 +135,7 @@ namespace EvmeDex.UploadPlugin.Model
 
 		/// <summary>
 		/// Removes files depth-first and then the folder itself. A folder is kept when any file
-		/// delete fails, and deleting a folder whose subfolder survived still throws.
+		/// delete fails or a subfolder survived.
 		/// </summary>
 		private void CleanUpTempFiles(string tempPackagePath)
 		{
@@ -174,7 +174,7 @@ namespace EvmeDex.UploadPlugin.Model
 
 					}
 
-					if (currentFilePathName.Length == 0)
+					if (currentFilePathName.Length == 0 && Directory.GetDirectories(tempPackagePath).Length == 0)
 					{
 						Directory.Delete(tempPackagePath);
 					}
