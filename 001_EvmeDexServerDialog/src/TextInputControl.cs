@@ -371,9 +371,9 @@ namespace EvmeDex.Server.Dialog
             // retriggering itself.
             if (String.Compare(fittedText, _textBox.Text, StringComparison.CurrentCulture) != 0)
             {
+                _skipTextChange = true; // we don't need to create another copy of the formatted text
                 _textBox.Text = fittedText; // this will put the cursor at the beginning of the text
                 _textBox.SelectionStart = selStart;
-                _skipTextChange = true; // we don't need to create another copy of the formatted text
             }
         }
 

@@ -81,9 +81,9 @@ namespace EvmeDex.Server.Dialog
 
 				if (string.Compare(newText, textBox.Text, System.StringComparison.Ordinal) != 0)
 				{
+					this._skipNextTextChange = true;
 					textBox.Text = newText;
 					textBox.SelectionStart = selectionStart;
-					this._skipNextTextChange = true;
 				}
 			}
 		}
