@@ -824,9 +824,9 @@ namespace EvmeDex.Server.Engine {
 
 		/// <summary>
 		/// Runs one template's interview, or, when computationName is set, only that computation.
-		/// Returns true when the run requested templates that are not loaded yet. In that case,
-		/// automatic hiding is applied to what has been built, and the full re-evaluation is not
-		/// triggered again.
+		/// Returns true when the run left no template to load (CheckForNewInserts). In that case,
+		/// automatic hiding is applied to what has been built; otherwise the full re-evaluation is
+		/// triggered again, to run once the templates have loaded.
 		/// </summary>
 		internal bool ProcessScript(string templateName, string assemblyName, string computationName) {
 			bool inserted = false;
